@@ -1,0 +1,6 @@
+using Unity.Linker;
+
+var driver = new UnityDriver(args);
+if (LinkerOptions.Silent)
+    Console.SetOut(TextWriter.Null);
+return driver.RunDriver();

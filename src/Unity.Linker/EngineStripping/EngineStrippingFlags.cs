@@ -1,0 +1,4 @@
+namespace Unity.Linker.EngineStripping;
+
+[Flags]
+public enum EngineStrippingFlags { None = 0 }

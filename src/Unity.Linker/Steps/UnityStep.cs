@@ -1,0 +1,14 @@
+using Mono.Linker;
+
+namespace Unity.Linker.Steps;
+
+public abstract class UnityStep : BaseStep
+{
+    protected new UnityLinkContext Context => (UnityLinkContext)base.Context;
+
+    protected void WriteReport(string fileName, IEnumerable<string> lines)
+    {
+        if (LinkerOptions.EnableReport)
+            File.WriteAllLines(Context.DiagnosticsOutputDirectory.Combine(fileName).EnsureParentDirectoryExists().ToString(), lines);
+    }
+}

@@ -1,0 +1,176 @@
+// Stand-in for the Mono linker (mono/linker) that Unity's linker extends: the link context, its annotations and resolver.
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+
+namespace Mono.Linker;
+
+public enum AssemblyAction { Skip, Copy, Link, Delete }
+
+public enum TypePreserve { Nothing, All, Fields, Methods }
+
+public class LinkContext : IDisposable
+{
+    readonly Dictionary<string, AssemblyDefinition> _assemblies = new(StringComparer.OrdinalIgnoreCase);
+
+    public LinkContext(Pipeline pipeline)
+    {
+        Pipeline = pipeline;
+        Resolver = new AssemblyResolver(this);
+        Tracer = new Tracer(this);
+    }
+
+    public Pipeline Pipeline { get; }
+    public AssemblyAction CoreAction { get; set; }
+    public AssemblyAction UserAction { get; set; }
+    public Dictionary<string, AssemblyAction> Actions { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public string OutputDirectory { get; set; }
+    public AssemblyResolver Resolver { get; }
+    public bool LinkSymbols { get; set; }
+    public bool DeterministicOutput { get; set; }
+    public bool KeepMembersForDebugger { get; set; }
+    public bool KeepTypeForwarderOnlyAssemblies { get; set; }
+    public bool AddReflectionAnnotations { get; set; }
+    public bool KeepDependencyAttributes { get; set; }
+    public bool StripResources { get; set; }
+    public bool KeepUsedAttributeTypesOnly { get; set; }
+    public bool EnableReducedTracing { get; set; }
+    public string[] ExcludedFeatures { get; set; } = Array.Empty<string>();
+    public string PInvokesListFile { get; set; }
+    public ILogger Logger { get; set; } = new ConsoleLogger();
+    public bool LogMessages { get; set; }
+    public Tracer Tracer { get; }
+    public OptimizationsSettings Optimizations { get; } = new();
+    public AnnotationStore Annotations { get; } = new();
+    public List<string> SubstitutionFiles { get; } = new();
+
+    public void AddSubstitutionFile(string file) => SubstitutionFiles.Add(file);
+
+    public IEnumerable<AssemblyDefinition> GetAssemblies() => _assemblies.Values.ToArray();
+
+    public bool IsLinked(AssemblyDefinition assembly) => Annotations.GetAction(assembly) == AssemblyAction.Link;
+
+    public AssemblyDefinition CoreLibrary => GetAssemblies().Select(a => a.MainModule.TypeSystem.Object.Resolve()?.Module.Assembly).FirstOrDefault(a => a != null);
+
+    public static bool IsCore(string name) => name is "mscorlib" or "netstandard" or "System" || name.StartsWith("System.") || name.StartsWith("Mono.") || name.StartsWith("Microsoft.");
+
+    public AssemblyDefinition Resolve(string name) => Resolve(AssemblyNameReference.Parse(name));
+
+    public AssemblyDefinition Resolve(AssemblyNameReference name) => Resolver.Resolve(name);
+
+    public AssemblyDefinition TryResolve(string name)
+    {
+        try
+        {
+            return Resolve(name);
+        }
+        catch (AssemblyResolutionException)
+        {
+            return null;
+        }
+    }
+
+    public AssemblyDefinition Load(string path, AssemblyAction? action = null)
+    {
+        var assembly = AssemblyDefinition.ReadAssembly(path, Resolver.Parameters);
+        if (_assemblies.TryGetValue(assembly.Name.Name, out var loaded))
+        {
+            assembly.Dispose();
+            assembly = loaded;
+        }
+        Register(assembly, action);
+        return assembly;
+    }
+
+    internal void Register(AssemblyDefinition assembly, AssemblyAction? action = null)
+    {
+        var name = assembly.Name.Name;
+        _assemblies[name] = assembly;
+        Resolver.Cache[name] = assembly;
+        if (action != null || !Annotations.HasAction(assembly))
+            Annotations.SetAction(assembly, action ?? (Actions.TryGetValue(name, out var a) ? a : IsCore(name) ? CoreAction : UserAction));
+    }
+
+    public bool Mark(IMetadataTokenProvider item, object reason)
+    {
+        Tracer.AddDependency(reason, item);
+        return Annotations.Mark(item);
+    }
+
+    public void MarkType(TypeDefinition type, object reason, TypePreserve preserve = TypePreserve.All, Func<IMemberDefinition, bool> filter = null)
+    {
+        Mark(type, reason);
+        var members = Enumerable.Empty<IMemberDefinition>();
+        if (preserve is TypePreserve.All or TypePreserve.Fields)
+            members = members.Concat(type.Fields);
+        if (preserve is TypePreserve.All or TypePreserve.Methods)
+            members = members.Concat(type.Methods);
+        if (preserve == TypePreserve.All)
+            members = members.Concat(type.Properties).Concat(type.Events);
+        foreach (var member in members.Where(m => filter == null || filter(m)))
+            Mark(member, type);
+        if (preserve == TypePreserve.All)
+            foreach (var nested in type.NestedTypes.Where(t => filter == null || filter(t)))
+                MarkType(nested, type, preserve, filter);
+    }
+
+    public void LogMessage(MessageImportance importance, string format, params object[] args)
+    {
+        if (LogMessages)
+            Logger.LogMessage(importance, format, args);
+    }
+
+    public void Dispose()
+    {
+        foreach (var assembly in _assemblies.Values)
+            assembly.Dispose();
+    }
+}
+
+public class AnnotationStore
+{
+    readonly Dictionary<AssemblyDefinition, AssemblyAction> _actions = new();
+    readonly HashSet<IMetadataTokenProvider> _marked = new();
+    public readonly Dictionary<MethodDefinition, List<MethodDefinition>> Overrides = new(), BaseMethods = new();
+    public readonly Dictionary<MethodDefinition, List<IMemberDefinition>> PreservedDependencies = new();
+
+    public AssemblyAction GetAction(AssemblyDefinition assembly) => _actions[assembly];
+    public bool HasAction(AssemblyDefinition assembly) => _actions.ContainsKey(assembly);
+    public void SetAction(AssemblyDefinition assembly, AssemblyAction action) => _actions[assembly] = action;
+    public bool Mark(IMetadataTokenProvider item) => _marked.Add(item);
+    public bool IsMarked(IMetadataTokenProvider item) => _marked.Contains(item);
+    public IEnumerable<IMetadataTokenProvider> Marked => _marked;
+}
+
+public class AssemblyResolver : DefaultAssemblyResolver
+{
+    readonly LinkContext _context;
+    public readonly Dictionary<string, AssemblyDefinition> Cache = new(StringComparer.OrdinalIgnoreCase);
+
+    public AssemblyResolver(LinkContext context) => _context = context;
+
+    public bool IgnoreUnresolved { get; set; }
+
+    public ReaderParameters Parameters => new()
+    {
+        AssemblyResolver = this,
+        ReadSymbols = _context.LinkSymbols,
+        SymbolReaderProvider = _context.LinkSymbols ? new DefaultSymbolReaderProvider(false) : null
+    };
+
+    public override AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters)
+    {
+        if (Cache.TryGetValue(name.Name, out var assembly))
+            return assembly;
+        try
+        {
+            assembly = base.Resolve(name, Parameters);
+        }
+        catch (AssemblyResolutionException) when (IgnoreUnresolved)
+        {
+            _context.LogMessage(MessageImportance.High, "Warning: unresolved assembly {0}", name.FullName);
+            return null;
+        }
+        _context.Register(assembly);
+        return assembly;
+    }
+}

@@ -1,0 +1,28 @@
+// Stand-in for Unity.IL2CPP.Common.Profiles, IL2CPP's class library profiles.
+using NiceIO;
+
+namespace Unity.IL2CPP.Common.Profiles;
+
+public class RuntimeProfile
+{
+    public readonly string Name;
+    public RuntimeProfile(string name) => Name = name;
+    public override string ToString() => Name;
+
+    // The class libraries of a profile ship with the Unity editor, a host that this machine lacks.
+    public IEnumerable<NPath> SearchDirectories => new[]
+    {
+        (Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") ?? Path.Combine(AppContext.BaseDirectory, "profiles")).ToNPath().Combine(Name)
+    };
+}
+
+public class UnityAotProfile : RuntimeProfile
+{
+    public UnityAotProfile(string name) : base(name) { }
+}
+
+public static class Profile
+{
+    public static readonly RuntimeProfile UnityTiny = new("unitytiny"), UnityAot = new UnityAotProfile("unityaot"), UnityJit = new("unityjit");
+    public static readonly RuntimeProfile[] All = { UnityTiny, UnityAot, UnityJit };
+}

@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using System.Diagnostics.Tracing;
+using System.Runtime.InteropServices;
+using TestLib;
+
+interface IShape { int Area(); }
+
+abstract class Shape : IShape
+{
+    public abstract int Area();
+    public virtual string Name() => "shape";
+    public virtual string Unused() => "unused";
+}
+
+[Marker, DebuggerDisplay("{Label}")]
+class Square : Shape
+{
+    public int Side = 3;
+    string Label => "square";
+    public override int Area() => Side * Side;
+    public override string Name() => "square";
+    public override string Unused() => "square";
+}
+
+class MarkerAttribute : Attribute { }
+class UnusedType { }
+class Reflected { }
+class Never { public string Hi() => "never"; }
+[Preserve] class Preserved { }
+class PreserveAttribute : Attribute { }
+class PreserveDependencyAttribute : Attribute { public PreserveDependencyAttribute(string member) { } }
+class Log : EventSource { public void Write(int x) => WriteEvent(1, x); }
+[ComImport, Guid("00000000-0000-0000-0000-000000000001")] class Com { }
+static class Native { [DllImport("libc")] public static extern int getpid(); }
+static class Flags { public static bool Enabled => false; }
+class Box { int v; public int V { get => v; set => v = value; } }
+class Holder { public static int X; static Holder() { } }
+
+static class Mods
+{
+    static void Empty() { }
+    static int Two() => 2;
+
+    [System.Security.SecurityCritical]
+    public static string Run()
+    {
+        var box = new Box();
+        box.V = Two() + Holder.X;
+        try { Empty(); } finally { Empty(); }
+        return (Path.DirectorySeparatorChar == '/') + " " + IntPtr.Size + " " + (Two() == 30) + " " + box.V;
+    }
+}
+
+class Program
+{
+    static Never never;
+
+    [PreserveDependency("Depended")]
+    static void Main(string[] args)
+    {
+        IShape shape = new Square();
+        Console.WriteLine(shape.Area() + " " + ((Shape)shape).Name() + " " + new Lib().Greet() + " " + Mods.Run());
+        if (Flags.Enabled)
+            Dead();
+        if (args.Length > 0)
+        {
+            Native.getpid();
+            never.Hi();
+            new Com();
+            new Log().Write(1);
+            Lib.Missing();
+            Type.GetType("Reflected");
+        }
+    }
+
+    static void Dead() { }
+    static void Depended() { }
+    [NUnit.Framework.Test] static void Test() { }
+}
+
+namespace NUnit.Framework
+{
+    class TestAttribute : Attribute { }
+}

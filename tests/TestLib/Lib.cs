@@ -1,0 +1,28 @@
+namespace TestLib
+{
+    public class Lib
+    {
+        public string Greet() => "hello";
+        public static void Missing() { }
+        internal static void Hidden() { }
+    }
+
+    class Internal { }
+    public class Embedded { }
+    public class Wild1 { public int X; }
+    public class Wild2 { }
+
+    public class Members
+    {
+        public int F, G;
+        public int P { get; set; }
+        public event Action E;
+        public void M(int x) { }
+        public void M(string s) { }
+    }
+}
+
+namespace TestLib.Ns
+{
+    public class InNs { }
+}
