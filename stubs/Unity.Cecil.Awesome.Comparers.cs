@@ -14,11 +14,9 @@ public class MethodReferenceComparer : IEqualityComparer<MethodReference>
     public bool Equals(MethodReference x, MethodReference y) => x.DeclaringType.FullName == y.DeclaringType.FullName && SignatureEquals(x, y);
     public int GetHashCode(MethodReference obj) => obj.Name.GetHashCode();
 
+    // A generic parameter matches the type that instantiates it.
     public static bool SignatureEquals(MethodReference x, MethodReference y) =>
-        x.Name == y.Name && x.Parameters.Count == y.Parameters.Count && SameType(x.ReturnType, y.ReturnType)
-        && x.Parameters.Zip(y.Parameters).All(p => SameType(p.First.ParameterType, p.Second.ParameterType));
-
-    static bool SameType(TypeReference x, TypeReference y) =>
-        x is GenericParameter || y is GenericParameter || x.FullName == y.FullName
-        || (x.ContainsGenericParameter || y.ContainsGenericParameter) && x.GetElementType().FullName == y.GetElementType().FullName;
+        x.Name == y.Name && x.Parameters.Count == y.Parameters.Count && x.Parameters.Select(p => p.ParameterType).Append(x.ReturnType)
+            .Zip(y.Parameters.Select(p => p.ParameterType).Append(y.ReturnType)).All(p => p.First is GenericParameter || p.Second is GenericParameter
+                || p.First.FullName == p.Second.FullName || (p.First.ContainsGenericParameter || p.Second.ContainsGenericParameter) && p.First.GetElementType().FullName == p.Second.GetElementType().FullName);
 }

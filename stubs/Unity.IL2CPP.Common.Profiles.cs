@@ -3,23 +3,19 @@ using NiceIO;
 
 namespace Unity.IL2CPP.Common.Profiles;
 
-public class RuntimeProfile
+public class RuntimeProfile(string name)
 {
-    public readonly string Name;
-    public RuntimeProfile(string name) => Name = name;
-    public override string ToString() => Name;
+    public string Name => name;
+    public override string ToString() => name;
 
     // The class libraries of a profile ship with the Unity editor, a host that this machine lacks.
     public IEnumerable<NPath> SearchDirectories => new[]
     {
-        (Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") ?? Path.Combine(AppContext.BaseDirectory, "profiles")).ToNPath().Combine(Name)
+        (Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") ?? Path.Combine(AppContext.BaseDirectory, "profiles")).ToNPath().Combine(name)
     };
 }
 
-public class UnityAotProfile : RuntimeProfile
-{
-    public UnityAotProfile(string name) : base(name) { }
-}
+public class UnityAotProfile(string name) : RuntimeProfile(name);
 
 public static class Profile
 {

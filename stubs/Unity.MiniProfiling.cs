@@ -1,6 +1,7 @@
 // Stand-in for Unity.MiniProfiling, Unity's trace profiler: writes Chrome trace events.
 using System.Diagnostics;
 using System.Text.Json;
+using NiceIO;
 
 namespace Unity.MiniProfiling;
 
@@ -14,10 +15,8 @@ public static class MiniProfiler
         _events = new List<object>();
         return Section(name, () =>
         {
-            if (path == null)
-                return;
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            File.WriteAllText(path, JsonSerializer.Serialize(new { traceEvents = _events }));
+            if (path != null)
+                File.WriteAllText(path.ToNPath().EnsureParentDirectoryExists().ToString(), JsonSerializer.Serialize(new { traceEvents = _events }));
         });
     }
 
@@ -33,10 +32,8 @@ public static class MiniProfiler
         });
     }
 
-    sealed class Scope : IDisposable
+    sealed class Scope(Action end) : IDisposable
     {
-        readonly Action _end;
-        public Scope(Action end) => _end = end;
-        public void Dispose() => _end();
+        public void Dispose() => end();
     }
 }

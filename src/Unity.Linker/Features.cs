@@ -9,26 +9,18 @@ public enum Feature
     ArchitectureFixing, UnreachableBranchRemoval, CleanupStrandedUnusedStores, CleanupEmptyBranches, CleanupUnusedLocals, EmptyScopeRemoval
 }
 
+// Features enabled for all assemblies, or for the core, user or UnityEngine ones.
 public class Features
 {
-    HashSet<Feature> _all, _core, _user, _unity;
+    List<Feature> _all, _core, _user, _unity;
 
-    public void PopulateFromOptions()
-    {
-        _all = new HashSet<Feature>(LinkerOptions.EnableFeature ?? new List<Feature>());
-        _core = new HashSet<Feature>(LinkerOptions.EnableFeatureForCore ?? new List<Feature>());
-        _user = new HashSet<Feature>(LinkerOptions.EnableFeatureForUser ?? new List<Feature>());
-        _unity = new HashSet<Feature>(LinkerOptions.EnableFeatureForUnity ?? new List<Feature>());
-    }
+    public void PopulateFromOptions() => (_all, _core, _user, _unity) = (LinkerOptions.EnableFeature ?? new(),
+        LinkerOptions.EnableFeatureForCore ?? new(), LinkerOptions.EnableFeatureForUser ?? new(), LinkerOptions.EnableFeatureForUnity ?? new());
 
     public bool AnyEnabled => _all.Count + _core.Count + _user.Count + _unity.Count > 0;
 
     public bool IsEnabledForAny(Feature feature) => new[] { _all, _core, _user, _unity }.Any(s => s.Contains(feature));
 
-    public bool IsEnabled(Feature feature, AssemblyDefinition assembly)
-    {
-        var name = assembly.Name.Name;
-        var kind = LinkContext.IsCore(name) ? _core : name.StartsWith("UnityEngine") ? _unity : _user;
-        return _all.Contains(feature) || kind.Contains(feature);
-    }
+    public bool IsEnabled(Feature feature, AssemblyDefinition assembly) => _all.Contains(feature)
+        || (LinkContext.IsCore(assembly.Name.Name) ? _core : assembly.Name.Name.StartsWith("UnityEngine") ? _unity : _user).Contains(feature);
 }

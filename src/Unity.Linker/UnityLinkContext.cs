@@ -16,46 +16,28 @@ public enum EditorSettingsFlags { None = 0, Development = 1, AllowDebugging = 2 
 
 public enum UnityRootResolutionStrategy { UltraConservative, LessConservative }
 
-public class UnityLinkContext : LinkContext
+public class UnityLinkContext(Pipeline pipeline, IEqualityComparer<TypeReference> typeComparer, IEqualityComparer<MethodReference> methodComparer) : LinkContext(pipeline)
 {
-    public UnityLinkContext(Pipeline pipeline, IEqualityComparer<TypeReference> typeComparer, IEqualityComparer<MethodReference> methodComparer)
-        : base(pipeline) { }
-
-    public NPath[] DescriptorDirectories { get; set; } = Array.Empty<NPath>();
+    public NPath[] DescriptorDirectories = Array.Empty<NPath>();
     public NPath DiagnosticsOutputDirectory => OutputDirectory.ToNPath().Combine("UnityLinker_Diagnostics");
-    public NPath SnapshotRunOutputDirectory { get; private set; }
-    public NPath ProfilerOutputPath { get; set; }
-    public NPath DependenciesFile { get; set; }
-    public Features Features { get; } = new();
-    public DotnetRuntime DotnetRuntime { get; set; }
-    public RuntimeProfile DotnetProfile { get; set; }
-    public Architecture Architecture { get; set; }
-    public RuntimePlatform Platform { get; set; }
-    public bool EnableEngineModuleStripping { get; set; }
-    public bool DisableEngineModuleSupport { get; set; }
-    public bool KeepOverloadsOfRequiredByNative { get; set; }
-    public bool DisableRequiredByNativeForFieldsAndProperties { get; set; }
-    public bool IncludeUnityEngine { get; set; }
-    public bool NoSweepMode { get; set; }
-    public bool KeepLinkTimeAttributes { get; set; }
-    public UnityRootResolutionStrategy UnityRootStrategy { get; set; }
-    public HashSet<EngineStrippingFlags> EngineStrippingFlags { get; set; }
-    public NPath EngineModulesAssetFile { get; set; }
-    public NPath EditorDataFile { get; set; }
-    public bool DoNotDeleteAssemblies { get; set; }
-    public bool EnablePredictableOutput { get; set; }
-    public bool TinyStandardGenerationMode { get; set; }
-    public bool EnableImprovedReflection { get; set; }
-    public bool EnableDebugger { get; set; }
-    public Dictionary<string, string[]> EngineModuleDependencies { get; set; }
-    public HashSet<MemberReference> UnresolvedReferences { get; } = new();
-    public Dictionary<AssemblyDefinition, List<string>> Removed { get; } = new();
+    public NPath SnapshotRunOutputDirectory, ProfilerOutputPath, DependenciesFile, EngineModulesAssetFile, EditorDataFile;
+    public readonly Features Features = new();
+    public DotnetRuntime DotnetRuntime;
+    public RuntimeProfile DotnetProfile;
+    public Architecture Architecture;
+    public RuntimePlatform Platform;
+    public bool EnableEngineModuleStripping, DisableEngineModuleSupport, KeepOverloadsOfRequiredByNative, DisableRequiredByNativeForFieldsAndProperties,
+        IncludeUnityEngine, NoSweepMode, KeepLinkTimeAttributes, DoNotDeleteAssemblies, EnablePredictableOutput, TinyStandardGenerationMode, EnableImprovedReflection, EnableDebugger;
+    public UnityRootResolutionStrategy UnityRootStrategy;
+    public HashSet<EngineStrippingFlags> EngineStrippingFlags;
+    public Dictionary<string, string[]> EngineModuleDependencies;
+    public readonly HashSet<MemberReference> UnresolvedReferences = new();
+    public readonly Dictionary<AssemblyDefinition, List<string>> Removed = new();
 
     public void SetupSnapshotOutput(string snapshotOut)
     {
-        var root = (snapshotOut ?? Path.Combine(Path.GetTempPath(), "UnityLinker", "Snapshots")).ToNPath().MakeAbsolute();
-        SnapshotRunOutputDirectory = root.Combine(DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
-        Directory.CreateDirectory(SnapshotRunOutputDirectory.ToString());
+        var root = snapshotOut ?? Path.Combine(Path.GetTempPath(), "UnityLinker", "Snapshots");
+        SnapshotRunOutputDirectory = root.ToNPath().MakeAbsolute().Combine(DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
     }
 }
 
@@ -74,25 +56,20 @@ public class UnityPipeline : Pipeline
     }
 }
 
+// Waits while DeleteToResume.txt is in the output folder.
 public static class Pauser
 {
-    public static void StartupPauseIfEnabled()
-    {
-        if (LinkerOptions.EnablePause)
-            Pause("start up");
-    }
+    public static void StartupPauseIfEnabled() => Pause(LinkerOptions.EnablePause);
 
-    public static void ExitPauseIfEnabled()
-    {
-        if (LinkerOptions.EnableExitPause)
-            Pause("exit");
-    }
+    public static void ExitPauseIfEnabled() => Pause(LinkerOptions.EnableExitPause);
 
-    static void Pause(string when)
+    static void Pause(bool enabled)
     {
+        if (!enabled)
+            return;
         var file = (LinkerOptions.Out ?? "output".ToNPath()).Combine("DeleteToResume.txt").EnsureParentDirectoryExists();
         File.WriteAllText(file.ToString(), "Delete this file to resume");
-        Console.WriteLine("Paused at {0}: delete {1} to resume", when, file);
+        Console.WriteLine("Paused: delete {0} to resume", file);
         while (file.Exists())
             Thread.Sleep(100);
     }
@@ -100,7 +77,7 @@ public static class Pauser
 
 public static class DescriptorDirectoryUtils
 {
-    public static IEnumerable<NPath> DirectoriesFor(RuntimeProfile profile, DotnetRuntime runtime, RuleSet ruleSet) =>
-        profile.SearchDirectories.SelectMany(d => new[] { d.Combine("descriptors"), d.Combine("descriptors", runtime.ToString().ToLower()), d.Combine("descriptors", ruleSet.ToString().ToLower()) })
-            .Where(d => Directory.Exists(d.ToString()));
+    public static IEnumerable<NPath> DirectoriesFor(RuntimeProfile profile, DotnetRuntime runtime, RuleSet ruleSet) => profile.SearchDirectories
+        .SelectMany(d => new[] { d.Combine("descriptors"), d.Combine("descriptors", runtime.ToString().ToLower()), d.Combine("descriptors", ruleSet.ToString().ToLower()) })
+        .Where(d => d.Exists());
 }

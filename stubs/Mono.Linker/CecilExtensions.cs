@@ -35,6 +35,12 @@ public static class CecilExtensions
         return load.GetConstant() != null || load.OpCode.Code is Code.Ldstr or Code.Ldnull or Code.Ldc_I8 or Code.Ldc_R4 or Code.Ldc_R8 ? load : null;
     }
 
+    public static void Set(this Instruction instruction, OpCode opCode, object operand = null)
+    {
+        instruction.OpCode = opCode;
+        instruction.Operand = operand;
+    }
+
     public static IEnumerable<Instruction> Targets(this Instruction instruction) =>
         instruction.Operand as Instruction[] ?? (instruction.Operand is Instruction target ? new[] { target } : Array.Empty<Instruction>());
 
@@ -62,27 +68,23 @@ public static class CecilExtensions
         return method.Body.GetILProcessor();
     }
 
+    // The instructions that load value (default when null) as the given type.
     public static IEnumerable<Instruction> LoadValue(MethodBody body, TypeReference type, string value)
     {
-        long Integer() => value == null ? 0 : bool.TryParse(value, out var b) ? (b ? 1 : 0) : long.Parse(value);
-        switch (type.MetadataType)
+        long integer = value == null ? 0 : bool.TryParse(value, out var b) ? (b ? 1 : 0) : long.TryParse(value, out var l) ? l : 0;
+        var load = type.MetadataType switch
         {
-            case MetadataType.Void:
-                return Array.Empty<Instruction>();
-            case MetadataType.Boolean or MetadataType.Char or MetadataType.SByte or MetadataType.Byte or MetadataType.Int16
-                or MetadataType.UInt16 or MetadataType.Int32 or MetadataType.UInt32:
-                return new[] { Instruction.Create(OpCodes.Ldc_I4, (int)Integer()) };
-            case MetadataType.Int64 or MetadataType.UInt64:
-                return new[] { Instruction.Create(OpCodes.Ldc_I8, Integer()) };
-            case MetadataType.Single:
-                return new[] { Instruction.Create(OpCodes.Ldc_R4, float.Parse(value ?? "0")) };
-            case MetadataType.Double:
-                return new[] { Instruction.Create(OpCodes.Ldc_R8, double.Parse(value ?? "0")) };
-            case MetadataType.String when value != null:
-                return new[] { Instruction.Create(OpCodes.Ldstr, value) };
-        }
-        if (!type.IsValueType)
-            return new[] { Instruction.Create(OpCodes.Ldnull) };
+            MetadataType.Void => null,
+            >= MetadataType.Boolean and <= MetadataType.UInt32 => Instruction.Create(OpCodes.Ldc_I4, (int)integer),
+            MetadataType.Int64 or MetadataType.UInt64 => Instruction.Create(OpCodes.Ldc_I8, integer),
+            MetadataType.Single => Instruction.Create(OpCodes.Ldc_R4, float.Parse(value ?? "0")),
+            MetadataType.Double => Instruction.Create(OpCodes.Ldc_R8, double.Parse(value ?? "0")),
+            MetadataType.String when value != null => Instruction.Create(OpCodes.Ldstr, value),
+            _ when !type.IsValueType => Instruction.Create(OpCodes.Ldnull),
+            _ => null
+        };
+        if (load != null || type.MetadataType == MetadataType.Void)
+            return load == null ? Array.Empty<Instruction>() : new[] { load };
         var local = new VariableDefinition(type);
         body.Variables.Add(local);
         return new[] { Instruction.Create(OpCodes.Ldloca, local), Instruction.Create(OpCodes.Initobj, type), Instruction.Create(OpCodes.Ldloc, local) };

@@ -14,34 +14,22 @@ public class LinkContext : IDisposable
 
     public LinkContext(Pipeline pipeline)
     {
-        Pipeline = pipeline;
         Resolver = new AssemblyResolver(this);
         Tracer = new Tracer(this);
     }
 
-    public Pipeline Pipeline { get; }
-    public AssemblyAction CoreAction { get; set; }
-    public AssemblyAction UserAction { get; set; }
-    public Dictionary<string, AssemblyAction> Actions { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public string OutputDirectory { get; set; }
-    public AssemblyResolver Resolver { get; }
-    public bool LinkSymbols { get; set; }
-    public bool DeterministicOutput { get; set; }
-    public bool KeepMembersForDebugger { get; set; }
-    public bool KeepTypeForwarderOnlyAssemblies { get; set; }
-    public bool AddReflectionAnnotations { get; set; }
-    public bool KeepDependencyAttributes { get; set; }
-    public bool StripResources { get; set; }
-    public bool KeepUsedAttributeTypesOnly { get; set; }
-    public bool EnableReducedTracing { get; set; }
-    public string[] ExcludedFeatures { get; set; } = Array.Empty<string>();
-    public string PInvokesListFile { get; set; }
-    public ILogger Logger { get; set; } = new ConsoleLogger();
-    public bool LogMessages { get; set; }
-    public Tracer Tracer { get; }
-    public OptimizationsSettings Optimizations { get; } = new();
-    public AnnotationStore Annotations { get; } = new();
-    public List<string> SubstitutionFiles { get; } = new();
+    public AssemblyAction CoreAction, UserAction;
+    public readonly Dictionary<string, AssemblyAction> Actions = new(StringComparer.OrdinalIgnoreCase);
+    public string OutputDirectory, PInvokesListFile;
+    public readonly AssemblyResolver Resolver;
+    public bool LinkSymbols, DeterministicOutput, KeepMembersForDebugger, KeepTypeForwarderOnlyAssemblies, AddReflectionAnnotations,
+        KeepDependencyAttributes, StripResources, KeepUsedAttributeTypesOnly, EnableReducedTracing, LogMessages;
+    public string[] ExcludedFeatures = Array.Empty<string>();
+    public ILogger Logger = new ConsoleLogger();
+    public readonly Tracer Tracer;
+    public readonly OptimizationsSettings Optimizations = new();
+    public readonly AnnotationStore Annotations = new();
+    public readonly List<string> SubstitutionFiles = new();
 
     public void AddSubstitutionFile(string file) => SubstitutionFiles.Add(file);
 
@@ -84,8 +72,7 @@ public class LinkContext : IDisposable
     internal void Register(AssemblyDefinition assembly, AssemblyAction? action = null)
     {
         var name = assembly.Name.Name;
-        _assemblies[name] = assembly;
-        Resolver.Cache[name] = assembly;
+        _assemblies[name] = Resolver.Cache[name] = assembly;
         if (action != null || !Annotations.HasAction(assembly))
             Annotations.SetAction(assembly, action ?? (Actions.TryGetValue(name, out var a) ? a : IsCore(name) ? CoreAction : UserAction));
     }
@@ -96,12 +83,11 @@ public class LinkContext : IDisposable
         return Annotations.Mark(item);
     }
 
+    // Marks a type and, as preserve says, its members and nested types.
     public void MarkType(TypeDefinition type, object reason, TypePreserve preserve = TypePreserve.All, Func<IMemberDefinition, bool> filter = null)
     {
         Mark(type, reason);
-        var members = Enumerable.Empty<IMemberDefinition>();
-        if (preserve is TypePreserve.All or TypePreserve.Fields)
-            members = members.Concat(type.Fields);
+        var members = preserve is TypePreserve.All or TypePreserve.Fields ? type.Fields.Cast<IMemberDefinition>() : Enumerable.Empty<IMemberDefinition>();
         if (preserve is TypePreserve.All or TypePreserve.Methods)
             members = members.Concat(type.Methods);
         if (preserve == TypePreserve.All)
@@ -141,20 +127,17 @@ public class AnnotationStore
     public IEnumerable<IMetadataTokenProvider> Marked => _marked;
 }
 
-public class AssemblyResolver : DefaultAssemblyResolver
+// Every assembly is read with this resolver, and every assembly it reads joins the context.
+public class AssemblyResolver(LinkContext context) : DefaultAssemblyResolver
 {
-    readonly LinkContext _context;
     public readonly Dictionary<string, AssemblyDefinition> Cache = new(StringComparer.OrdinalIgnoreCase);
-
-    public AssemblyResolver(LinkContext context) => _context = context;
-
-    public bool IgnoreUnresolved { get; set; }
+    public bool IgnoreUnresolved;
 
     public ReaderParameters Parameters => new()
     {
         AssemblyResolver = this,
-        ReadSymbols = _context.LinkSymbols,
-        SymbolReaderProvider = _context.LinkSymbols ? new DefaultSymbolReaderProvider(false) : null
+        ReadSymbols = context.LinkSymbols,
+        SymbolReaderProvider = context.LinkSymbols ? new DefaultSymbolReaderProvider(false) : null
     };
 
     public override AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters)
@@ -167,10 +150,10 @@ public class AssemblyResolver : DefaultAssemblyResolver
         }
         catch (AssemblyResolutionException) when (IgnoreUnresolved)
         {
-            _context.LogMessage(MessageImportance.High, "Warning: unresolved assembly {0}", name.FullName);
+            context.LogMessage(MessageImportance.High, "Warning: unresolved assembly {0}", name.FullName);
             return null;
         }
-        _context.Register(assembly);
+        context.Register(assembly);
         return assembly;
     }
 }

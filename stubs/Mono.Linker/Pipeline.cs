@@ -29,27 +29,14 @@ public class Driver
 
     protected virtual LinkContext GetDefaultContext(Pipeline pipeline) => new(pipeline);
 
+    // `Type,AssemblyFile` appends the step; `-Existing:Type,AssemblyFile` inserts it before the step Existing, `+Existing:` after it.
     protected static void AddCustomStep(Pipeline pipeline, string arg)
     {
-        if (arg[0] != '-' && arg[0] != '+')
-        {
-            pipeline.AppendStep(ResolveStep(arg));
-            return;
-        }
-        var pos = arg.IndexOf(':');
-        var existing = pipeline.Steps.First(s => s.GetType().Name == arg.Substring(1, pos - 1)).GetType();
-        var step = ResolveStep(arg.Substring(pos + 1));
-        if (arg[0] == '-')
-            pipeline.AddStepBefore(existing, step);
-        else
-            pipeline.AddStepAfter(existing, step);
-    }
-
-    static IStep ResolveStep(string arg)
-    {
-        var parts = arg.Split(',', 2);
-        var type = Assembly.LoadFrom(Path.GetFullPath(parts[1].Trim())).GetType(parts[0].Trim(), true);
-        return (IStep)Activator.CreateInstance(type);
+        var position = arg[0] is '-' or '+' ? arg.IndexOf(':') : -1;
+        var parts = arg.Substring(position + 1).Split(',', 2);
+        var step = (IStep)Activator.CreateInstance(Assembly.LoadFrom(Path.GetFullPath(parts[1].Trim())).GetType(parts[0].Trim(), true));
+        var index = position < 0 ? pipeline.Steps.Count : pipeline.Steps.FindIndex(s => s.GetType().Name == arg.Substring(1, position - 1)) + (arg[0] == '+' ? 1 : 0);
+        pipeline.Steps.Insert(index, step);
     }
 
     protected static I18nAssemblies ParseI18n(string value) =>
@@ -70,11 +57,17 @@ public abstract class BaseStep : IStep
         Context = context;
         Process();
         foreach (var assembly in context.GetAssemblies())
+        {
             ProcessAssembly(assembly);
+            if (context.IsLinked(assembly))
+                foreach (var type in assembly.MainModule.GetTypes().ToList())
+                    ProcessType(type);
+        }
     }
 
     protected virtual void Process() { }
     protected virtual void ProcessAssembly(AssemblyDefinition assembly) { }
+    protected virtual void ProcessType(TypeDefinition type) { }
 }
 
 public class Pipeline
@@ -95,6 +88,7 @@ public class Pipeline
     protected virtual void ProcessStep(LinkContext context, IStep step) => step.Process(context);
 }
 
+// Everything is enabled until disabled, for all assemblies (null) or for one.
 public class OptimizationsSettings
 {
     readonly Dictionary<(CodeOptimizations, string), bool> _settings = new();
@@ -103,49 +97,37 @@ public class OptimizationsSettings
     public void Disable(CodeOptimizations optimization, string assemblyName) => _settings[(optimization, assemblyName)] = false;
 
     public bool IsEnabled(CodeOptimizations optimization, AssemblyDefinition assembly) =>
-        _settings.TryGetValue((optimization, assembly.Name.Name), out var enabled) ? enabled : !_settings.TryGetValue((optimization, null), out enabled) || enabled;
+        _settings.GetValueOrDefault((optimization, assembly.Name.Name), _settings.GetValueOrDefault((optimization, null), true));
 }
 
-public class Tracer
+public class Tracer(LinkContext context)
 {
-    readonly LinkContext _context;
     readonly List<XmlDependencyRecorder> _recorders = new();
     readonly HashSet<object> _targets = new();
-
-    public Tracer(LinkContext context) => _context = context;
 
     public void AddRecorder(XmlDependencyRecorder recorder) => _recorders.Add(recorder);
 
     public void AddDependency(object source, object target)
     {
-        if (_recorders.Count == 0 || _context.EnableReducedTracing && !_targets.Add(target))
-            return;
-        foreach (var recorder in _recorders)
-            recorder.RecordDependency(source, target);
+        if (_recorders.Count > 0 && (!context.EnableReducedTracing || _targets.Add(target)))
+            _recorders.ForEach(r => r.Root.Add(new XElement("edge", new XAttribute("b", source?.ToString() ?? ""), new XAttribute("e", target.ToString()))));
     }
 
     public void Finish()
     {
-        foreach (var recorder in _recorders)
-            recorder.Finish();
+        _recorders.ForEach(r => r.Finish());
         _recorders.Clear();
     }
 }
 
-public class XmlDependencyRecorder
+public class XmlDependencyRecorder(LinkContext context, string path)
 {
-    readonly string _path;
-    readonly XElement _root = new("dependencies");
-
-    public XmlDependencyRecorder(LinkContext context, string path) => _path = path;
-
-    public void RecordDependency(object source, object target) =>
-        _root.Add(new XElement("edge", new XAttribute("b", source?.ToString() ?? ""), new XAttribute("e", target.ToString())));
+    public readonly XElement Root = new("dependencies");
 
     public void Finish()
     {
-        using var file = File.Create(_path);
-        using var stream = _path.EndsWith(".gz") ? new GZipStream(file, CompressionLevel.Fastest) : (Stream)file;
-        _root.Save(stream);
+        using var file = File.Create(path);
+        using var stream = path.EndsWith(".gz") ? new GZipStream(file, CompressionLevel.Fastest) : (Stream)file;
+        Root.Save(stream);
     }
 }

@@ -2,28 +2,17 @@ using Mono.Linker;
 
 namespace Unity.Linker.Logging;
 
-public class FilteredLogger : ILogger
+public class FilteredLogger(MessageImportance importance) : ILogger
 {
-    readonly MessageImportance _importance;
-
-    public FilteredLogger(MessageImportance importance) => _importance = importance;
-
-    public void LogMessage(MessageImportance importance, string format, params object[] args)
+    public void LogMessage(MessageImportance messageImportance, string format, params object[] args)
     {
-        if (importance >= _importance)
+        if (messageImportance >= importance)
             Console.WriteLine(format, args);
     }
 }
 
-public class DiagnosticLogger : ILogger
+public class DiagnosticLogger(UnityLinkContext context) : ILogger
 {
-    readonly UnityLinkContext _context;
-
-    public DiagnosticLogger(UnityLinkContext context) => _context = context;
-
-    public void LogMessage(MessageImportance importance, string format, params object[] args)
-    {
-        var log = _context.DiagnosticsOutputDirectory.Combine("linker.log").EnsureParentDirectoryExists();
-        File.AppendAllText(log.ToString(), string.Format(format, args) + Environment.NewLine);
-    }
+    public void LogMessage(MessageImportance importance, string format, params object[] args) =>
+        File.AppendAllText(context.DiagnosticsOutputDirectory.Combine("linker.log").EnsureParentDirectoryExists().ToString(), string.Format(format, args) + Environment.NewLine);
 }

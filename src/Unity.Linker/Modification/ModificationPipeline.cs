@@ -4,9 +4,10 @@ using Mono.Cecil.Rocks;
 
 namespace Unity.Linker.Modification;
 
-public abstract class BaseModificationStep
+// A modification of one method body, run when its feature is enabled for the method's assembly.
+public abstract class BaseModificationStep(Feature feature)
 {
-    public abstract Feature Feature { get; }
+    public Feature Feature => feature;
 
     public abstract void Process(UnityLinkContext context, MethodBody body);
 

@@ -4,45 +4,34 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
+// Loads UnityEngine.dll and its modules from the search folders and roots what native code needs; with module stripping, reads the editor's data.
 public class SetupAndRegisterUnityEngineSteps : UnityStep
 {
     protected override void Process()
     {
         if (!Context.IncludeUnityEngine)
             return;
-        static bool RequiredByNative(ICustomAttributeProvider p) =>
-            p.CustomAttributes.Any(a => a.AttributeType.Name is "RequiredByNativeCodeAttribute" or "UsedByNativeCodeAttribute");
-        var files = Context.Resolver.GetSearchDirectories().Where(Directory.Exists)
-            .SelectMany(d => Directory.GetFiles(d, "UnityEngine.dll").Concat(Directory.GetFiles(d, "UnityEngine.*Module.dll")));
-        foreach (var file in files)
+        static bool Required(ICustomAttributeProvider p) => p.CustomAttributes.Any(a => a.AttributeType.Name is "RequiredByNativeCodeAttribute" or "UsedByNativeCodeAttribute");
+        foreach (var file in Context.Resolver.GetSearchDirectories().Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "UnityEngine.dll").Concat(Directory.GetFiles(d, "UnityEngine.*Module.dll"))))
+        foreach (var type in Context.Load(file, Context.EnableEngineModuleStripping ? AssemblyAction.Link : Context.CoreAction).MainModule.GetTypes())
         {
-            var assembly = Context.Load(file, Context.EnableEngineModuleStripping ? AssemblyAction.Link : Context.CoreAction);
-            foreach (var type in assembly.MainModule.GetTypes())
-            {
-                if (RequiredByNative(type))
-                    Context.Mark(type, "required by native code");
-                foreach (var method in type.Methods.Where(RequiredByNative).ToList())
-                    foreach (var kept in Context.KeepOverloadsOfRequiredByNative ? type.Methods.Where(m => m.Name == method.Name) : new[] { method })
-                        Context.Mark(kept, "required by native code");
-                if (!Context.DisableRequiredByNativeForFieldsAndProperties)
-                    foreach (var member in type.Fields.Concat<IMemberDefinition>(type.Properties).Where(RequiredByNative))
-                        Context.Mark(member, "required by native code");
-            }
+            var methods = type.Methods.Where(Required).SelectMany(m => Context.KeepOverloadsOfRequiredByNative ? type.Methods.Where(o => o.Name == m.Name) : new[] { m });
+            var members = Context.DisableRequiredByNativeForFieldsAndProperties ? methods : methods.Concat<IMemberDefinition>(type.Fields.Where(Required)).Concat(type.Properties.Where(Required));
+            foreach (var member in members.Concat(new[] { type }.Where(Required)).ToList())
+                Context.Mark(member, "required by native code");
         }
         if (!Context.EnableEngineModuleStripping || Context.DisableEngineModuleSupport)
             return;
         if (Context.EditorDataFile != null)
-        {
-            using var editorData = JsonDocument.Parse(File.ReadAllText(Context.EditorDataFile.ToString()));
-            foreach (var name in editorData.RootElement.GetProperty("typesInScenes").EnumerateArray().Select(e => e.GetString()))
-                foreach (var type in Context.GetAssemblies().Select(a => a.MainModule.GetType(name)).Where(t => t != null))
+            foreach (var name in JsonDocument.Parse(File.ReadAllText((string)Context.EditorDataFile)).RootElement.GetProperty("typesInScenes").EnumerateArray())
+                foreach (var type in Context.GetAssemblies().Select(a => a.MainModule.GetType(name.GetString())).Where(t => t != null))
                     Context.Mark(type, "types in scenes");
-        }
         if (Context.EngineModulesAssetFile != null)
-            Context.EngineModuleDependencies = JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText(Context.EngineModulesAssetFile.ToString()));
+            Context.EngineModuleDependencies = JsonSerializer.Deserialize<Dictionary<string, string[]>>(File.ReadAllText((string)Context.EngineModulesAssetFile));
     }
 }
 
+// Tells the editor which engine modules were kept.
 public class LinkerToEditorDataGenerationStep : UnityStep
 {
     protected override void Process()
@@ -50,7 +39,7 @@ public class LinkerToEditorDataGenerationStep : UnityStep
         if (!Context.EnableEngineModuleStripping)
             return;
         var modules = Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) != AssemblyAction.Delete).Select(a => a.Name.Name)
-            .Where(n => n.StartsWith("UnityEngine.") && n.EndsWith("Module")).OrderBy(n => n);
+            .Where(n => n.StartsWith("UnityEngine.") && n.EndsWith("Module")).Order();
         Directory.CreateDirectory(Context.OutputDirectory);
         File.WriteAllText(Path.Combine(Context.OutputDirectory, "UnityLinkerToEditorData.json"), JsonSerializer.Serialize(new { modules }));
     }
@@ -66,6 +55,7 @@ public class WindowsRuntimeSupportStep : UnityStep
     }
 }
 
+// Embedded resources named *link.xml are obeyed, and with StripResources removed from the output.
 public class UnityBlacklistStep : UnityStep
 {
     protected override void ProcessAssembly(AssemblyDefinition assembly)

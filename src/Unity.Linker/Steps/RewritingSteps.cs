@@ -4,36 +4,32 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
+// With BeforeFieldInit, a static constructor that only returns goes and its type gets beforefieldinit.
 public class UnityCodeRewriterStep : UnityStep
 {
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    protected override void ProcessType(TypeDefinition type)
     {
-        if (!Context.IsLinked(assembly) || !Context.Optimizations.IsEnabled(CodeOptimizations.BeforeFieldInit, assembly))
+        var cctor = type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic && m.HasBody);
+        if (cctor == null || cctor.Body.Instructions.Any(i => i.OpCode.Code is not (Code.Ret or Code.Nop))
+            || !Context.Optimizations.IsEnabled(CodeOptimizations.BeforeFieldInit, type.Module.Assembly))
             return;
-        foreach (var type in assembly.MainModule.GetTypes())
-        {
-            var cctor = type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic && m.HasBody);
-            if (cctor == null || !cctor.Body.Instructions.All(i => i.OpCode.Code is Code.Ret or Code.Nop))
-                continue;
-            type.Methods.Remove(cctor);
-            type.IsBeforeFieldInit = true;
-        }
+        type.Methods.Remove(cctor);
+        type.IsBeforeFieldInit = true;
     }
 }
 
 // A class none of whose instance constructors is kept is never created: its instance methods throw.
 public class StubifyStep : UnityStep
 {
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    protected override void ProcessType(TypeDefinition type)
     {
-        if (!Context.IsLinked(assembly))
-            return;
-        foreach (var type in assembly.MainModule.GetTypes().Where(t => t.BaseType != null && !t.IsValueType && !t.IsAbstract && !t.Methods.Any(m => m.IsConstructor && !m.IsStatic)))
+        if (type.BaseType != null && !type.IsValueType && !type.IsAbstract && !type.Methods.Any(m => m.IsConstructor && !m.IsStatic))
             foreach (var method in type.Methods.Where(m => !m.IsStatic && m.HasBody))
                 method.ReplaceWithThrow("NotSupportedException");
     }
 }
 
+// A method or field that a kept method uses and that its linked type lacks is added there; a method throws.
 public class AddUnresolvedStubsStep : UnityStep
 {
     protected override void Process()
@@ -50,14 +46,12 @@ public class AddUnresolvedStubsStep : UnityStep
                 continue;
             }
             var method = (MethodReference)reference;
-            var attributes = MethodAttributes.Public | MethodAttributes.HideBySig | (method.HasThis ? 0 : MethodAttributes.Static)
-                | (method.Name == ".ctor" ? MethodAttributes.SpecialName | MethodAttributes.RTSpecialName : 0);
-            var stub = new MethodDefinition(method.Name, attributes, module.ImportReference(method.ReturnType));
+            var stub = new MethodDefinition(method.Name, MethodAttributes.Public | MethodAttributes.HideBySig | (method.HasThis ? 0 : MethodAttributes.Static)
+                | (method.Name == ".ctor" ? MethodAttributes.SpecialName | MethodAttributes.RTSpecialName : 0), module.ImportReference(method.ReturnType));
             foreach (var parameter in method.Parameters)
                 stub.Parameters.Add(new ParameterDefinition(parameter.Name, parameter.Attributes, module.ImportReference(parameter.ParameterType)));
             type.Methods.Add(stub);
             stub.ReplaceWithThrow("NotSupportedException");
-            Context.LogMessage(MessageImportance.High, "Added a stub for the unresolved {0}", method.FullName);
         }
     }
 }

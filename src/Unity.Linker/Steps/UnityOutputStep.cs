@@ -4,6 +4,7 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
+// Writes Link assemblies, copies Copy ones, and lists the kept P/Invokes.
 public class UnityOutputStep : UnityStep
 {
     protected override void Process()
@@ -11,26 +12,21 @@ public class UnityOutputStep : UnityStep
         Directory.CreateDirectory(Context.OutputDirectory);
         foreach (var assembly in Context.GetAssemblies())
         {
-            var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(assembly.MainModule.FileName));
+            var module = assembly.MainModule;
+            var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(module.FileName));
             var action = Context.Annotations.GetAction(assembly);
+            // ReadyToRun code of framework assemblies is dropped: only the IL is written.
+            module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
             if (action == AssemblyAction.Link)
-            {
-                // ReadyToRun code of framework assemblies is dropped: only the IL is written.
-                assembly.MainModule.Attributes = (assembly.MainModule.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
-                assembly.Write(target, new WriterParameters { WriteSymbols = Context.LinkSymbols && assembly.MainModule.HasSymbols, DeterministicMvid = Context.DeterministicOutput });
-            }
-            else if (action == AssemblyAction.Copy)
-                File.Copy(assembly.MainModule.FileName, target, true);
-            else
-                continue;
-            Context.LogMessage(MessageImportance.Normal, "{0} {1}", action == AssemblyAction.Link ? "Linked" : "Copied", target);
+                assembly.Write(target, new WriterParameters { WriteSymbols = Context.LinkSymbols && module.HasSymbols, DeterministicMvid = Context.DeterministicOutput });
+            if (action == AssemblyAction.Copy)
+                File.Copy(module.FileName, target, true);
+            if (action is AssemblyAction.Link or AssemblyAction.Copy)
+                Context.LogMessage(MessageImportance.Normal, "{0} {1}", action == AssemblyAction.Link ? "Linked" : "Copied", target);
         }
-        if (Context.PInvokesListFile == null)
-            return;
-        var pinvokes = Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) is AssemblyAction.Link or AssemblyAction.Copy)
-            .SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods)
-            .Where(m => m.IsPInvokeImpl && m.PInvokeInfo != null && Context.Annotations.IsMarked(m))
-            .Select(m => new { moduleName = m.PInvokeInfo.Module.Name, entryPoint = m.PInvokeInfo.EntryPoint }).Distinct();
-        File.WriteAllText(Context.PInvokesListFile, JsonSerializer.Serialize(pinvokes));
+        if (Context.PInvokesListFile != null)
+            File.WriteAllText(Context.PInvokesListFile, JsonSerializer.Serialize(Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) is AssemblyAction.Link or AssemblyAction.Copy)
+                .SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods).Where(m => m.IsPInvokeImpl && Context.Annotations.IsMarked(m))
+                .Select(m => new { moduleName = m.PInvokeInfo.Module.Name, entryPoint = m.PInvokeInfo.EntryPoint }).Distinct()));
     }
 }

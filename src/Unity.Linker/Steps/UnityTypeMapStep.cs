@@ -3,46 +3,26 @@ using Unity.Cecil.Awesome.Comparers;
 
 namespace Unity.Linker.Steps;
 
+// Records for each method the methods that override or implement it.
 public class UnityTypeMapStep : UnityStep
 {
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    protected override void ProcessType(TypeDefinition type)
     {
-        if (!Context.IsLinked(assembly))
-            return;
-        foreach (var type in assembly.MainModule.GetTypes().Where(t => !t.IsInterface))
-        foreach (var method in type.Methods.Where(m => m.IsVirtual))
+        static IEnumerable<TypeDefinition> Interfaces(TypeDefinition t) =>
+            t.Interfaces.Select(i => i.InterfaceType.Resolve()).Where(i => i != null).SelectMany(i => Interfaces(i).Prepend(i));
+        foreach (var method in type.Methods.Where(m => m.IsVirtual && !type.IsInterface))
         {
-            foreach (var overridden in method.Overrides)
-                Record(overridden.Resolve(), method);
-            for (var b = method.IsNewSlot ? null : type.BaseType?.Resolve(); b != null; b = b.BaseType?.Resolve())
+            var bases = method.Overrides.Select(o => o.Resolve()).Concat(Interfaces(type).SelectMany(i => i.Methods).Where(m => MethodReferenceComparer.SignatureEquals(m, method))).ToList();
+            MethodDefinition found = null;
+            for (var b = method.IsNewSlot ? null : type.BaseType?.Resolve(); b != null && found == null; b = b.BaseType?.Resolve())
+                found = b.Methods.FirstOrDefault(m => m.IsVirtual && MethodReferenceComparer.SignatureEquals(m, method));
+            foreach (var overridden in bases.Append(found).Where(b => b != null))
             {
-                var found = b.Methods.FirstOrDefault(m => m.IsVirtual && MethodReferenceComparer.SignatureEquals(m, method));
-                if (found != null)
-                {
-                    Record(found, method);
-                    break;
-                }
+                Context.Annotations.BaseMethods.TryAdd(method, new());
+                Context.Annotations.BaseMethods[method].Add(overridden);
+                Context.Annotations.Overrides.TryAdd(overridden, new());
+                Context.Annotations.Overrides[overridden].Add(method);
             }
-            foreach (var implemented in Interfaces(type).SelectMany(i => i.Methods).Where(m => MethodReferenceComparer.SignatureEquals(m, method)))
-                Record(implemented, method);
         }
-    }
-
-    static IEnumerable<TypeDefinition> Interfaces(TypeDefinition type) =>
-        type.Interfaces.Select(i => i.InterfaceType.Resolve()).Where(i => i != null).SelectMany(i => Interfaces(i).Prepend(i));
-
-    void Record(MethodDefinition baseMethod, MethodDefinition over)
-    {
-        if (baseMethod == null)
-            return;
-        Add(Context.Annotations.Overrides, baseMethod, over);
-        Add(Context.Annotations.BaseMethods, over, baseMethod);
-    }
-
-    static void Add(Dictionary<MethodDefinition, List<MethodDefinition>> map, MethodDefinition key, MethodDefinition value)
-    {
-        if (!map.TryGetValue(key, out var list))
-            map[key] = list = new List<MethodDefinition>();
-        list.Add(value);
     }
 }

@@ -6,162 +6,114 @@ using Unity.Linker.Modification;
 
 namespace Unity.Linker.Steps.Modification;
 
-public class ModificationStep : UnityStep
+// Runs the modification pipeline over each method body; an exception fails the run unless SkipModificationExceptions leaves the method as it was.
+public class ModificationStep(ModificationPipeline pipeline) : UnityStep
 {
-    readonly ModificationPipeline _pipeline;
-
-    public ModificationStep(ModificationPipeline pipeline) => _pipeline = pipeline;
-
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    protected override void ProcessType(TypeDefinition type)
     {
-        if (!Context.IsLinked(assembly))
-            return;
-        foreach (var method in assembly.MainModule.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody))
+        foreach (var body in type.Methods.Where(m => m.HasBody).Select(m => m.Body))
         {
-            var body = method.Body;
             var instructions = body.Instructions.Select(i => (i, i.OpCode, i.Operand)).ToList();
             var variables = body.Variables.ToList();
             var handlers = body.ExceptionHandlers.ToList();
             try
             {
-                _pipeline.Process(Context, body);
+                pipeline.Process(Context, body);
             }
             catch (Exception e) when (LinkerOptions.SkipModificationExceptions)
             {
                 body.Instructions.Clear();
+                body.Variables.Clear();
+                body.ExceptionHandlers.Clear();
                 foreach (var (instruction, opCode, operand) in instructions)
                 {
-                    instruction.OpCode = opCode;
-                    instruction.Operand = operand;
+                    instruction.Set(opCode, operand);
                     body.Instructions.Add(instruction);
                 }
-                body.Variables.Clear();
                 variables.ForEach(body.Variables.Add);
-                body.ExceptionHandlers.Clear();
                 handlers.ForEach(body.ExceptionHandlers.Add);
-                Context.LogMessage(MessageImportance.High, "Left {0} unmodified: {1}", method.FullName, e.Message);
+                Context.LogMessage(MessageImportance.High, "Left {0} unmodified: {1}", body.Method.FullName, e.Message);
             }
         }
     }
 }
 
-public class PlatformFixingStep : BaseModificationStep
+// Path.DirectorySeparatorChar becomes the target platform's.
+public class PlatformFixingStep() : BaseModificationStep(Feature.PlatformFixing)
 {
-    public override Feature Feature => Feature.PlatformFixing;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var load in body.Instructions.Where(i => i.OpCode.Code == Code.Ldsfld && i.Operand is FieldReference { Name: "DirectorySeparatorChar", DeclaringType.FullName: "System.IO.Path" }))
-        {
-            load.OpCode = OpCodes.Ldc_I4;
-            load.Operand = (int)(context.Platform.IsWindows ? '\\' : '/');
-        }
+            load.Set(OpCodes.Ldc_I4, (int)(context.Platform.IsWindows ? '\\' : '/'));
     }
 }
 
-public class ArchitectureFixingStep : BaseModificationStep
+// IntPtr.Size and UIntPtr.Size become the architecture's pointer size.
+public class ArchitectureFixingStep() : BaseModificationStep(Feature.ArchitectureFixing)
 {
-    public override Feature Feature => Feature.ArchitectureFixing;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var call in body.Instructions.Where(i => Callee(i) is { Name: "get_Size", DeclaringType.FullName: "System.IntPtr" or "System.UIntPtr" }))
-        {
-            call.OpCode = OpCodes.Ldc_I4;
-            call.Operand = context.Architecture.PointerSize;
-        }
+            call.Set(OpCodes.Ldc_I4, context.Architecture.PointerSize);
     }
 }
 
-public class RemoveNonReturningEmptyCallsStep : BaseModificationStep
+// A call to a void method whose body is only `ret` becomes pops of its arguments.
+public class RemoveNonReturningEmptyCallsStep() : BaseModificationStep(Feature.EmptyNonReturningMethodRemoval)
 {
-    public override Feature Feature => Feature.EmptyNonReturningMethodRemoval;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var call in body.Instructions.ToList())
         {
-            if (Callee(call) is not { HasBody: true } callee || callee.IsVirtual || callee.ReturnType.MetadataType != MetadataType.Void
-                || callee.Body.Instructions.Count != 1)
+            if (Callee(call) is not { HasBody: true, IsVirtual: false, ReturnType.MetadataType: MetadataType.Void, Body.Instructions.Count: 1 } callee)
                 continue;
             var arguments = callee.Parameters.Count + (callee.HasThis ? 1 : 0);
-            call.OpCode = arguments > 0 ? OpCodes.Pop : OpCodes.Nop;
-            call.Operand = null;
+            call.Set(arguments > 0 ? OpCodes.Pop : OpCodes.Nop);
             for (int i = 1; i < arguments; i++)
                 body.GetILProcessor().InsertAfter(call, Instruction.Create(OpCodes.Pop));
         }
     }
 }
 
-public class InlineDeterminableCallsStep : BaseModificationStep
+// A call to a parameterless static method whose body is `ldc/ldstr/ldnull; ret` becomes that constant.
+public class InlineDeterminableCallsStep() : BaseModificationStep(Feature.Inlining)
 {
-    public override Feature Feature => Feature.Inlining;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var call in body.Instructions)
-        {
-            if (Callee(call) is not { IsStatic: true, HasParameters: false } callee || callee.ReturnedConstant() is not { } constant)
-                continue;
-            call.OpCode = constant.OpCode;
-            call.Operand = constant.Operand;
-        }
+            if (Callee(call) is { IsStatic: true, HasParameters: false } callee && callee.ReturnedConstant() is { } constant)
+                call.Set(constant.OpCode, constant.Operand);
     }
 }
 
-// A call to an accessor whose body is only the field access becomes that field access.
-public abstract class InlineAccessorStep : BaseModificationStep
+// A call to an accessor whose body is only the field access becomes that access, when the caller may reach the field.
+public abstract class InlineAccessorStep(Feature feature, OpCode access, params Code[] accessor) : BaseModificationStep(feature)
 {
-    readonly OpCode _access;
-    readonly Code[] _accessor;
-
-    protected InlineAccessorStep(OpCode access, params Code[] accessor)
-    {
-        _access = access;
-        _accessor = accessor;
-    }
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var call in body.Instructions)
         {
             if (Callee(call) is not { IsStatic: false, HasBody: true } callee || callee.IsVirtual && !callee.IsFinal || callee.DeclaringType.HasGenericParameters
-                || !callee.Body.Instructions.Select(i => i.OpCode.Code).SequenceEqual(_accessor))
+                || !callee.Body.Instructions.Select(i => i.OpCode.Code).SequenceEqual(accessor))
                 continue;
             var field = (FieldReference)callee.Body.Instructions[^2].Operand;
-            if (!Reachable(field.Resolve(), body.Method))
+            var definition = field.Resolve();
+            var reachable = definition.IsPublic || definition.DeclaringType == body.Method.DeclaringType || definition.IsAssembly && definition.Module == body.Method.Module;
+            if (!reachable && !LinkerOptions.AllowVisibilityChanges)
                 continue;
-            call.OpCode = _access;
-            call.Operand = body.Method.Module.ImportReference(field);
+            definition.IsPublic |= !reachable;
+            call.Set(access, body.Method.Module.ImportReference(field));
         }
     }
-
-    static bool Reachable(FieldDefinition field, MethodDefinition caller)
-    {
-        if (field.IsPublic || field.DeclaringType == caller.DeclaringType || (field.IsAssembly || field.IsFamilyOrAssembly) && field.Module == caller.Module)
-            return true;
-        if (LinkerOptions.AllowVisibilityChanges)
-            field.IsPublic = true;
-        return LinkerOptions.AllowVisibilityChanges;
-    }
 }
 
-public class InlineGettersStep : InlineAccessorStep
-{
-    public InlineGettersStep() : base(OpCodes.Ldfld, Code.Ldarg_0, Code.Ldfld, Code.Ret) { }
-    public override Feature Feature => Feature.InlineGetters;
-}
+public class InlineGettersStep() : InlineAccessorStep(Feature.InlineGetters, OpCodes.Ldfld, Code.Ldarg_0, Code.Ldfld, Code.Ret);
 
-public class InlineSettersStep : InlineAccessorStep
-{
-    public InlineSettersStep() : base(OpCodes.Stfld, Code.Ldarg_0, Code.Ldarg_1, Code.Stfld, Code.Ret) { }
-    public override Feature Feature => Feature.InlineSetters;
-}
+public class InlineSettersStep() : InlineAccessorStep(Feature.InlineSetters, OpCodes.Stfld, Code.Ldarg_0, Code.Ldarg_1, Code.Stfld, Code.Ret);
 
-public class ConstantCompareReductionStep : BaseModificationStep
+// `ldc; ldc; ceq/cgt/clt` becomes one constant.
+public class ConstantCompareReductionStep() : BaseModificationStep(Feature.ConstantCompareReduction)
 {
-    public override Feature Feature => Feature.ConstantCompareReduction;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var left in body.Instructions.ToList())
@@ -173,54 +125,41 @@ public class ConstantCompareReductionStep : BaseModificationStep
             bool? result = compare.OpCode.Code switch { Code.Ceq => x == y, Code.Cgt => x > y, Code.Clt => x < y, _ => null };
             if (result == null)
                 continue;
-            left.OpCode = OpCodes.Ldc_I4;
-            left.Operand = result.Value ? 1 : 0;
-            right.OpCode = compare.OpCode = OpCodes.Nop;
-            right.Operand = compare.Operand = null;
+            left.Set(OpCodes.Ldc_I4, result.Value ? 1 : 0);
+            right.Set(OpCodes.Nop);
+            compare.Set(OpCodes.Nop);
         }
     }
 }
 
-public class UnreachableBranchRemovalStep : BaseModificationStep
+public class UnreachableBranchRemovalStep() : BaseModificationStep(Feature.UnreachableBranchRemoval)
 {
-    public override Feature Feature => Feature.UnreachableBranchRemoval;
-
     public override void Process(UnityLinkContext context, MethodBody body) => RemoveUnreachableBlocksStep.FoldBranches(body, false);
 }
 
-public class CleanupStrandedUnusedStoresStep : BaseModificationStep
+// A store to a local that is never read becomes a pop.
+public class CleanupStrandedUnusedStoresStep() : BaseModificationStep(Feature.CleanupStrandedUnusedStores)
 {
-    public override Feature Feature => Feature.CleanupStrandedUnusedStores;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         var read = body.Instructions.Where(i => i.OpCode.Code is Code.Ldloc or Code.Ldloca).Select(i => i.Operand).ToHashSet();
         foreach (var store in body.Instructions.Where(i => i.OpCode.Code == Code.Stloc && !read.Contains(i.Operand)))
-        {
-            store.OpCode = OpCodes.Pop;
-            store.Operand = null;
-        }
+            store.Set(OpCodes.Pop);
     }
 }
 
-public class CleanupEmptyBranchesStep : BaseModificationStep
+// A branch to the next instruction goes.
+public class CleanupEmptyBranchesStep() : BaseModificationStep(Feature.CleanupEmptyBranches)
 {
-    public override Feature Feature => Feature.CleanupEmptyBranches;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var branch in body.Instructions.Where(i => i.OpCode.Code == Code.Br && i.Operand == i.Next))
-        {
-            branch.OpCode = OpCodes.Nop;
-            branch.Operand = null;
-        }
+            branch.Set(OpCodes.Nop);
     }
 }
 
-public class CleanupUnusedLocalsStep : BaseModificationStep
+public class CleanupUnusedLocalsStep() : BaseModificationStep(Feature.CleanupUnusedLocals)
 {
-    public override Feature Feature => Feature.CleanupUnusedLocals;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         var used = body.Instructions.Select(i => i.Operand).OfType<VariableDefinition>().ToHashSet();
@@ -230,10 +169,8 @@ public class CleanupUnusedLocalsStep : BaseModificationStep
 }
 
 // A finally block that does nothing goes; the leave instructions of its try block stay valid outside it.
-public class EmptyScopeRemovalStep : BaseModificationStep
+public class EmptyScopeRemovalStep() : BaseModificationStep(Feature.EmptyScopeRemoval)
 {
-    public override Feature Feature => Feature.EmptyScopeRemoval;
-
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var handler in body.ExceptionHandlers.Where(h => h.HandlerType == ExceptionHandlerType.Finally).ToList())
@@ -241,10 +178,10 @@ public class EmptyScopeRemovalStep : BaseModificationStep
             var block = new List<Instruction>();
             for (var i = handler.HandlerStart; i != handler.HandlerEnd; i = i.Next)
                 block.Add(i);
-            if (!block.All(i => i.OpCode.Code is Code.Nop or Code.Endfinally))
+            if (block.Any(i => i.OpCode.Code is not (Code.Nop or Code.Endfinally)))
                 continue;
             body.ExceptionHandlers.Remove(handler);
-            block.ForEach(i => i.OpCode = OpCodes.Nop);
+            block.ForEach(i => i.Set(OpCodes.Nop));
         }
     }
 }

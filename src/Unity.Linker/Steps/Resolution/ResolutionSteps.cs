@@ -7,42 +7,30 @@ using NiceIO;
 
 namespace Unity.Linker.Steps.Resolution;
 
-public class UnityResolveFromXmlStep : UnityStep
+public class UnityResolveFromXmlStep(string path) : UnityStep
 {
-    readonly string _path;
+    protected override void Process() => ProcessXml(Context, XDocument.Load(path));
 
-    public UnityResolveFromXmlStep(string path) => _path = path;
-
-    protected override void Process() => ProcessXml(Context, XDocument.Load(_path));
-
-    // The link.xml format, shared by -x files, descriptor folders and embedded link.xml resources.
+    // The link.xml format, shared by -x files, descriptor folders and embedded link.xml resources; `*` in a type name matches any text.
     public static void ProcessXml(LinkContext context, XDocument document)
     {
-        bool Included(XElement e) => !context.ExcludedFeatures.Contains((string)e.Attribute("feature"));
-        foreach (var assemblyNode in document.Root.Elements("assembly").Where(Included))
+        IEnumerable<XElement> Included(XElement e, string name) => e.Elements(name).Where(x => !context.ExcludedFeatures.Contains((string)x.Attribute("feature")));
+        foreach (var assemblyNode in Included(document.Root, "assembly"))
         {
-            var assembly = context.Resolve((string)assemblyNode.Attribute("fullname"));
-            if (assembly == null)
-                continue;
-            var types = assembly.MainModule.GetTypes().ToList();
+            var types = context.Resolve((string)assemblyNode.Attribute("fullname"))?.MainModule.GetTypes().ToList() ?? new();
             var preserve = (string)assemblyNode.Attribute("preserve");
-            if (preserve == "all" || preserve == null && !assemblyNode.HasElements)
-                foreach (var type in assembly.MainModule.Types)
-                    context.MarkType(type, "link.xml");
-            foreach (var ns in assemblyNode.Elements("namespace").Where(Included))
-                foreach (var type in types.Where(t => t.Namespace == (string)ns.Attribute("fullname")))
-                    context.MarkType(type, "link.xml");
-            foreach (var typeNode in assemblyNode.Elements("type").Where(Included))
+            var all = preserve == "all" || preserve == null && !assemblyNode.HasElements;
+            foreach (var type in types.Where(t => all || Included(assemblyNode, "namespace").Any(n => t.Namespace == (string)n.Attribute("fullname"))))
+                context.MarkType(type, "link.xml");
+            foreach (var typeNode in Included(assemblyNode, "type"))
             {
                 var pattern = new Regex("^" + Regex.Escape((string)typeNode.Attribute("fullname")).Replace("\\*", ".*") + "$");
-                var members = typeNode.Elements().Where(Included).ToList();
-                var typePreserve = Enum.Parse<TypePreserve>((string)typeNode.Attribute("preserve") ?? (members.Count == 0 ? "all" : "nothing"), true);
+                var members = typeNode.Elements().Where(x => !context.ExcludedFeatures.Contains((string)x.Attribute("feature"))).ToList();
                 foreach (var type in types.Where(t => pattern.IsMatch(t.FullName)))
                 {
-                    context.MarkType(type, "link.xml", typePreserve);
+                    context.MarkType(type, "link.xml", Enum.Parse<TypePreserve>((string)typeNode.Attribute("preserve") ?? (members.Count == 0 ? "all" : "nothing"), true));
                     foreach (var node in members)
                     {
-                        string name = (string)node.Attribute("name"), signature = (string)node.Attribute("signature");
                         var candidates = node.Name.LocalName switch
                         {
                             "method" => type.Methods,
@@ -51,7 +39,7 @@ public class UnityResolveFromXmlStep : UnityStep
                             "event" => type.Events,
                             _ => Enumerable.Empty<IMemberDefinition>()
                         };
-                        foreach (var member in candidates.Where(m => m.Name == name || m is MethodDefinition method && method.Signature() == signature))
+                        foreach (var member in candidates.Where(m => m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature")))
                             context.Mark(member, type);
                     }
                 }
@@ -69,48 +57,38 @@ public class ResolveFromDescriptorsStep : UnityStep
     }
 }
 
-public class ResolveAssemblyDirectoryStep : UnityStep
+public class ResolveAssemblyDirectoryStep(NPath directory) : UnityStep
 {
-    readonly NPath _directory;
-
-    public ResolveAssemblyDirectoryStep(NPath directory) => _directory = directory;
-
     protected override void Process()
     {
-        foreach (var file in Directory.GetFiles(_directory.ToString()).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+        foreach (var file in Directory.GetFiles(directory.ToString()).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
             new ResolveFromAssemblyStep(file, ResolveFromAssemblyStep.RootVisibility.Any).Process(Context);
     }
 }
 
 public class ResolveForDebuggerStep : UnityStep
 {
-    protected override void Process() =>
-        Context.MarkType(Context.CoreLibrary.MainModule.GetType("System.Diagnostics", "Debugger"), "debugger");
+    protected override void Process() => Context.MarkType(Context.CoreLibrary.MainModule.GetType("System.Diagnostics", "Debugger"), "debugger");
 }
 
+// Types and methods with an attribute from NUnit.Framework are tests that run in the player.
 public class ResolveTestsStep : UnityStep
 {
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    protected override void ProcessType(TypeDefinition type)
     {
-        if (!Context.IsLinked(assembly))
-            return;
-        var types = assembly.MainModule.GetTypes().ToList();
-        foreach (var member in types.Concat<IMemberDefinition>(types.SelectMany(t => t.Methods)))
-            if (member.CustomAttributes.Any(a => a.AttributeType.Namespace == "NUnit.Framework"))
-                Context.Mark(member, "test");
+        foreach (var member in type.Methods.Prepend<IMemberDefinition>(type).Where(m => m.CustomAttributes.Any(a => a.AttributeType.Namespace == "NUnit.Framework")))
+            Context.Mark(member, "test");
     }
 }
 
+// [Preserve] (any namespace) roots the type or member it is on, and on an assembly all its types.
 public class ResolveFromPreserveAttribute : UnityStep
 {
-    protected override void ProcessAssembly(AssemblyDefinition assembly)
+    protected override void ProcessType(TypeDefinition type)
     {
-        if (!Context.IsLinked(assembly))
-            return;
         static bool Preserved(ICustomAttributeProvider p) => p.CustomAttributes.Any(a => a.AttributeType.Name == "PreserveAttribute");
-        var types = assembly.MainModule.GetTypes().ToList();
-        var members = types.SelectMany(t => t.Methods.Concat<IMemberDefinition>(t.Fields).Concat(t.Properties).Concat(t.Events));
-        foreach (var member in Preserved(assembly) ? types : types.Concat(members).Where(Preserved))
+        var members = type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Prepend(type);
+        foreach (var member in members.Where(m => Preserved(m) || m == type && Preserved(type.Module.Assembly)))
             Context.Mark(member, "[Preserve]");
     }
 }

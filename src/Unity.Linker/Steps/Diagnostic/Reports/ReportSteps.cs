@@ -1,14 +1,10 @@
 namespace Unity.Linker.Steps.Diagnostic.Reports;
 
-public class EarlyReportGenerationStep : UnityStep
+public class EarlyReportGenerationStep(string[] arguments) : UnityStep
 {
-    readonly string[] _arguments;
-
-    public EarlyReportGenerationStep(string[] arguments) => _arguments = arguments;
-
     protected override void Process()
     {
-        WriteReport("arguments.txt", _arguments ?? Array.Empty<string>());
+        WriteReport("arguments.txt", arguments ?? new string[0]);
         WriteReport("inputs.txt", Context.GetAssemblies().Select(a => $"{a.Name.Name} {Context.Annotations.GetAction(a)} {a.MainModule.FileName}"));
     }
 }
