@@ -14,7 +14,6 @@ public class MethodReferenceComparer : IEqualityComparer<MethodReference>
     public bool Equals(MethodReference x, MethodReference y) => x.DeclaringType.FullName == y.DeclaringType.FullName && SignatureEquals(x, y);
     public int GetHashCode(MethodReference obj) => obj.Name.GetHashCode();
 
-    // A generic parameter matches the type that instantiates it.
     public static bool SignatureEquals(MethodReference x, MethodReference y) =>
         x.Name == y.Name && x.Parameters.Count == y.Parameters.Count && x.Parameters.Select(p => p.ParameterType).Append(x.ReturnType)
             .Zip(y.Parameters.Select(p => p.ParameterType).Append(y.ReturnType)).All(p => p.First is GenericParameter || p.Second is GenericParameter

@@ -8,7 +8,6 @@ public class RuntimeProfile(string name)
     public string Name => name;
     public override string ToString() => name;
 
-    // The class libraries of a profile ship with the Unity editor, a host that this machine lacks.
     public IEnumerable<NPath> SearchDirectories => new[]
     {
         (Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") ?? Path.Combine(AppContext.BaseDirectory, "profiles")).ToNPath().Combine(name)

@@ -52,7 +52,6 @@ public static class OptionsParser
         return left.ToArray();
     }
 
-    // Lists and arrays take comma separated values and may repeat; `Type,File.dll` (a step and its assembly) stays one value.
     static object Parse(Type type, string value, object current, Func<Type, string, object> customParser)
     {
         var element = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments()[0] : null;

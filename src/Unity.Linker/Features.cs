@@ -9,7 +9,6 @@ public enum Feature
     ArchitectureFixing, UnreachableBranchRemoval, CleanupStrandedUnusedStores, CleanupEmptyBranches, CleanupUnusedLocals, EmptyScopeRemoval
 }
 
-// Features enabled for all assemblies, or for the core, user or UnityEngine ones.
 public class Features
 {
     List<Feature> _all, _core, _user, _unity;

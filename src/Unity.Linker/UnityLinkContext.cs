@@ -56,7 +56,6 @@ public class UnityPipeline : Pipeline
     }
 }
 
-// Waits while DeleteToResume.txt is in the output folder.
 public static class Pauser
 {
     public static void StartupPauseIfEnabled() => Pause(LinkerOptions.EnablePause);

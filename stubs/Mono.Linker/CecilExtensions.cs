@@ -26,14 +26,8 @@ public static class CecilExtensions
         _ => null
     };
 
-    // The value loaded by a method whose body is only `ldc/ldstr/ldnull; ret`.
-    public static Instruction ReturnedConstant(this MethodDefinition method)
-    {
-        if (method == null || !method.HasBody || method.Body.Instructions.Count != 2 || method.Body.Instructions[1].OpCode.Code != Code.Ret)
-            return null;
-        var load = method.Body.Instructions[0];
-        return load.GetConstant() != null || load.OpCode.Code is Code.Ldstr or Code.Ldnull or Code.Ldc_I8 or Code.Ldc_R4 or Code.Ldc_R8 ? load : null;
-    }
+    public static Instruction ReturnedConstant(this MethodDefinition method) => method?.Body?.Instructions is [var load, { OpCode.Code: Code.Ret }]
+        && (load.GetConstant() != null || load.OpCode.Code is Code.Ldstr or Code.Ldnull or Code.Ldc_I8 or Code.Ldc_R4 or Code.Ldc_R8) ? load : null;
 
     public static void Set(this Instruction instruction, OpCode opCode, object operand = null)
     {
@@ -68,25 +62,22 @@ public static class CecilExtensions
         return method.Body.GetILProcessor();
     }
 
-    // The instructions that load value (default when null) as the given type.
     public static IEnumerable<Instruction> LoadValue(MethodBody body, TypeReference type, string value)
     {
-        long integer = value == null ? 0 : bool.TryParse(value, out var b) ? (b ? 1 : 0) : long.TryParse(value, out var l) ? l : 0;
+        if (type.MetadataType == MetadataType.Void)
+            return [];
+        var number = value == null ? 0 : bool.TryParse(value, out var b) ? (b ? 1 : 0) : long.Parse(value);
         var load = type.MetadataType switch
         {
-            MetadataType.Void => null,
-            >= MetadataType.Boolean and <= MetadataType.UInt32 => Instruction.Create(OpCodes.Ldc_I4, (int)integer),
-            MetadataType.Int64 or MetadataType.UInt64 => Instruction.Create(OpCodes.Ldc_I8, integer),
-            MetadataType.Single => Instruction.Create(OpCodes.Ldc_R4, float.Parse(value ?? "0")),
-            MetadataType.Double => Instruction.Create(OpCodes.Ldc_R8, double.Parse(value ?? "0")),
+            >= MetadataType.Boolean and <= MetadataType.UInt32 => Instruction.Create(OpCodes.Ldc_I4, (int)number),
+            MetadataType.Int64 or MetadataType.UInt64 => Instruction.Create(OpCodes.Ldc_I8, number),
             MetadataType.String when value != null => Instruction.Create(OpCodes.Ldstr, value),
-            _ when !type.IsValueType => Instruction.Create(OpCodes.Ldnull),
-            _ => null
+            _ => type.IsValueType ? null : Instruction.Create(OpCodes.Ldnull)
         };
-        if (load != null || type.MetadataType == MetadataType.Void)
-            return load == null ? Array.Empty<Instruction>() : new[] { load };
+        if (load != null)
+            return [load];
         var local = new VariableDefinition(type);
         body.Variables.Add(local);
-        return new[] { Instruction.Create(OpCodes.Ldloca, local), Instruction.Create(OpCodes.Initobj, type), Instruction.Create(OpCodes.Ldloc, local) };
+        return [Instruction.Create(OpCodes.Ldloca, local), Instruction.Create(OpCodes.Initobj, type), Instruction.Create(OpCodes.Ldloc, local)];
     }
 }

@@ -47,14 +47,7 @@ public class LinkContext : IDisposable
 
     public AssemblyDefinition TryResolve(string name)
     {
-        try
-        {
-            return Resolve(name);
-        }
-        catch (AssemblyResolutionException)
-        {
-            return null;
-        }
+        try { return Resolve(name); } catch (AssemblyResolutionException) { return null; }
     }
 
     public AssemblyDefinition Load(string path, AssemblyAction? action = null)
@@ -73,7 +66,7 @@ public class LinkContext : IDisposable
     {
         var name = assembly.Name.Name;
         _assemblies[name] = Resolver.Cache[name] = assembly;
-        if (action != null || !Annotations.HasAction(assembly))
+        if (action != null || !Annotations.Actions.ContainsKey(assembly))
             Annotations.SetAction(assembly, action ?? (Actions.TryGetValue(name, out var a) ? a : IsCore(name) ? CoreAction : UserAction));
     }
 
@@ -83,7 +76,6 @@ public class LinkContext : IDisposable
         return Annotations.Mark(item);
     }
 
-    // Marks a type and, as preserve says, its members and nested types.
     public void MarkType(TypeDefinition type, object reason, TypePreserve preserve = TypePreserve.All, Func<IMemberDefinition, bool> filter = null)
     {
         Mark(type, reason);
@@ -114,20 +106,18 @@ public class LinkContext : IDisposable
 
 public class AnnotationStore
 {
-    readonly Dictionary<AssemblyDefinition, AssemblyAction> _actions = new();
+    public readonly Dictionary<AssemblyDefinition, AssemblyAction> Actions = new();
     readonly HashSet<IMetadataTokenProvider> _marked = new();
     public readonly Dictionary<MethodDefinition, List<MethodDefinition>> Overrides = new(), BaseMethods = new();
     public readonly Dictionary<MethodDefinition, List<IMemberDefinition>> PreservedDependencies = new();
 
-    public AssemblyAction GetAction(AssemblyDefinition assembly) => _actions[assembly];
-    public bool HasAction(AssemblyDefinition assembly) => _actions.ContainsKey(assembly);
-    public void SetAction(AssemblyDefinition assembly, AssemblyAction action) => _actions[assembly] = action;
+    public AssemblyAction GetAction(AssemblyDefinition assembly) => Actions[assembly];
+    public void SetAction(AssemblyDefinition assembly, AssemblyAction action) => Actions[assembly] = action;
     public bool Mark(IMetadataTokenProvider item) => _marked.Add(item);
     public bool IsMarked(IMetadataTokenProvider item) => _marked.Contains(item);
     public IEnumerable<IMetadataTokenProvider> Marked => _marked;
 }
 
-// Every assembly is read with this resolver, and every assembly it reads joins the context.
 public class AssemblyResolver(LinkContext context) : DefaultAssemblyResolver
 {
     public readonly Dictionary<string, AssemblyDefinition> Cache = new(StringComparer.OrdinalIgnoreCase);

@@ -29,7 +29,6 @@ public class Driver
 
     protected virtual LinkContext GetDefaultContext(Pipeline pipeline) => new(pipeline);
 
-    // `Type,AssemblyFile` appends the step; `-Existing:Type,AssemblyFile` inserts it before the step Existing, `+Existing:` after it.
     protected static void AddCustomStep(Pipeline pipeline, string arg)
     {
         var position = arg[0] is '-' or '+' ? arg.IndexOf(':') : -1;
@@ -88,7 +87,6 @@ public class Pipeline
     protected virtual void ProcessStep(LinkContext context, IStep step) => step.Process(context);
 }
 
-// Everything is enabled until disabled, for all assemblies (null) or for one.
 public class OptimizationsSettings
 {
     readonly Dictionary<(CodeOptimizations, string), bool> _settings = new();

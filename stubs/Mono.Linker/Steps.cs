@@ -6,7 +6,6 @@ using Mono.Cecil.Cil;
 
 namespace Mono.Linker.Steps;
 
-// An exe is rooted at its entry point, a library at its types and members (only the visible ones with PublicAndFamily).
 public class ResolveFromAssemblyStep(string file, ResolveFromAssemblyStep.RootVisibility visibility) : BaseStep
 {
     public enum RootVisibility { Any, PublicAndFamily }
@@ -18,13 +17,8 @@ public class ResolveFromAssemblyStep(string file, ResolveFromAssemblyStep.RootVi
             Context.Mark(assembly.EntryPoint, "entry point");
         else
             foreach (var type in assembly.MainModule.Types.Where(t => visibility == RootVisibility.Any || t.IsPublic))
-                Context.MarkType(type, assembly.Name.Name, TypePreserve.All, visibility == RootVisibility.Any ? null : m => m switch
-                {
-                    MethodDefinition method => method.IsPublic || method.IsFamily || method.IsFamilyOrAssembly,
-                    FieldDefinition field => field.IsPublic || field.IsFamily || field.IsFamilyOrAssembly,
-                    TypeDefinition nested => nested.IsNestedPublic || nested.IsNestedFamily || nested.IsNestedFamilyOrAssembly,
-                    _ => false
-                });
+                Context.MarkType(type, assembly.Name.Name, TypePreserve.All, visibility == RootVisibility.Any ? null : m => m is MethodDefinition { IsPublic: true } or
+                    MethodDefinition { IsFamily: true } or FieldDefinition { IsPublic: true } or FieldDefinition { IsFamily: true } or TypeDefinition { IsNestedPublic: true } or TypeDefinition { IsNestedFamily: true });
     }
 }
 
@@ -42,7 +36,6 @@ public class LoadReferencesStep : BaseStep
     }
 }
 
-// The mono-api-info format: assemblies/assembly/namespaces/namespace/classes/class with its fields, methods and properties.
 public class ResolveFromXApiStep(XPathDocument document) : BaseStep
 {
     protected override void Process()
@@ -89,7 +82,6 @@ public class PreserveCalendarsStep(I18nAssemblies assemblies) : BaseStep
     }
 }
 
-// [PreserveDependency(member, type, assembly)] on a method: what it names is marked with the method.
 public class PreserveDependencyLookupStep : BaseStep
 {
     protected override void ProcessType(TypeDefinition type)
@@ -108,27 +100,17 @@ public class PreserveDependencyLookupStep : BaseStep
     }
 }
 
-// Properties and events whose accessors were all swept go.
 public class CleanStep : BaseStep
 {
     protected override void ProcessType(TypeDefinition type)
     {
         static MethodDefinition Kept(MethodDefinition m) => m?.DeclaringType == null ? null : m;
         foreach (var property in type.Properties.ToList())
-        {
-            property.GetMethod = Kept(property.GetMethod);
-            property.SetMethod = Kept(property.SetMethod);
-            if (property.GetMethod == null && property.SetMethod == null)
+            if ((property.GetMethod = Kept(property.GetMethod)) == (property.SetMethod = Kept(property.SetMethod)))
                 type.Properties.Remove(property);
-        }
         foreach (var e in type.Events.ToList())
-        {
-            e.AddMethod = Kept(e.AddMethod);
-            e.RemoveMethod = Kept(e.RemoveMethod);
-            e.InvokeMethod = Kept(e.InvokeMethod);
-            if (e.AddMethod == null && e.RemoveMethod == null && e.InvokeMethod == null)
+            if ((e.AddMethod = Kept(e.AddMethod)) == (e.RemoveMethod = Kept(e.RemoveMethod)) && (e.InvokeMethod = Kept(e.InvokeMethod)) == null)
                 type.Events.Remove(e);
-        }
     }
 }
 
@@ -152,16 +134,14 @@ public class RemoveSecurityStep : BaseStep
     protected override void ProcessType(TypeDefinition type)
     {
         type.HasSecurity = false;
-        Strip(type);
-        foreach (var method in type.Methods)
-        {
-            method.HasSecurity = false;
+        foreach (var method in type.Methods.Append<ISecurityDeclarationProvider>(type))
             Strip(method);
-        }
     }
 
     static void Strip(ISecurityDeclarationProvider provider)
     {
+        if (provider is MethodDefinition method)
+            method.HasSecurity = false;
         if (provider.HasSecurityDeclarations)
             provider.SecurityDeclarations.Clear();
         var attributes = ((ICustomAttributeProvider)provider).CustomAttributes;
@@ -170,7 +150,6 @@ public class RemoveSecurityStep : BaseStep
     }
 }
 
-// `<linker><assembly fullname><type fullname><method signature body="stub|remove" value/><field name value initialize="true"/>`
 public class BodySubstituterStep : BaseStep
 {
     protected override void Process()
@@ -193,7 +172,6 @@ public class BodySubstituterStep : BaseStep
         }
     }
 
-    // The field gets its value at the start of the static constructor.
     static void Initialize(TypeDefinition type, FieldDefinition field, string value)
     {
         var cctor = type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic);
@@ -237,7 +215,6 @@ public class RemoveUnreachableBlocksStep : BaseStep
                 FoldBranches(method.Body, Context.Optimizations.IsEnabled(CodeOptimizations.IPConstantPropagation, assembly));
     }
 
-    // `ldc.i4; brtrue/brfalse` (and, with calls, `call M; brtrue/brfalse` where M only returns a constant) become a plain branch or nothing.
     public static void FoldBranches(MethodBody body, bool calls)
     {
         var targets = body.Instructions.SelectMany(i => i.Targets()).ToHashSet();

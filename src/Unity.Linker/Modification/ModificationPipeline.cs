@@ -4,7 +4,6 @@ using Mono.Cecil.Rocks;
 
 namespace Unity.Linker.Modification;
 
-// A modification of one method body, run when its feature is enabled for the method's assembly.
 public abstract class BaseModificationStep(Feature feature)
 {
     public Feature Feature => feature;

@@ -4,7 +4,6 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
-// Loads UnityEngine.dll and its modules from the search folders and roots what native code needs; with module stripping, reads the editor's data.
 public class SetupAndRegisterUnityEngineSteps : UnityStep
 {
     protected override void Process()
@@ -31,7 +30,6 @@ public class SetupAndRegisterUnityEngineSteps : UnityStep
     }
 }
 
-// Tells the editor which engine modules were kept.
 public class LinkerToEditorDataGenerationStep : UnityStep
 {
     protected override void Process()
@@ -45,7 +43,6 @@ public class LinkerToEditorDataGenerationStep : UnityStep
     }
 }
 
-// Windows Runtime metadata is loaded so that references to it resolve, and never linked.
 public class WindowsRuntimeSupportStep : UnityStep
 {
     protected override void Process()
@@ -55,7 +52,6 @@ public class WindowsRuntimeSupportStep : UnityStep
     }
 }
 
-// Embedded resources named *link.xml are obeyed, and with StripResources removed from the output.
 public class UnityBlacklistStep : UnityStep
 {
     protected override void ProcessAssembly(AssemblyDefinition assembly)

@@ -4,7 +4,6 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
-// With BeforeFieldInit, a static constructor that only returns goes and its type gets beforefieldinit.
 public class UnityCodeRewriterStep : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)
@@ -18,7 +17,6 @@ public class UnityCodeRewriterStep : UnityStep
     }
 }
 
-// A class none of whose instance constructors is kept is never created: its instance methods throw.
 public class StubifyStep : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)
@@ -29,7 +27,6 @@ public class StubifyStep : UnityStep
     }
 }
 
-// A method or field that a kept method uses and that its linked type lacks is added there; a method throws.
 public class AddUnresolvedStubsStep : UnityStep
 {
     protected override void Process()

@@ -5,7 +5,6 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
-// Marks from the roots until nothing new is reached; each mark goes to the Tracer with its reason.
 public class UnityMarkStep : UnityStep
 {
     readonly Queue<IMetadataTokenProvider> _queue = new();
@@ -18,7 +17,6 @@ public class UnityMarkStep : UnityStep
             _queue.Enqueue(item);
         foreach (var assembly in Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) is AssemblyAction.Copy or AssemblyAction.Skip))
         {
-            // A Copy or Skip assembly is kept whole; its code is only followed when it uses a linked assembly.
             var follow = assembly.MainModule.AssemblyReferences.Any(r => Context.Resolve(r) is { } a && Context.IsLinked(a));
             foreach (var type in assembly.MainModule.GetTypes())
                 foreach (var member in type.Methods.Concat<IMetadataTokenProvider>(type.Fields).Concat(type.Properties).Concat(type.Events).Prepend(type))
@@ -37,7 +35,6 @@ public class UnityMarkStep : UnityStep
         Drain();
     }
 
-    // With KeepUsedAttributeTypesOnly an attribute waits until its type is marked for another reason.
     void Drain()
     {
         do
@@ -133,7 +130,6 @@ public class UnityMarkStep : UnityStep
         }
     }
 
-    // A type marks its declaring type, base type, interfaces (not with InterfaceFolding), attributes, static constructor and overrides of marked methods.
     void ProcessMarkedType(TypeDefinition type)
     {
         var assembly = type.Module.Assembly;
@@ -168,7 +164,6 @@ public class UnityMarkStep : UnityStep
         }
     }
 
-    // A method marks its declaring type, signature, attributes, body, the overrides of it in marked types and its PreserveDependency members.
     void ProcessMethod(MethodDefinition method)
     {
         Mark(method.DeclaringType, method);
@@ -199,7 +194,6 @@ public class UnityMarkStep : UnityStep
             MarkReflection(method);
     }
 
-    // Type.GetType("literal") and typeof(T).GetMethod/GetField/GetProperty("literal") keep what they name.
     void MarkReflection(MethodDefinition method)
     {
         foreach (var load in method.Body.Instructions.Where(i => i.OpCode.Code == Code.Ldstr && i.Next?.Operand is MethodReference { DeclaringType.FullName: "System.Type" }))

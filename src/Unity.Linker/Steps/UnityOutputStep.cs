@@ -4,7 +4,6 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
-// Writes Link assemblies, copies Copy ones, and lists the kept P/Invokes.
 public class UnityOutputStep : UnityStep
 {
     protected override void Process()
@@ -15,7 +14,6 @@ public class UnityOutputStep : UnityStep
             var module = assembly.MainModule;
             var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(module.FileName));
             var action = Context.Annotations.GetAction(assembly);
-            // ReadyToRun code of framework assemblies is dropped: only the IL is written.
             module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
             if (action == AssemblyAction.Link)
                 assembly.Write(target, new WriterParameters { WriteSymbols = Context.LinkSymbols && module.HasSymbols, DeterministicMvid = Context.DeterministicOutput });

@@ -4,7 +4,6 @@ using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
-// In Link assemblies removes what is not marked; an assembly with nothing marked (or a facade) is deleted.
 public class UnitySweepStep : UnityStep
 {
     protected override void Process()
@@ -13,7 +12,6 @@ public class UnitySweepStep : UnityStep
             return;
         var linked = Context.GetAssemblies().Where(Context.IsLinked).ToList();
         var kept = linked.Where(a => a.MainModule.Types.Any(t => t.Name != "<Module>" && Context.Annotations.IsMarked(t))).Select(a => a.Name.Name).ToHashSet();
-        // A kept engine module keeps the modules it depends on.
         var modules = new Stack<string>(kept);
         while (Context.EngineModuleDependencies != null && modules.TryPop(out var module))
             foreach (var dependency in Context.EngineModuleDependencies.GetValueOrDefault(module, new string[0]).Where(kept.Add))
@@ -31,7 +29,6 @@ public class UnitySweepStep : UnityStep
             }
             Context.Annotations.SetAction(assembly, AssemblyAction.Delete);
             removed.Add(assembly.FullName);
-            // References to a deleted facade point at the assemblies that it forwards to.
             foreach (var module in linked.Select(a => a.MainModule).Where(m => facade && m.AssemblyReferences.Any(r => r.Name == assembly.Name.Name)))
             {
                 foreach (var type in module.GetTypeReferences().Where(t => t.Scope.Name == assembly.Name.Name))
@@ -77,7 +74,6 @@ public class UnitySweepStep : UnityStep
         }
     }
 
-    // Attributes of unmarked types go, and PreserveAttribute and PreserveDependencyAttribute unless they are kept.
     void SweepAttributes(ICustomAttributeProvider provider)
     {
         foreach (var attribute in provider.CustomAttributes.ToList())

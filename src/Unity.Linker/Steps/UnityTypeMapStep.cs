@@ -3,7 +3,6 @@ using Unity.Cecil.Awesome.Comparers;
 
 namespace Unity.Linker.Steps;
 
-// Records for each method the methods that override or implement it.
 public class UnityTypeMapStep : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)

@@ -7,7 +7,6 @@ public class CaptureInputSnapshot : UnityStep
 {
     protected override void Process() => Copy(Context, "input");
 
-    // Copies every loaded assembly file and every link.xml given into a folder of the snapshot run; returns the folder.
     internal static NPath Copy(UnityLinkContext context, string folder)
     {
         var target = context.SnapshotRunOutputDirectory.Combine(folder);
@@ -17,7 +16,6 @@ public class CaptureInputSnapshot : UnityStep
     }
 }
 
-// The inputs and arguments.txt, whose paths point into the bundle.
 public class BuildTestBundle(string[] arguments) : UnityStep
 {
     protected override void Process()
@@ -37,7 +35,6 @@ public class CaptureOutputSnapshot : UnityStep
     protected override void Process() => Context.OutputDirectory.ToNPath().Copy(Context.SnapshotRunOutputDirectory.Combine("output"));
 }
 
-// Dumps the IL of each output assembly and of its input; peverify is a host tool that this machine lacks.
 public class ProcessSnapshots : UnityStep
 {
     protected override void Process()

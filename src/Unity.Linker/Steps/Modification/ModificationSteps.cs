@@ -6,7 +6,6 @@ using Unity.Linker.Modification;
 
 namespace Unity.Linker.Steps.Modification;
 
-// Runs the modification pipeline over each method body; an exception fails the run unless SkipModificationExceptions leaves the method as it was.
 public class ModificationStep(ModificationPipeline pipeline) : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)
@@ -38,7 +37,6 @@ public class ModificationStep(ModificationPipeline pipeline) : UnityStep
     }
 }
 
-// Path.DirectorySeparatorChar becomes the target platform's.
 public class PlatformFixingStep() : BaseModificationStep(Feature.PlatformFixing)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -48,7 +46,6 @@ public class PlatformFixingStep() : BaseModificationStep(Feature.PlatformFixing)
     }
 }
 
-// IntPtr.Size and UIntPtr.Size become the architecture's pointer size.
 public class ArchitectureFixingStep() : BaseModificationStep(Feature.ArchitectureFixing)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -58,7 +55,6 @@ public class ArchitectureFixingStep() : BaseModificationStep(Feature.Architectur
     }
 }
 
-// A call to a void method whose body is only `ret` becomes pops of its arguments.
 public class RemoveNonReturningEmptyCallsStep() : BaseModificationStep(Feature.EmptyNonReturningMethodRemoval)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -75,7 +71,6 @@ public class RemoveNonReturningEmptyCallsStep() : BaseModificationStep(Feature.E
     }
 }
 
-// A call to a parameterless static method whose body is `ldc/ldstr/ldnull; ret` becomes that constant.
 public class InlineDeterminableCallsStep() : BaseModificationStep(Feature.Inlining)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -86,7 +81,6 @@ public class InlineDeterminableCallsStep() : BaseModificationStep(Feature.Inlini
     }
 }
 
-// A call to an accessor whose body is only the field access becomes that access, when the caller may reach the field.
 public abstract class InlineAccessorStep(Feature feature, OpCode access, params Code[] accessor) : BaseModificationStep(feature)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -111,7 +105,6 @@ public class InlineGettersStep() : InlineAccessorStep(Feature.InlineGetters, OpC
 
 public class InlineSettersStep() : InlineAccessorStep(Feature.InlineSetters, OpCodes.Stfld, Code.Ldarg_0, Code.Ldarg_1, Code.Stfld, Code.Ret);
 
-// `ldc; ldc; ceq/cgt/clt` becomes one constant.
 public class ConstantCompareReductionStep() : BaseModificationStep(Feature.ConstantCompareReduction)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -137,7 +130,6 @@ public class UnreachableBranchRemovalStep() : BaseModificationStep(Feature.Unrea
     public override void Process(UnityLinkContext context, MethodBody body) => RemoveUnreachableBlocksStep.FoldBranches(body, false);
 }
 
-// A store to a local that is never read becomes a pop.
 public class CleanupStrandedUnusedStoresStep() : BaseModificationStep(Feature.CleanupStrandedUnusedStores)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -148,7 +140,6 @@ public class CleanupStrandedUnusedStoresStep() : BaseModificationStep(Feature.Cl
     }
 }
 
-// A branch to the next instruction goes.
 public class CleanupEmptyBranchesStep() : BaseModificationStep(Feature.CleanupEmptyBranches)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
@@ -168,7 +159,6 @@ public class CleanupUnusedLocalsStep() : BaseModificationStep(Feature.CleanupUnu
     }
 }
 
-// A finally block that does nothing goes; the leave instructions of its try block stay valid outside it.
 public class EmptyScopeRemovalStep() : BaseModificationStep(Feature.EmptyScopeRemoval)
 {
     public override void Process(UnityLinkContext context, MethodBody body)

@@ -11,7 +11,6 @@ public class UnityResolveFromXmlStep(string path) : UnityStep
 {
     protected override void Process() => ProcessXml(Context, XDocument.Load(path));
 
-    // The link.xml format, shared by -x files, descriptor folders and embedded link.xml resources; `*` in a type name matches any text.
     public static void ProcessXml(LinkContext context, XDocument document)
     {
         IEnumerable<XElement> Included(XElement e, string name) => e.Elements(name).Where(x => !context.ExcludedFeatures.Contains((string)x.Attribute("feature")));
@@ -71,7 +70,6 @@ public class ResolveForDebuggerStep : UnityStep
     protected override void Process() => Context.MarkType(Context.CoreLibrary.MainModule.GetType("System.Diagnostics", "Debugger"), "debugger");
 }
 
-// Types and methods with an attribute from NUnit.Framework are tests that run in the player.
 public class ResolveTestsStep : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)
@@ -81,7 +79,6 @@ public class ResolveTestsStep : UnityStep
     }
 }
 
-// [Preserve] (any namespace) roots the type or member it is on, and on an assembly all its types.
 public class ResolveFromPreserveAttribute : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)
