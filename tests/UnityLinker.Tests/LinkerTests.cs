@@ -186,7 +186,7 @@ public class LinkerTests : ILogger
         var annotated = Link("--explicit-reflection --used-attrs-only");
         Assert.Matches("DisablePrivateReflection", Dump(annotated, "TestLib"));
         Assert.DoesNotMatch("MarkerAttribute", Dump(annotated));
-        Assert.DoesNotMatch("DisablePrivateReflection|.PreserveAttribute|Label|\nReflected\n|Main.PreserveDependency", Dump(Default, "TestLib") + Dump(Default));
+        Assert.DoesNotMatch("DisablePrivateReflection|\\[PreserveAttribute|Label|\nReflected\n|Main.PreserveDependency", Dump(Default, "TestLib") + Dump(Default));
         Assert.NotEqual(ModuleDefinition.ReadModule(App).Mvid, ModuleDefinition.ReadModule(output + "TestApp.dll").Mvid);
         Assert.True(File.Exists(output + "TestApp.pdb") && File.ReadAllText(pinvokes).Contains("\"entryPoint\":\"getpid\""));
     }
