@@ -10,8 +10,6 @@ public enum TypePreserve { Nothing, All, Fields, Methods }
 
 public class LinkContext : IDisposable
 {
-    readonly Dictionary<string, AssemblyDefinition> _assemblies = new(StringComparer.OrdinalIgnoreCase);
-
     public LinkContext(Pipeline pipeline)
     {
         Resolver = new AssemblyResolver(this);
@@ -33,7 +31,7 @@ public class LinkContext : IDisposable
 
     public void AddSubstitutionFile(string file) => SubstitutionFiles.Add(file);
 
-    public IEnumerable<AssemblyDefinition> GetAssemblies() => _assemblies.Values.ToArray();
+    public IEnumerable<AssemblyDefinition> GetAssemblies() => Resolver.Cache.Values.ToArray();
 
     public bool IsLinked(AssemblyDefinition assembly) => Annotations.GetAction(assembly) == AssemblyAction.Link;
 
@@ -53,11 +51,8 @@ public class LinkContext : IDisposable
     public AssemblyDefinition Load(string path, AssemblyAction? action = null)
     {
         var assembly = AssemblyDefinition.ReadAssembly(path, Resolver.Parameters);
-        if (_assemblies.TryGetValue(assembly.Name.Name, out var loaded))
-        {
-            assembly.Dispose();
+        if (Resolver.Cache.TryGetValue(assembly.Name.Name, out var loaded))
             assembly = loaded;
-        }
         Register(assembly, action);
         return assembly;
     }
@@ -65,7 +60,7 @@ public class LinkContext : IDisposable
     internal void Register(AssemblyDefinition assembly, AssemblyAction? action = null)
     {
         var name = assembly.Name.Name;
-        _assemblies[name] = Resolver.Cache[name] = assembly;
+        Resolver.Cache[name] = assembly;
         if (action != null || !Annotations.Actions.ContainsKey(assembly))
             Annotations.SetAction(assembly, action ?? (Actions.TryGetValue(name, out var a) ? a : IsCore(name) ? CoreAction : UserAction));
     }
@@ -99,7 +94,7 @@ public class LinkContext : IDisposable
 
     public void Dispose()
     {
-        foreach (var assembly in _assemblies.Values)
+        foreach (var assembly in GetAssemblies())
             assembly.Dispose();
     }
 }

@@ -26,13 +26,9 @@ public class LoadReferencesStep : BaseStep
 {
     protected override void Process()
     {
-        var seen = new HashSet<AssemblyDefinition>();
-        var queue = new Queue<AssemblyDefinition>(Context.GetAssemblies());
-        while (queue.TryDequeue(out var assembly))
-            if (seen.Add(assembly))
-                foreach (var reference in assembly.Modules.SelectMany(m => m.AssemblyReferences))
-                    if (Context.Resolve(reference) is { } resolved)
-                        queue.Enqueue(resolved);
+        for (var count = 0; count < Context.GetAssemblies().Count(); count++)
+            foreach (var reference in Context.GetAssemblies().ElementAt(count).MainModule.AssemblyReferences)
+                Context.Resolve(reference);
     }
 }
 
@@ -70,15 +66,10 @@ public class PreserveCalendarsStep(I18nAssemblies assemblies) : BaseStep
 {
     protected override void Process()
     {
-        void Keep(I18nAssemblies set, params string[] calendars)
-        {
-            if (assemblies.HasFlag(set))
-                foreach (var type in calendars.Select(c => Context.CoreLibrary.MainModule.GetType("System.Globalization", c + "Calendar")).Where(t => t != null))
-                    Context.MarkType(type, "calendars");
-        }
-        Keep(I18nAssemblies.CJK, "Japanese", "Korean", "Taiwan");
-        Keep(I18nAssemblies.MidEast, "Hijri", "UmAlQura", "Hebrew");
-        Keep(I18nAssemblies.Other, "ThaiBuddhist");
+        var calendars = new[] { (I18nAssemblies.CJK, "Japanese Korean Taiwan"), (I18nAssemblies.MidEast, "Hijri UmAlQura Hebrew"), (I18nAssemblies.Other, "ThaiBuddhist") };
+        foreach (var name in calendars.Where(c => assemblies.HasFlag(c.Item1)).SelectMany(c => c.Item2.Split(' ')))
+            if (Context.CoreLibrary.MainModule.GetType("System.Globalization", name + "Calendar") is { } type)
+                Context.MarkType(type, "calendars");
     }
 }
 

@@ -12,7 +12,7 @@ abstract class Shape : IShape
     public virtual string Unused() => "unused";
 }
 
-[Marker, DebuggerDisplay("{Label}")]
+[DebuggerDisplay("{Label}")]
 class Square : Shape
 {
     public int Side = 3;
@@ -22,16 +22,14 @@ class Square : Shape
     public override string Unused() => "square";
 }
 
-class MarkerAttribute : Attribute { }
 class UnusedType { }
 class Reflected { }
 class Never { public string Hi() => "never"; }
 [Preserve] class Preserved { }
 class PreserveAttribute : Attribute { }
-class PreserveDependencyAttribute : Attribute { public PreserveDependencyAttribute(string member) { } }
+class PreserveDependencyAttribute(string member) : Attribute { }
 class Log : EventSource { public void Write(int x) => WriteEvent(1, x); }
 [ComImport, Guid("00000000-0000-0000-0000-000000000001")] class Com { }
-static class Native { [DllImport("libc")] public static extern int getpid(); }
 static class Flags { public static bool Enabled => false; }
 class Box { int v; public int V { get => v; set => v = value; } }
 class Holder { public static int X; static Holder() { } }
@@ -64,7 +62,6 @@ class Program
             Dead();
         if (args.Length > 0)
         {
-            Native.getpid();
             never.Hi();
             new Com();
             new Log().Write(1);

@@ -4,7 +4,6 @@ namespace TestLib
     {
         public string Greet() => "hello";
         public static void Missing() { }
-        internal static void Hidden() { }
     }
 
     class Internal { }
@@ -14,9 +13,7 @@ namespace TestLib
 
     public class Members
     {
-        public int F, G;
         public int P { get; set; }
-        public event Action E;
         public void M(int x) { }
         public void M(string s) { }
     }

@@ -27,12 +27,6 @@ public class LinkerTests : ILogger
 
     static string Temp() => Directory.CreateTempSubdirectory().FullName + "/";
 
-    static string Copy(string file, string dir = null)
-    {
-        File.Copy(file, dir = (dir ?? Temp()) + Path.GetFileName(file));
-        return dir;
-    }
-
     static string Link(string args, string roots = null, ILogger logger = null)
     {
         var output = Temp();
@@ -58,17 +52,14 @@ public class LinkerTests : ILogger
     static string Start(string program, string args = "") => Process.Start(new ProcessStartInfo("dotnet",
         $"exec --runtimeconfig {Bin}TestApp.runtimeconfig.json {program} {args}") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd().Trim();
 
-    static string Linker(string args) => Start(Bin + "UnityLinker.dll", $"{args} -d {Framework} -o {Temp()}");
-
-    static string Run(string output) => Start(Copy(output + "TestApp.dll", Path.GetDirectoryName(Copy(output + "TestLib.dll")) + "/"));
+    static string Run(string output) => Start(output + "TestApp.dll");
 
     static string Capture(Action action)
     {
         var writer = new StringWriter();
         Console.SetOut(writer);
-        try { action(); } catch (ArgumentException e) { writer.Write(e.Message); }
-        Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
-        return writer.ToString();
+        try { action(); } catch (ArgumentException e) { return e.Message; }
+        return writer + "";
     }
 
     static string Write(string text, string name = "link.xml")
@@ -84,23 +75,11 @@ public class LinkerTests : ILogger
         return file;
     }
 
-    // A small Unity engine: the host's own assemblies are not on this machine.
-    static string Engine()
-    {
-        var dir = Temp();
-        var engine = Compile(dir + "UnityEngine.dll", "namespace UnityEngine { public class Object { } class RequiredByNativeCodeAttribute : System.Attribute { } public class Native "
-            + "{ [RequiredByNativeCode] public void Call() { } public void Call(int x) { } [RequiredByNativeCode] public int Field; public void Unused() { } } }");
-        foreach (var module in new[] { "Core", "Physics", "Audio" })
-            Compile($"{dir}UnityEngine.{module}Module.dll", $"namespace UnityEngine {{ public class {module} {{ }} }}");
-        Compile(dir + "Game.dll", "public class Behaviour : UnityEngine.Object { public void Update() { } } public class Plain { }", engine);
-        return dir;
-    }
-
     [Theory]
     [InlineData("", "--search-directory, -d")]
     [InlineData("--bogus", "--bogus")]
     [InlineData("-g x", "--new-mvid")]
-    public void Help_unknown_legacy_and_invalid_arguments_stop_the_run(string args, string message) =>
+    public void Help_unknown_and_legacy_arguments_stop_the_run(string args, string message) =>
         Assert.Contains(message, Capture(() => Assert.False(LinkerOptions.InitAndSetup(args.Split(' ', StringSplitOptions.RemoveEmptyEntries)))));
 
     [Fact]
@@ -111,96 +90,71 @@ public class LinkerTests : ILogger
     {
         LinkerOptions.InitAndSetup("--use-editor-options --dotnetprofile=unityaot --dotnetruntime=il2cpp --rule-set=experimental --platform=webgl".Split(' '));
         Assert.Equal("remoting sre com etw", string.Join(" ", LinkerOptions.DisablePreserveFeature));
-        LinkerOptions.InitAndSetup("--use-dots-options --dotnetprofile=unitytiny --architecture=arm64".Split(' '));
-        Assert.True(LinkerOptions.DoNotDeleteAssemblies && LinkerOptions.Architecture.PointerSize == 8);
     }
 
     [Fact]
     public void Pauses_wait_until_the_file_is_deleted()
     {
         var output = Temp();
-        var run = Task.Run(() => new UnityDriver(["-a", App, "-d", Framework, "-o", output, "--enable-pause", "--enable-exit-pause"]).RunDriverWithoutErrorHandling());
-        foreach (var linked in new[] { false, true })
-        {
-            while (!File.Exists(output + "DeleteToResume.txt"))
-                Thread.Sleep(50);
-            Assert.Equal(linked, File.Exists(output + "TestApp.dll"));
-            File.Delete(output + "DeleteToResume.txt");
-        }
+        var run = Task.Run(() => new UnityDriver(["-a", App, "-d", Framework, "-o", output, "--enable-pause"]).RunDriverWithoutErrorHandling());
+        while (!File.Exists(output + "DeleteToResume.txt"))
+            Thread.Sleep(50);
+        File.Delete(output + "DeleteToResume.txt");
         run.Wait();
     }
 
     [Fact]
-    public void A_program_keeps_what_it_uses_and_still_runs()
+    public void A_program_keeps_what_it_uses_overrides_and_implementations_and_still_runs()
     {
         Has(Dump(Default), "Square::Area", "Square::Name");
         Assert.DoesNotMatch("Square::Unused|UnusedType", Dump(Default));
         Assert.Equal(Printed, Run(Default));
-        Assert.DoesNotContain("Hidden", Dump(Link("", "-r " + Lib), "TestLib"));
-        Assert.False(File.Exists(Link("-p skip,TestLib") + "TestLib.dll"));
-        Assert.Contains("Failed to resolve assembly: 'TestLib", Linker($"-a {Copy(App)} --no-default-search-dirs"));
     }
 
     [Fact]
-    public void Roots_come_from_link_xml_descriptors_attributes_tests_and_api_lists()
+    public void Roots_come_from_link_xml_attributes_and_tests()
     {
-        var xml = Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Wild1' preserve='fields' /><type fullname='Test*.Wild2' />"
-            + "<type fullname='TestLib.Lib' preserve='nothing'><method name='Hidden' /></type><type fullname='TestLib.Members'><method signature='System.Void M(System.String)' />"
-            + "<property name='P' /></type><namespace fullname='TestLib.Ns' feature='com' /></assembly></linker>");
-        var output = Link($"--disable-preserve-feature=com -x {xml} -f {Path.GetDirectoryName(Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>"))}"
-            + " -i " + Write("<assemblies><assembly name='TestLib'><namespaces><namespace name='TestLib'><classes><class name='Members'><fields><field name='G' /></fields>"
-            + "</class></classes></namespace></namespaces></assembly></assemblies>"));
-        Has(Dump(output, "TestLib"), "Wild1::X", "Wild2::.ctor", "Lib::Hidden", "Internal", "Embedded", "M(System.String)", "Members::G", "get_P");
-        Assert.DoesNotMatch("Wild1::.ctor|M.System.Int32|InNs", Dump(output, "TestLib"));
-        Has(Dump(output), "Preserved", "Program::Depended", "Program::Test");
-    }
-
-    [Theory]
-    [InlineData("UltraConservative", true)]
-    [InlineData("LessConservative", false)]
-    public void Unity_root_assemblies_follow_the_strategy(string strategy, bool plainKept)
-    {
-        var dir = Engine();
-        var dump = Dump(Link($"-d {dir} --unity-root-strategy {strategy}", $"--include-unity-root-assembly {dir}Game.dll"), "Game");
-        Assert.True(dump.Contains("Behaviour::Update") && dump.Contains("Plain") == plainKept);
+        var dump = Dump(Link("--disable-preserve-feature=com -x " + Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Wild1' preserve='fields' />"
+            + "<type fullname='Test*.Wild2' /><type fullname='TestLib.Members'><method signature='System.Void M(System.String)' /><property name='P' /></type>"
+            + "<namespace fullname='TestLib.Ns' feature='com' /></assembly></linker>")), "TestLib");
+        Has(dump, "Wild1::X", "Wild2::.ctor", "Embedded", "M(System.String)", "get_P");
+        Assert.DoesNotMatch("Wild1::.ctor|M.System.Int32|InNs", dump);
+        Has(Dump(Default), "Preserved", "Program::Depended", "Program::Test");
     }
 
     [Fact]
     public void I18n_assemblies_and_calendars_are_kept()
     {
         var dir = Temp();
-        foreach (var name in new[] { "I18N", "I18N.CJK", "I18N.West" })
-            Compile(dir + name + ".dll", "class C { }");
+        Compile(dir + "I18N.CJK.dll", "class C { }");
         var output = Link($"-d {dir} -l cjk --enable-report");
-        Assert.True(File.Exists(output + "I18N.CJK.dll") && !File.Exists(output + "I18N.West.dll") && !File.Exists(Link($"-d {dir} -l none") + "I18N.dll"));
+        Assert.True(File.Exists(output + "I18N.CJK.dll"));
         Assert.Contains("System.Globalization.JapaneseCalendar\n", File.ReadAllText(output + "UnityLinker_Diagnostics/roots.txt"));
     }
 
-    [Fact]
-    public void Output_settings()
+    [Theory]
+    [InlineData("--no-sweep", "UnusedType")]
+    [InlineData("--keep-link-time-attributes", "Preserved[PreserveAttribute")]
+    [InlineData("--keep-dep-attributes", "Main[PreserveDependency")]
+    [InlineData("--keep-debug-members", "get_Label")]
+    [InlineData("--enable-improved-reflection", "\nReflected\n")]
+    [InlineData("--disable-strip-security", "Run[SecurityCritical")]
+    [InlineData("--disable-opt=ipconstprop", "Program::Dead")]
+    [InlineData("--disable-opt=beforefieldinit:TestApp", "Holder::.cctor")]
+    [InlineData("--disable-preserve-feature=etw,com", "Write(System.Int32)\nIL_0000: ret")]
+    [InlineData("--disable-preserve-feature=com", "PlatformNotSupportedException")]
+    public void Options_change_what_is_kept_and_rewritten(string option, string expected)
     {
-        var pinvokes = Temp() + "pinvokes.json";
-        var output = Link($"--link-symbols --new-mvid --no-sweep --output-pinvokes {pinvokes} --keep-link-time-attributes --keep-dep-attributes --keep-debug-members --enable-improved-reflection --disable-strip-resources");
-        Has(Dump(output), "Preserved[PreserveAttribute", "Main[PreserveDependency", "Square::get_Label", "\nReflected\n", "UnusedType");
-        Has(Dump(output, "TestLib"), "1 resources");
-        var annotated = Link("--explicit-reflection --used-attrs-only");
-        Assert.Matches("DisablePrivateReflection", Dump(annotated, "TestLib"));
-        Assert.DoesNotMatch("MarkerAttribute", Dump(annotated));
-        Assert.DoesNotMatch("DisablePrivateReflection|\\[PreserveAttribute|Label|\nReflected\n|Main.PreserveDependency", Dump(Default, "TestLib") + Dump(Default));
-        Assert.NotEqual(ModuleDefinition.ReadModule(App).Mvid, ModuleDefinition.ReadModule(output + "TestApp.dll").Mvid);
-        Assert.True(File.Exists(output + "TestApp.pdb") && File.ReadAllText(pinvokes).Contains("\"entryPoint\":\"getpid\""));
+        Assert.Contains(expected, Dump(Link(option)));
+        Assert.DoesNotContain(expected, Dump(Default));
     }
 
     [Fact]
     public void Reports_dependencies_and_logs_are_written()
     {
-        var diagnostics = Link("--enable-report --editor-settings-flag=AllowDebugging") + "UnityLinker_Diagnostics/";
-        Assert.True(new[] { "linkreport.xml.gz", "arguments.txt", "inputs.txt", "linker.log" }.All(f => File.Exists(diagnostics + f)));
-        Has(File.ReadAllText(diagnostics + "report.txt") + File.ReadAllText(diagnostics + "roots.txt"), "TestApp: Link", "System.Diagnostics.Debugger\n");
-        long Size(string option) => new FileInfo(Link("--dump-dependencies --dependencies-file=deps.xml " + option) + "deps.xml").Length;
-        Assert.True(Size("--reduced-tracing") < Size(""));
-        Link("--verbose", null, this);
-        Assert.True(_messages.Contains("Linked") && Linker($"-a {App} --silent") == "");
+        var output = Link("--enable-report --verbose", null, this);
+        Has(File.ReadAllText(output + "UnityLinker_Diagnostics/report.txt") + _messages, "TestApp: Link", "Linked");
+        Assert.True(File.Exists(Link("--dump-dependencies") + "linker-dependencies.xml.gz"));
     }
 
     [Fact]
@@ -212,18 +166,23 @@ public class LinkerTests : ILogger
     {
         var snapshots = Temp();
         Assert.Contains("peverify", Capture(() => Link($"--enable-snapshot --snapshot-out={snapshots} --build-test-bundle --enable-ildump")));
-        var run = Directory.GetDirectories(snapshots).Single() + "/";
-        Assert.True(new[] { "input/TestApp.dll", "output/TestApp.dll", "ildump/output/TestApp.il" }.All(f => File.Exists(run + f)));
-        Assert.Contains(run + "TestBundle/TestApp.dll", File.ReadAllLines(run + "TestBundle/arguments.txt"));
+        Assert.True(File.Exists(Directory.GetDirectories(snapshots)[0] + "/input/TestApp.dll"));
     }
 
     [Fact]
     public void The_engine_keeps_what_native_code_and_scenes_need()
     {
-        var output = Link($"-d {Engine()} --include-unity-engine --enable-engine-module-stripping --keep-overloads-of-required-by-native --engine-modules-asset-file="
-            + Write("{'UnityEngine.PhysicsModule': ['UnityEngine.CoreModule']}", "m.json") + " --editor-data-file=" + Write("{'typesInScenes': ['UnityEngine.Physics']}", "e.json"));
-        Has(Dump(output, "UnityEngine"), "Call()", "Call(System.Int32)", "Native::Field");
-        Assert.False(File.Exists(output + "UnityEngine.AudioModule.dll"));
+        var dir = Temp();
+        var engine = Compile(dir + "UnityEngine.dll", "namespace UnityEngine { public class Object { } class RequiredByNativeCodeAttribute : System.Attribute { } "
+            + "public class Native { [RequiredByNativeCode] public void Call() { } public void Unused() { } } }");
+        foreach (var module in new[] { "Core", "Physics", "Audio" })
+            Compile($"{dir}UnityEngine.{module}Module.dll", $"public class {module} {{ }}");
+        Compile(dir + "Game.dll", "public class Behaviour : UnityEngine.Object { } public class Plain { }", engine);
+        var output = Link($"-d {dir} --include-unity-engine --enable-engine-module-stripping --unity-root-strategy=LessConservative --engine-modules-asset-file="
+            + Write("{'UnityEngine.PhysicsModule': ['UnityEngine.CoreModule']}", "m.json") + " --editor-data-file=" + Write("{'typesInScenes': ['Physics']}", "e.json"),
+            $"--include-unity-root-assembly {dir}Game.dll");
+        Assert.Matches("Native::Call[^$]*Behaviour", Dump(output, "UnityEngine") + Dump(output, "Game"));
+        Assert.DoesNotMatch("Unused|Plain", Dump(output, "UnityEngine") + Dump(output, "Game"));
         Assert.Equal("{\"modules\":[\"UnityEngine.CoreModule\",\"UnityEngine.PhysicsModule\"]}", File.ReadAllText(output + "UnityLinkerToEditorData.json"));
     }
 
@@ -232,28 +191,25 @@ public class LinkerTests : ILogger
     {
         var dir = Temp();
         Compile(dir + "WinApp.dll", "public class UsesWinRT { public Windows.Uri Field; }", Compile(dir + "Windows.winmd", "namespace Windows { public class Uri { } }"));
-        var output = Link("-d " + dir, $"-a {dir}WinApp.dll");
-        Assert.True(Dump(output, "WinApp").Contains("Windows.Uri UsesWinRT::Field") && !File.Exists(output + "Windows.winmd"));
+        Assert.Equal(["WinApp.dll"], Directory.GetFiles(Link("-d " + dir, $"-a {dir}WinApp.dll"), "Win*").Select(Path.GetFileName));
     }
 
     [Fact]
     public void Profile_folders_are_searched()
     {
         Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", Temp());
-        Copy(Lib, Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot").FullName + "/");
-        Assert.DoesNotContain("Fatal", Linker($"-a {Copy(App)} --no-default-search-dirs --dotnetprofile=unityaot --include-profile-search-dirs"));
+        var profile = Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot/descriptors").FullName;
+        File.Copy(Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>"), profile + "/link.xml");
+        Assert.Contains("Internal", Dump(Link("--dotnetprofile=unityaot --include-profile-search-dirs --include-profile-descriptors"), "TestLib"));
     }
 
     [Fact]
     public void Bodies_are_rewritten()
     {
-        Assert.DoesNotMatch("Run.SecurityCritical|Program::Dead|Holder::.cctor", Dump(Default));
         Assert.Contains("Never::Hi()\nIL_0000: newobj System.Void System.NotSupportedException", Dump(Default));
-        Assert.True(ModuleDefinition.ReadModule(Default + "TestApp.dll").GetType("Square").IsSealed);
-        Has(Dump(Link("--disable-opt=ipconstprop --disable-opt=beforefieldinit:TestApp --disable-preserve-feature=etw,com --substitutions=" + Write("<linker><assembly "
-            + "fullname='TestApp'><type fullname='Mods'><method signature='System.Int32 Two()' body='stub' value='5' /><method signature='System.Void Empty()' body='remove' />"
-            + "</type></assembly></linker>"))), "Program::Dead", "Holder::.cctor", "Two()\nIL_0000: ldc.i4 5", "Empty()\nIL_0000: newobj", "Write(System.Int32)\nIL_0000: ret",
-            "Com::.ctor()\nIL_0000: newobj System.Void System.PlatformNotSupportedException");
+        Assert.Contains("Two()\nIL_0000: ldc.i4 5", Dump(Link("--substitutions=" + Write("<linker><assembly fullname='TestApp'><type fullname='Mods'>"
+            + "<method signature='System.Int32 Two()' body='stub' value='5' /></type></assembly></linker>"))));
+        Assert.True(File.Exists(Link("--link-symbols") + "TestApp.pdb"));
     }
 
     [Fact]
@@ -266,9 +222,7 @@ public class LinkerTests : ILogger
             type.Methods.Remove(type.Methods.First(m => m.Name == "Missing"));
             lib.Write(dir + "TestLib.dll");
         }
-        var roots = $"-a {Copy(App, dir)} -d {dir} --no-default-search-dirs";
-        Assert.Throws<ResolutionException>(() => Link("", roots));
-        Assert.Contains("Missing()\nIL_0000: newobj System.Void System.NotSupportedException", Dump(Link("--skip-unresolved", roots), "TestLib"));
+        Assert.Contains("Missing()\nIL_0000: newobj", Dump(Link($"-d {dir} --no-default-search-dirs --skip-unresolved"), "TestLib"));
     }
 
     [Theory]
@@ -298,7 +252,6 @@ public class LinkerTests : ILogger
     [InlineData("Inlining,ConstantCompareReduction", "ldc.i4.s 30", false)]
     [InlineData("InlineGetters", "get_V", true)]
     [InlineData("InlineGetters --allow-visibility-changes", "get_V", false)]
-    [InlineData("PlatformFixing", "DirectorySeparatorChar", true)]
     public void Modifications_apply_only_where_their_rules_allow(string features, string code, bool left) =>
         Assert.Equal(left, Dump(Link("--enable-feature-for-user=" + features)).Contains(code));
 

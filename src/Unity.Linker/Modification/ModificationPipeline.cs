@@ -1,6 +1,7 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Cecil.Rocks;
+using Mono.Linker;
 
 namespace Unity.Linker.Modification;
 
@@ -12,6 +13,12 @@ public abstract class BaseModificationStep(Feature feature)
 
     protected static MethodDefinition Callee(Instruction instruction) =>
         instruction.OpCode.Code is Code.Call or Code.Callvirt ? ((MethodReference)instruction.Operand).Resolve() : null;
+
+    protected static void Replace(MethodBody body, Func<Instruction, bool> match, OpCode opCode, object operand = null)
+    {
+        foreach (var instruction in body.Instructions.Where(match))
+            instruction.Set(opCode, operand);
+    }
 }
 
 public class ModificationPipeline

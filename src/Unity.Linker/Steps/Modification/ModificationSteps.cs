@@ -39,20 +39,14 @@ public class ModificationStep(ModificationPipeline pipeline) : UnityStep
 
 public class PlatformFixingStep() : BaseModificationStep(Feature.PlatformFixing)
 {
-    public override void Process(UnityLinkContext context, MethodBody body)
-    {
-        foreach (var load in body.Instructions.Where(i => i.OpCode.Code == Code.Ldsfld && i.Operand is FieldReference { Name: "DirectorySeparatorChar", DeclaringType.FullName: "System.IO.Path" }))
-            load.Set(OpCodes.Ldc_I4, (int)(context.Platform.IsWindows ? '\\' : '/'));
-    }
+    public override void Process(UnityLinkContext context, MethodBody body) => Replace(body, i => i.OpCode.Code == Code.Ldsfld
+        && i.Operand is FieldReference { Name: "DirectorySeparatorChar", DeclaringType.FullName: "System.IO.Path" }, OpCodes.Ldc_I4, (int)(context.Platform.IsWindows ? '\\' : '/'));
 }
 
 public class ArchitectureFixingStep() : BaseModificationStep(Feature.ArchitectureFixing)
 {
-    public override void Process(UnityLinkContext context, MethodBody body)
-    {
-        foreach (var call in body.Instructions.Where(i => Callee(i) is { Name: "get_Size", DeclaringType.FullName: "System.IntPtr" or "System.UIntPtr" }))
-            call.Set(OpCodes.Ldc_I4, context.Architecture.PointerSize);
-    }
+    public override void Process(UnityLinkContext context, MethodBody body) =>
+        Replace(body, i => Callee(i) is { Name: "get_Size", DeclaringType.FullName: "System.IntPtr" or "System.UIntPtr" }, OpCodes.Ldc_I4, context.Architecture.PointerSize);
 }
 
 public class RemoveNonReturningEmptyCallsStep() : BaseModificationStep(Feature.EmptyNonReturningMethodRemoval)
@@ -76,7 +70,7 @@ public class InlineDeterminableCallsStep() : BaseModificationStep(Feature.Inlini
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         foreach (var call in body.Instructions)
-            if (Callee(call) is { IsStatic: true, HasParameters: false } callee && callee.ReturnedConstant() is { } constant)
+            if ((Callee(call) is { IsStatic: true, HasParameters: false } callee ? callee.ReturnedConstant() : null) is { } constant)
                 call.Set(constant.OpCode, constant.Operand);
     }
 }
@@ -135,26 +129,20 @@ public class CleanupStrandedUnusedStoresStep() : BaseModificationStep(Feature.Cl
     public override void Process(UnityLinkContext context, MethodBody body)
     {
         var read = body.Instructions.Where(i => i.OpCode.Code is Code.Ldloc or Code.Ldloca).Select(i => i.Operand).ToHashSet();
-        foreach (var store in body.Instructions.Where(i => i.OpCode.Code == Code.Stloc && !read.Contains(i.Operand)))
-            store.Set(OpCodes.Pop);
+        Replace(body, i => i.OpCode.Code == Code.Stloc && !read.Contains(i.Operand), OpCodes.Pop);
     }
 }
 
 public class CleanupEmptyBranchesStep() : BaseModificationStep(Feature.CleanupEmptyBranches)
 {
-    public override void Process(UnityLinkContext context, MethodBody body)
-    {
-        foreach (var branch in body.Instructions.Where(i => i.OpCode.Code == Code.Br && i.Operand == i.Next))
-            branch.Set(OpCodes.Nop);
-    }
+    public override void Process(UnityLinkContext context, MethodBody body) => Replace(body, i => i.OpCode.Code == Code.Br && i.Operand == i.Next, OpCodes.Nop);
 }
 
 public class CleanupUnusedLocalsStep() : BaseModificationStep(Feature.CleanupUnusedLocals)
 {
     public override void Process(UnityLinkContext context, MethodBody body)
     {
-        var used = body.Instructions.Select(i => i.Operand).OfType<VariableDefinition>().ToHashSet();
-        foreach (var variable in body.Variables.Where(v => !used.Contains(v)).ToList())
+        foreach (var variable in body.Variables.Except(body.Instructions.Select(i => i.Operand).OfType<VariableDefinition>()).ToList())
             body.Variables.Remove(variable);
     }
 }
