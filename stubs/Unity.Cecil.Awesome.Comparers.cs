@@ -1,5 +1,4 @@
 // Stand-in for Unity.Cecil.Awesome, Unity's Cecil helpers: the type and method comparers.
-using Mono.Cecil;
 
 namespace Unity.Cecil.Awesome.Comparers;
 

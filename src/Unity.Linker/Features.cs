@@ -1,6 +1,3 @@
-using Mono.Cecil;
-using Mono.Linker;
-
 namespace Unity.Linker;
 
 public enum Feature

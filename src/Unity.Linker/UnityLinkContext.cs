@@ -1,6 +1,3 @@
-using Mono.Cecil;
-using Mono.Linker;
-using NiceIO;
 using Unity.IL2CPP.Common;
 using Unity.IL2CPP.Common.Profiles;
 using Unity.Linker.EngineStripping;
@@ -64,12 +61,10 @@ public static class Pauser
 
     static void Pause(bool enabled)
     {
-        if (!enabled)
-            return;
-        var file = (LinkerOptions.Out ?? "output".ToNPath()).Combine("DeleteToResume.txt").EnsureParentDirectoryExists();
-        File.WriteAllText(file.ToString(), "Delete this file to resume");
-        Console.WriteLine("Paused: delete {0} to resume", file);
-        while (file.Exists())
+        var file = (LinkerOptions.Out ?? "output".ToNPath()).Combine("DeleteToResume.txt");
+        if (enabled)
+            File.WriteAllText(file.EnsureParentDirectoryExists().ToString(), "Delete this file to resume");
+        while (enabled && file.Exists())
             Thread.Sleep(100);
     }
 }

@@ -1,6 +1,4 @@
 // Stand-in for the Mono linker (mono/linker) that Unity's linker extends: the link context, its annotations and resolver.
-using Mono.Cecil;
-using Mono.Cecil.Cil;
 
 namespace Mono.Linker;
 

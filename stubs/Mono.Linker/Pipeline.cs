@@ -2,7 +2,6 @@
 using System.IO.Compression;
 using System.Reflection;
 using System.Xml.Linq;
-using Mono.Cecil;
 
 namespace Mono.Linker;
 

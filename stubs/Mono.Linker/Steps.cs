@@ -1,8 +1,6 @@
 // Stand-in for the Mono linker (mono/linker) that Unity's linker extends: the steps of its own that Unity's pipeline runs.
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Mono.Cecil;
-using Mono.Cecil.Cil;
 
 namespace Mono.Linker.Steps;
 
@@ -36,17 +34,15 @@ public class ResolveFromXApiStep(XPathDocument document) : BaseStep
 {
     protected override void Process()
     {
-        foreach (XPathNavigator assembly in document.CreateNavigator().Select("/assemblies/assembly"))
-        foreach (XPathNavigator ns in assembly.Select("namespaces/namespace"))
-        foreach (XPathNavigator cls in ns.Select("classes/class"))
+        foreach (XPathNavigator cls in document.CreateNavigator().Select("/assemblies/assembly/namespaces/namespace/classes/class"))
         {
-            var type = Context.TryResolve(assembly.GetAttribute("name", ""))?.MainModule.GetType(ns.GetAttribute("name", ""), cls.GetAttribute("name", ""));
-            if (type == null)
-                continue;
-            Context.Mark(type, "xapi");
-            foreach (XPathNavigator node in cls.Select("fields/field|methods/method|constructors/constructor|properties/property"))
-                foreach (var member in type.Fields.Concat<IMemberDefinition>(type.Methods).Concat(type.Properties).Where(m => m.Name == node.GetAttribute("name", "").Split('(')[0].Split(' ').Last()))
+            string Name(string path) => cls.SelectSingleNode(path).Value;
+            var type = Context.TryResolve(Name("../../../../@name"))?.MainModule.GetType(Name("../../@name"), Name("@name"));
+            foreach (XPathNavigator node in cls.Select("*/*/@name"))
+                foreach (var member in type?.Fields.Concat<IMemberDefinition>(type.Methods).Concat(type.Properties).Where(m => m.Name == node.Value.Split('(')[0].Split(' ').Last()) ?? [])
                     Context.Mark(member, type);
+            if (type != null)
+                Context.Mark(type, "xapi");
         }
     }
 }

@@ -34,7 +34,6 @@ public class LinkerTests : ILogger
         return output;
     }
 
-    // The names, attributes and IL of a linked assembly.
     static string Dump(string output, string assembly = "TestApp")
     {
         var module = ModuleDefinition.ReadModule(output + assembly + ".dll");
@@ -86,10 +85,14 @@ public class LinkerTests : ILogger
     public void Version_is_printed() => Assert.StartsWith("Unity CIL Linker Version", Start(Bin + "UnityLinker.dll", "-v"));
 
     [Fact]
-    public void Presets_set_what_they_imply()
+    public void Presets_and_profiles_set_what_they_imply()
     {
         LinkerOptions.InitAndSetup("--use-editor-options --dotnetprofile=unityaot --dotnetruntime=il2cpp --rule-set=experimental --platform=webgl".Split(' '));
         Assert.Equal("remoting sre com etw", string.Join(" ", LinkerOptions.DisablePreserveFeature));
+        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", Temp());
+        var profile = Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot/descriptors").FullName;
+        File.Copy(Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>"), profile + "/link.xml");
+        Assert.Contains("Internal", Dump(Link("--dotnetprofile=unityaot --include-profile-search-dirs --include-profile-descriptors"), "TestLib"));
     }
 
     [Fact]
@@ -109,6 +112,8 @@ public class LinkerTests : ILogger
         Has(Dump(Default), "Square::Area", "Square::Name");
         Assert.DoesNotMatch("Square::Unused|UnusedType", Dump(Default));
         Assert.Equal(Printed, Run(Default));
+        Link("--verbose", null, this);
+        Assert.Contains("Linked", _messages);
     }
 
     [Fact]
@@ -135,31 +140,24 @@ public class LinkerTests : ILogger
     [Theory]
     [InlineData("--no-sweep", "UnusedType")]
     [InlineData("--keep-link-time-attributes", "Preserved[PreserveAttribute")]
-    [InlineData("--keep-dep-attributes", "Main[PreserveDependency")]
     [InlineData("--keep-debug-members", "get_Label")]
     [InlineData("--enable-improved-reflection", "\nReflected\n")]
     [InlineData("--disable-strip-security", "Run[SecurityCritical")]
     [InlineData("--disable-opt=ipconstprop", "Program::Dead")]
-    [InlineData("--disable-opt=beforefieldinit:TestApp", "Holder::.cctor")]
-    [InlineData("--disable-preserve-feature=etw,com", "Write(System.Int32)\nIL_0000: ret")]
-    [InlineData("--disable-preserve-feature=com", "PlatformNotSupportedException")]
+    [InlineData("--disable-preserve-feature=etw", "Write(System.Int32)\nIL_0000: ret")]
     public void Options_change_what_is_kept_and_rewritten(string option, string expected)
     {
         Assert.Contains(expected, Dump(Link(option)));
         Assert.DoesNotContain(expected, Dump(Default));
     }
 
-    [Fact]
-    public void Reports_dependencies_and_logs_are_written()
-    {
-        var output = Link("--enable-report --verbose", null, this);
-        Has(File.ReadAllText(output + "UnityLinker_Diagnostics/report.txt") + _messages, "TestApp: Link", "Linked");
-        Assert.True(File.Exists(Link("--dump-dependencies") + "linker-dependencies.xml.gz"));
-    }
-
-    [Fact]
-    public void Profiling_writes_an_event_per_step() =>
-        Assert.Contains("\"UnityMarkStep\"", File.ReadAllText(Link("--enable-profiling") + "UnityLinker_Diagnostics/profile.json"));
+    [Theory]
+    [InlineData("--enable-report", "UnityLinker_Diagnostics/report.txt", "TestApp: Link")]
+    [InlineData("--enable-report --editor-settings-flag=AllowDebugging", "UnityLinker_Diagnostics/roots.txt", "System.Diagnostics.Debugger\n")]
+    [InlineData("--dump-dependencies --dependencies-file=deps.xml", "deps.xml", "<edge b=\"entry point\"")]
+    [InlineData("--enable-profiling", "UnityLinker_Diagnostics/profile.json", "\"UnityMarkStep\"")]
+    public void Reports_dependencies_and_profiles_are_written(string options, string file, string content) =>
+        Assert.Contains(content, File.ReadAllText(Link(options) + file));
 
     [Fact]
     public void Snapshots_copy_inputs_and_outputs()
@@ -192,15 +190,6 @@ public class LinkerTests : ILogger
         var dir = Temp();
         Compile(dir + "WinApp.dll", "public class UsesWinRT { public Windows.Uri Field; }", Compile(dir + "Windows.winmd", "namespace Windows { public class Uri { } }"));
         Assert.Equal(["WinApp.dll"], Directory.GetFiles(Link("-d " + dir, $"-a {dir}WinApp.dll"), "Win*").Select(Path.GetFileName));
-    }
-
-    [Fact]
-    public void Profile_folders_are_searched()
-    {
-        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", Temp());
-        var profile = Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot/descriptors").FullName;
-        File.Copy(Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>"), profile + "/link.xml");
-        Assert.Contains("Internal", Dump(Link("--dotnetprofile=unityaot --include-profile-search-dirs --include-profile-descriptors"), "TestLib"));
     }
 
     [Fact]

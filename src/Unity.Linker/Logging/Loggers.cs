@@ -1,5 +1,3 @@
-using Mono.Linker;
-
 namespace Unity.Linker.Logging;
 
 public class FilteredLogger(MessageImportance importance) : ILogger

@@ -1,18 +1,33 @@
-using Mono.Cecil;
-using Mono.Cecil.Cil;
 using Mono.Cecil.Rocks;
-using Mono.Linker;
 
 namespace Unity.Linker.Modification;
 
-public abstract class BaseModificationStep(Feature feature)
+public abstract class BaseModificationStep(Feature feature, Action<UnityLinkContext, MethodBody> process)
 {
     public Feature Feature => feature;
 
-    public abstract void Process(UnityLinkContext context, MethodBody body);
+    public void Process(UnityLinkContext context, MethodBody body) => process(context, body);
 
     protected static MethodDefinition Callee(Instruction instruction) =>
         instruction.OpCode.Code is Code.Call or Code.Callvirt ? ((MethodReference)instruction.Operand).Resolve() : null;
+
+    // A call to an accessor whose body is only the field access becomes that access, when the caller may reach the field.
+    protected static void InlineAccessors(MethodBody body, OpCode access, params Code[] accessor)
+    {
+        foreach (var call in body.Instructions)
+        {
+            if (Callee(call) is not { IsStatic: false, HasBody: true } callee || callee.IsVirtual && !callee.IsFinal || callee.DeclaringType.HasGenericParameters
+                || !callee.Body.Instructions.Select(i => i.OpCode.Code).SequenceEqual(accessor))
+                continue;
+            var field = (FieldReference)callee.Body.Instructions[^2].Operand;
+            var definition = field.Resolve();
+            var reachable = definition.IsPublic || definition.DeclaringType == body.Method.DeclaringType || definition.IsAssembly && definition.Module == body.Method.Module;
+            if (!reachable && !LinkerOptions.AllowVisibilityChanges)
+                continue;
+            definition.IsPublic |= !reachable;
+            call.Set(access, body.Method.Module.ImportReference(field));
+        }
+    }
 
     protected static void Replace(MethodBody body, Func<Instruction, bool> match, OpCode opCode, object operand = null)
     {

@@ -1,7 +1,3 @@
-using Mono.Cecil;
-using Mono.Cecil.Cil;
-using Mono.Linker;
-
 namespace Unity.Linker.Steps;
 
 public class UnityCodeRewriterStep : UnityStep

@@ -1,7 +1,4 @@
 using System.Text.RegularExpressions;
-using Mono.Cecil;
-using Mono.Cecil.Cil;
-using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
@@ -152,15 +149,13 @@ public class UnityMarkStep : UnityStep
             Mark(field, type);
         if (!Context.KeepMembersForDebugger && !Context.EnableDebugger)
             return;
-        foreach (var attribute in type.CustomAttributes.Where(a => a.HasConstructorArguments))
+        foreach (var argument in type.CustomAttributes.Where(a => a.AttributeType.Name is "DebuggerDisplayAttribute" or "DebuggerTypeProxyAttribute").Select(a => a.ConstructorArguments[0].Value))
         {
-            var argument = attribute.ConstructorArguments[0].Value;
-            var proxy = attribute.AttributeType.Name == "DebuggerTypeProxyAttribute" ? (argument as TypeReference)?.Resolve() : null;
-            var names = attribute.AttributeType.Name == "DebuggerDisplayAttribute" && argument is string display ? Regex.Matches(display, @"\{(\w+)").Select(m => m.Groups[1].Value) : Enumerable.Empty<string>();
-            foreach (var member in type.Fields.Concat<IMemberDefinition>(type.Properties).Concat(type.Methods).Where(m => names.Contains(m.Name)))
-                Mark(member, attribute.AttributeType);
-            foreach (var member in proxy?.Methods.Concat<IMetadataTokenProvider>(proxy.Fields).Prepend(proxy) ?? Enumerable.Empty<IMetadataTokenProvider>())
-                Mark(member, attribute.AttributeType);
+            var names = Regex.Matches(argument as string ?? "", @"\{(\w+)").Select(m => m.Groups[1].Value);
+            var proxy = (argument as TypeReference)?.Resolve();
+            foreach (var member in type.Fields.Concat<IMemberDefinition>(type.Properties).Concat(type.Methods).Where(m => names.Contains(m.Name))
+                .Concat(proxy?.Methods.Concat<IMemberDefinition>(proxy.Fields).Append(proxy) ?? []))
+                Mark(member, type);
         }
     }
 
@@ -198,13 +193,15 @@ public class UnityMarkStep : UnityStep
     {
         foreach (var load in method.Body.Instructions.Where(i => i.OpCode.Code == Code.Ldstr && i.Next?.Operand is MethodReference { DeclaringType.FullName: "System.Type" }))
         {
-            var name = (string)load.Operand;
-            var call = ((MethodReference)load.Next.Operand).Name;
-            var parts = name.Split(',', 2);
-            var module = parts.Length > 1 ? Context.TryResolve(parts[1].Trim())?.MainModule : method.Module;
-            var type = call == "GetType" ? null : (load.Previous?.Previous?.Operand as TypeReference)?.Resolve();
-            IMemberDefinition found = call == "GetType" ? module?.GetType(parts[0].Trim().Replace('+', '/')) ?? Context.CoreLibrary.MainModule.GetType(parts[0].Trim())
-                : call is "GetMethod" or "GetField" or "GetProperty" ? type?.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).FirstOrDefault(m => m.Name == name) : null;
+            var name = ((string)load.Operand).Split(',', 2);
+            var type = (load.Previous?.Previous?.Operand as TypeReference)?.Resolve();
+            var found = ((MethodReference)load.Next.Operand).Name switch
+            {
+                "GetType" => (name.Length > 1 ? Context.TryResolve(name[1].Trim()) : method.Module.Assembly)?.MainModule.GetType(name[0].Replace('+', '/'))
+                    ?? Context.CoreLibrary.MainModule.GetType(name[0]),
+                "GetMethod" or "GetField" or "GetProperty" => type?.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).FirstOrDefault(m => m.Name == name[0]),
+                _ => null
+            };
             if (found == null)
                 continue;
             Mark(found, "reflection");

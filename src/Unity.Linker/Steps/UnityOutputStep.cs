@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Mono.Cecil;
-using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 

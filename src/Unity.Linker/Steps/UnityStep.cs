@@ -1,5 +1,3 @@
-using Mono.Linker;
-
 namespace Unity.Linker.Steps;
 
 public abstract class UnityStep : BaseStep

@@ -1,6 +1,4 @@
-using Mono.Cecil;
 using Mono.Collections.Generic;
-using Mono.Linker;
 
 namespace Unity.Linker.Steps;
 
@@ -11,10 +9,10 @@ public class UnitySweepStep : UnityStep
         if (Context.NoSweepMode)
             return;
         var linked = Context.GetAssemblies().Where(Context.IsLinked).ToList();
-        var kept = linked.Where(a => a.MainModule.Types.Any(t => t.Name != "<Module>" && Context.Annotations.IsMarked(t))).Select(a => a.Name.Name).ToHashSet();
+        var kept = linked.Where(a => a.MainModule.Types.Skip(1).Any(Context.Annotations.IsMarked)).Select(a => a.Name.Name).ToHashSet();
         var modules = new Stack<string>(kept);
         while (Context.EngineModuleDependencies != null && modules.TryPop(out var module))
-            foreach (var dependency in Context.EngineModuleDependencies.GetValueOrDefault(module, new string[0]).Where(kept.Add))
+            foreach (var dependency in Context.EngineModuleDependencies.GetValueOrDefault(module, []).Where(kept.Add))
                 modules.Push(dependency);
         foreach (var assembly in linked)
         {
@@ -22,7 +20,7 @@ public class UnitySweepStep : UnityStep
             var facade = assembly.MainModule.Types.Count == 1 && assembly.MainModule.HasExportedTypes;
             if (facade ? Context.KeepTypeForwarderOnlyAssemblies : kept.Contains(assembly.Name.Name) || Context.DoNotDeleteAssemblies)
             {
-                SweepTypes(assembly.MainModule.Types, removed);
+                Sweep(assembly.MainModule.Types, removed);
                 SweepAttributes(assembly);
                 SweepAttributes(assembly.MainModule);
                 continue;
@@ -43,26 +41,17 @@ public class UnitySweepStep : UnityStep
         }
     }
 
-    void SweepTypes(Collection<TypeDefinition> types, List<string> removed)
+    void Sweep<T>(Collection<T> members, List<string> removed) where T : IMemberDefinition
     {
-        foreach (var type in types.ToList())
+        foreach (var member in members.Where(m => m.Name != "<Module>" && !Context.Annotations.IsMarked(m)).ToList())
         {
-            if (type.Name != "<Module>" && !Context.Annotations.IsMarked(type))
-            {
-                removed.Add(type.FullName);
-                types.Remove(type);
-                continue;
-            }
-            foreach (var member in type.Methods.Where(m => !Context.Annotations.IsMarked(m)).ToList())
-            {
-                removed.Add(member.FullName);
-                type.Methods.Remove(member);
-            }
-            foreach (var member in type.Fields.Where(f => !Context.Annotations.IsMarked(f)).ToList())
-            {
-                removed.Add(member.FullName);
-                type.Fields.Remove(member);
-            }
+            removed.Add(member.FullName);
+            members.Remove(member);
+        }
+        foreach (var type in members.OfType<TypeDefinition>())
+        {
+            Sweep(type.Methods, removed);
+            Sweep(type.Fields, removed);
             foreach (var implementation in type.Interfaces.Where(i => i.InterfaceType.Resolve() is { } d && !Context.Annotations.IsMarked(d)).ToList())
                 type.Interfaces.Remove(implementation);
             var generics = type.GenericParameters.Concat(type.Methods.SelectMany(m => m.GenericParameters)).ToList();
@@ -70,7 +59,7 @@ public class UnitySweepStep : UnityStep
                 .Concat(type.Fields).Concat(type.Properties).Concat(type.Events).Concat(type.Interfaces).Concat(generics).Concat(generics.SelectMany(g => g.Constraints)).Append(type);
             foreach (var provider in providers)
                 SweepAttributes(provider);
-            SweepTypes(type.NestedTypes, removed);
+            Sweep(type.NestedTypes, removed);
         }
     }
 

@@ -1,4 +1,3 @@
-using Mono.Cecil;
 using Unity.Cecil.Awesome.Comparers;
 
 namespace Unity.Linker.Steps;

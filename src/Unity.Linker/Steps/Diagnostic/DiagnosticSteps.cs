@@ -1,6 +1,3 @@
-using Mono.Cecil;
-using NiceIO;
-
 namespace Unity.Linker.Steps.Diagnostic;
 
 public class CaptureInputSnapshot : UnityStep

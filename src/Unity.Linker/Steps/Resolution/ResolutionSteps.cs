@@ -1,9 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using Mono.Cecil;
-using Mono.Linker;
 using Mono.Linker.Steps;
-using NiceIO;
 
 namespace Unity.Linker.Steps.Resolution;
 

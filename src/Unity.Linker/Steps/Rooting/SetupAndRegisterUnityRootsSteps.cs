@@ -1,6 +1,3 @@
-using Mono.Linker;
-using NiceIO;
-
 namespace Unity.Linker.Steps.Rooting;
 
 public class SetupAndRegisterUnityRootsSteps : UnityStep
