@@ -69,10 +69,6 @@ public static class OptionsParser
             else
                 list.Add(Parse(element, previous = part, null, customParser));
         }
-        if (!type.IsArray)
-            return list;
-        var array = Array.CreateInstance(element, list.Count);
-        list.CopyTo(array, 0);
-        return array;
+        return type.IsArray ? ((dynamic)list).ToArray() : list;
     }
 }

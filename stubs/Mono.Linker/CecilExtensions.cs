@@ -36,28 +36,18 @@ public static class CecilExtensions
     public static IEnumerable<Instruction> Targets(this Instruction instruction) =>
         instruction.Operand as Instruction[] ?? (instruction.Operand is Instruction target ? new[] { target } : Array.Empty<Instruction>());
 
-    public static void ReplaceWithThrow(this MethodDefinition method, string exceptionName)
-    {
-        var module = method.Module;
-        var type = new TypeReference("System", exceptionName, module, module.TypeSystem.CoreLibrary);
-        var il = NewBody(method);
-        il.Emit(OpCodes.Newobj, new MethodReference(".ctor", module.TypeSystem.Void, type) { HasThis = true });
-        il.Emit(OpCodes.Throw);
-    }
+    public static void ReplaceWithThrow(this MethodDefinition method, string exceptionName) => Replace(method, body => [Instruction.Create(OpCodes.Newobj, new MethodReference(
+        ".ctor", method.Module.TypeSystem.Void, new TypeReference("System", exceptionName, method.Module, method.Module.TypeSystem.CoreLibrary)) { HasThis = true }), Instruction.Create(OpCodes.Throw)]);
 
-    public static void ReplaceWithReturn(this MethodDefinition method, string value = null)
-    {
-        var il = NewBody(method);
-        foreach (var instruction in LoadValue(method.Body, method.ReturnType, value))
-            il.Append(instruction);
-        il.Emit(OpCodes.Ret);
-    }
+    public static void ReplaceWithReturn(this MethodDefinition method, string value = null) =>
+        Replace(method, body => LoadValue(body, method.ReturnType, value).Append(Instruction.Create(OpCodes.Ret)));
 
-    static ILProcessor NewBody(MethodDefinition method)
+    static void Replace(MethodDefinition method, Func<MethodBody, IEnumerable<Instruction>> code)
     {
         method.Body = new MethodBody(method);
         method.ImplAttributes = MethodImplAttributes.IL | MethodImplAttributes.Managed;
-        return method.Body.GetILProcessor();
+        foreach (var instruction in code(method.Body).ToList())
+            method.Body.Instructions.Add(instruction);
     }
 
     public static IEnumerable<Instruction> LoadValue(MethodBody body, TypeReference type, string value)

@@ -72,16 +72,13 @@ public class LinkContext : IDisposable
     public void MarkType(TypeDefinition type, object reason, TypePreserve preserve = TypePreserve.All, Func<IMemberDefinition, bool> filter = null)
     {
         Mark(type, reason);
-        var members = preserve is TypePreserve.All or TypePreserve.Fields ? type.Fields.Cast<IMemberDefinition>() : Enumerable.Empty<IMemberDefinition>();
-        if (preserve is TypePreserve.All or TypePreserve.Methods)
-            members = members.Concat(type.Methods);
-        if (preserve == TypePreserve.All)
-            members = members.Concat(type.Properties).Concat(type.Events);
-        foreach (var member in members.Where(m => filter == null || filter(m)))
+        var all = preserve == TypePreserve.All;
+        var members = (all || preserve == TypePreserve.Fields ? type.Fields : []).Concat<IMemberDefinition>(all || preserve == TypePreserve.Methods ? type.Methods : [])
+            .Concat(all ? type.Properties.Concat<IMemberDefinition>(type.Events) : []);
+        foreach (var member in members.Where(m => filter?.Invoke(m) != false))
             Mark(member, type);
-        if (preserve == TypePreserve.All)
-            foreach (var nested in type.NestedTypes.Where(t => filter == null || filter(t)))
-                MarkType(nested, type, preserve, filter);
+        foreach (var nested in all ? type.NestedTypes.Where(t => filter?.Invoke(t) != false) : [])
+            MarkType(nested, type, preserve, filter);
     }
 
     public void LogMessage(MessageImportance importance, string format, params object[] args)

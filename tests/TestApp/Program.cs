@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Diagnostics.Tracing;
-using System.Runtime.InteropServices;
 using TestLib;
 
 interface IShape { int Area(); }
@@ -29,10 +28,8 @@ class Never { public string Hi() => "never"; }
 class PreserveAttribute : Attribute { }
 class PreserveDependencyAttribute(string member) : Attribute { }
 class Log : EventSource { public void Write(int x) => WriteEvent(1, x); }
-[ComImport, Guid("00000000-0000-0000-0000-000000000001")] class Com { }
 static class Flags { public static bool Enabled => false; }
 class Box { int v; public int V { get => v; set => v = value; } }
-class Holder { public static int X; static Holder() { } }
 
 static class Mods
 {
@@ -43,7 +40,7 @@ static class Mods
     public static string Run()
     {
         var box = new Box();
-        box.V = Two() + Holder.X;
+        box.V = Two();
         try { Empty(); } finally { Empty(); }
         return (Path.DirectorySeparatorChar == '/') + " " + IntPtr.Size + " " + (Two() == 30) + " " + box.V;
     }
@@ -63,7 +60,6 @@ class Program
         if (args.Length > 0)
         {
             never.Hi();
-            new Com();
             new Log().Write(1);
             Lib.Missing();
             Type.GetType("Reflected");

@@ -171,16 +171,16 @@ public class LinkerTests : ILogger
     public void The_engine_keeps_what_native_code_and_scenes_need()
     {
         var dir = Temp();
-        var engine = Compile(dir + "UnityEngine.dll", "namespace UnityEngine { public class Object { } class RequiredByNativeCodeAttribute : System.Attribute { } "
-            + "public class Native { [RequiredByNativeCode] public void Call() { } public void Unused() { } } }");
+        Compile(dir + "Game.dll", "public class Behaviour : UnityEngine.Object { } class Plain { }", Compile(dir + "UnityEngine.dll", "namespace UnityEngine { public class Object { } "
+            + "class RequiredByNativeCodeAttribute : System.Attribute { } class Native { [RequiredByNativeCode] void Call() { } void Unused() { } } }"));
         foreach (var module in new[] { "Core", "Physics", "Audio" })
-            Compile($"{dir}UnityEngine.{module}Module.dll", $"public class {module} {{ }}");
-        Compile(dir + "Game.dll", "public class Behaviour : UnityEngine.Object { } public class Plain { }", engine);
+            Compile($"{dir}UnityEngine.{module}Module.dll", $"class {module} {{ }}");
         var output = Link($"-d {dir} --include-unity-engine --enable-engine-module-stripping --unity-root-strategy=LessConservative --engine-modules-asset-file="
             + Write("{'UnityEngine.PhysicsModule': ['UnityEngine.CoreModule']}", "m.json") + " --editor-data-file=" + Write("{'typesInScenes': ['Physics']}", "e.json"),
             $"--include-unity-root-assembly {dir}Game.dll");
-        Assert.Matches("Native::Call[^$]*Behaviour", Dump(output, "UnityEngine") + Dump(output, "Game"));
-        Assert.DoesNotMatch("Unused|Plain", Dump(output, "UnityEngine") + Dump(output, "Game"));
+        var dump = Dump(output, "UnityEngine") + Dump(output, "Game");
+        Assert.Matches("Native::Call[^$]*Behaviour", dump);
+        Assert.DoesNotMatch("Unused|Plain", dump);
         Assert.Equal("{\"modules\":[\"UnityEngine.CoreModule\",\"UnityEngine.PhysicsModule\"]}", File.ReadAllText(output + "UnityLinkerToEditorData.json"));
     }
 

@@ -10,7 +10,7 @@ public class UnityResolveFromXmlStep(string path) : UnityStep
 
     public static void ProcessXml(LinkContext context, XDocument document)
     {
-        IEnumerable<XElement> Included(XElement e, string name) => e.Elements(name).Where(x => !context.ExcludedFeatures.Contains((string)x.Attribute("feature")));
+        IEnumerable<XElement> Included(XElement e, string name = null) => e.Elements().Where(x => (name == null || x.Name == name) && !context.ExcludedFeatures.Contains((string)x.Attribute("feature")));
         foreach (var assemblyNode in Included(document.Root, "assembly"))
         {
             var types = context.Resolve((string)assemblyNode.Attribute("fullname"))?.MainModule.GetTypes().ToList() ?? new();
@@ -21,23 +21,14 @@ public class UnityResolveFromXmlStep(string path) : UnityStep
             foreach (var typeNode in Included(assemblyNode, "type"))
             {
                 var pattern = new Regex("^" + Regex.Escape((string)typeNode.Attribute("fullname")).Replace("\\*", ".*") + "$");
-                var members = typeNode.Elements().Where(x => !context.ExcludedFeatures.Contains((string)x.Attribute("feature"))).ToList();
+                var members = Included(typeNode).ToList();
                 foreach (var type in types.Where(t => pattern.IsMatch(t.FullName)))
                 {
                     context.MarkType(type, "link.xml", Enum.Parse<TypePreserve>((string)typeNode.Attribute("preserve") ?? (members.Count == 0 ? "all" : "nothing"), true));
                     foreach (var node in members)
-                    {
-                        var candidates = node.Name.LocalName switch
-                        {
-                            "method" => type.Methods,
-                            "field" => type.Fields,
-                            "property" => type.Properties,
-                            "event" => type.Events,
-                            _ => Enumerable.Empty<IMemberDefinition>()
-                        };
-                        foreach (var member in candidates.Where(m => m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature")))
+                        foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Where(m => m.GetType().Name.StartsWith(node.Name.LocalName,
+                            StringComparison.OrdinalIgnoreCase) && (m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature"))))
                             context.Mark(member, type);
-                    }
                 }
             }
         }
