@@ -1,15 +1,11 @@
 // Stand-in for NiceIO, Unity's path library.
 namespace NiceIO;
 
-public class NPath
+public class NPath(string _path)
 {
-    readonly string _path;
-
-    public NPath(string path) => _path = path;
-
-    public static explicit operator string(NPath path) => path?._path;
+    public static explicit operator string(NPath path) => path?.ToString();
     public override string ToString() => _path;
-    public override bool Equals(object obj) => obj is NPath other && other._path == _path;
+    public override bool Equals(object obj) => obj is NPath other && other.ToString() == _path;
     public override int GetHashCode() => _path.GetHashCode();
 
     public NPath MakeAbsolute() => new NPath(Path.GetFullPath(_path));
@@ -27,7 +23,7 @@ public class NPath
             return dest;
         }
         dest.EnsureParentDirectoryExists();
-        File.Copy(_path, dest._path, true);
+        File.Copy(_path, dest.ToString(), true);
         return dest;
     }
 
@@ -41,7 +37,7 @@ public class NPath
 
     public NPath EnsureParentDirectoryExists()
     {
-        Directory.CreateDirectory(Parent._path);
+        Directory.CreateDirectory(Parent.ToString());
         return this;
     }
 }

@@ -12,7 +12,7 @@ public static class MiniProfiler
 
     public static IDisposable Capture(string path, string name)
     {
-        _events = new List<object>();
+        _events = [];
         return Section(name, () =>
         {
             if (path != null)

@@ -39,7 +39,7 @@ public static class OptionsParser
     public static string[] Prepare(string[] args, Assembly assembly, bool includeHidden, Func<Type, string, object> customParser)
     {
         var options = Options(assembly).ToList();
-        var left = new List<string>();
+        List<string> left = [];
         for (int i = 0; i < args.Length; i++)
         {
             var parts = args[i].Split('=', 2);

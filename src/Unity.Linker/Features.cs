@@ -8,15 +8,15 @@ public enum Feature
 
 public class Features
 {
-    List<Feature> _all, _core, _user, _unity;
+    List<Feature>[] _enabled;
 
-    public void PopulateFromOptions() => (_all, _core, _user, _unity) = (LinkerOptions.EnableFeature ?? new(),
-        LinkerOptions.EnableFeatureForCore ?? new(), LinkerOptions.EnableFeatureForUser ?? new(), LinkerOptions.EnableFeatureForUnity ?? new());
+    public void PopulateFromOptions() => _enabled = [LinkerOptions.EnableFeature ?? [], LinkerOptions.EnableFeatureForCore ?? [],
+        LinkerOptions.EnableFeatureForUnity ?? [], LinkerOptions.EnableFeatureForUser ?? []];
 
-    public bool AnyEnabled => _all.Count + _core.Count + _user.Count + _unity.Count > 0;
+    public bool AnyEnabled => _enabled.Any(f => f.Count > 0);
 
-    public bool IsEnabledForAny(Feature feature) => new[] { _all, _core, _user, _unity }.Any(s => s.Contains(feature));
+    public bool IsEnabledForAny(Feature feature) => _enabled.Any(f => f.Contains(feature));
 
-    public bool IsEnabled(Feature feature, AssemblyDefinition assembly) => _all.Contains(feature)
-        || (LinkContext.IsCore(assembly.Name.Name) ? _core : assembly.Name.Name.StartsWith("UnityEngine") ? _unity : _user).Contains(feature);
+    public bool IsEnabled(Feature feature, AssemblyDefinition assembly) => _enabled[0].Contains(feature)
+        || _enabled[LinkContext.IsCore(assembly.Name.Name) ? 1 : assembly.Name.Name.StartsWith("UnityEngine") ? 2 : 3].Contains(feature);
 }

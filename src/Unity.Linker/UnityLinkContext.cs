@@ -1,6 +1,7 @@
 using Unity.IL2CPP.Common;
 using Unity.IL2CPP.Common.Profiles;
 using Unity.Linker.EngineStripping;
+using Mono.Linker.Steps;
 using Unity.Linker.Steps;
 using Unity.MiniProfiling;
 
@@ -15,7 +16,7 @@ public enum UnityRootResolutionStrategy { UltraConservative, LessConservative }
 
 public class UnityLinkContext(Pipeline pipeline, IEqualityComparer<TypeReference> typeComparer, IEqualityComparer<MethodReference> methodComparer) : LinkContext(pipeline)
 {
-    public NPath[] DescriptorDirectories = Array.Empty<NPath>();
+    public NPath[] DescriptorDirectories = [];
     public NPath DiagnosticsOutputDirectory => OutputDirectory.ToNPath().Combine("UnityLinker_Diagnostics");
     public NPath SnapshotRunOutputDirectory, ProfilerOutputPath, DependenciesFile, EngineModulesAssetFile, EditorDataFile;
     public readonly Features Features = new();
@@ -40,9 +41,9 @@ public class UnityLinkContext(Pipeline pipeline, IEqualityComparer<TypeReference
 
 public class UnityPipeline : Pipeline
 {
-    public void AddRootMarkingStepBeforeLoadReferences(IStep step) => AddStepBefore(typeof(Mono.Linker.Steps.LoadReferencesStep), step);
-    public void AddResolutionStep(IStep step) => AddStepBefore(typeof(Mono.Linker.Steps.LoadReferencesStep), step);
-    public void AddRootMarkingStepAfterLoadReferences(IStep step) => AddStepAfter(typeof(Mono.Linker.Steps.LoadReferencesStep), step);
+    public void AddRootMarkingStepBeforeLoadReferences(IStep step) => AddStepBefore(typeof(LoadReferencesStep), step);
+    public void AddResolutionStep(IStep step) => AddStepBefore(typeof(LoadReferencesStep), step);
+    public void AddRootMarkingStepAfterLoadReferences(IStep step) => AddStepAfter(typeof(LoadReferencesStep), step);
     public void AddStepBeforeMarking(IStep step) => AddStepBefore(typeof(UnityMarkStep), step);
     public void AddStepBeforeOutput(IStep step) => AddStepBefore(typeof(UnityOutputStep), step);
 
@@ -72,6 +73,5 @@ public static class Pauser
 public static class DescriptorDirectoryUtils
 {
     public static IEnumerable<NPath> DirectoriesFor(RuntimeProfile profile, DotnetRuntime runtime, RuleSet ruleSet) => profile.SearchDirectories
-        .SelectMany(d => new[] { d.Combine("descriptors"), d.Combine("descriptors", runtime.ToString().ToLower()), d.Combine("descriptors", ruleSet.ToString().ToLower()) })
-        .Where(d => d.Exists());
+        .SelectMany(d => new[] { "", runtime + "", ruleSet + "" }.Select(s => d.Combine("descriptors", s.ToLower()))).Where(d => d.Exists());
 }

@@ -34,7 +34,7 @@ public static class CecilExtensions
     }
 
     public static IEnumerable<Instruction> Targets(this Instruction instruction) =>
-        instruction.Operand as Instruction[] ?? (instruction.Operand is Instruction target ? new[] { target } : Array.Empty<Instruction>());
+        instruction.Operand as Instruction[] ?? (instruction.Operand is Instruction target ? [target] : []);
 
     public static void ReplaceWithThrow(this MethodDefinition method, string exceptionName) => Replace(method, body => [Instruction.Create(OpCodes.Newobj, new MethodReference(
         ".ctor", method.Module.TypeSystem.Void, new TypeReference("System", exceptionName, method.Module, method.Module.TypeSystem.CoreLibrary)) { HasThis = true }), Instruction.Create(OpCodes.Throw)]);

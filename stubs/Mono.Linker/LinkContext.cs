@@ -20,7 +20,7 @@ public class LinkContext : IDisposable
     public readonly AssemblyResolver Resolver;
     public bool LinkSymbols, DeterministicOutput, KeepMembersForDebugger, KeepTypeForwarderOnlyAssemblies, AddReflectionAnnotations,
         KeepDependencyAttributes, StripResources, KeepUsedAttributeTypesOnly, EnableReducedTracing, LogMessages;
-    public string[] ExcludedFeatures = Array.Empty<string>();
+    public string[] ExcludedFeatures = [];
     public ILogger Logger = new ConsoleLogger();
     public readonly Tracer Tracer;
     public readonly OptimizationsSettings Optimizations = new();

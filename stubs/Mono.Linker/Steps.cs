@@ -53,7 +53,7 @@ public class LoadI18nAssemblies(I18nAssemblies assemblies) : BaseStep
     {
         var names = Enum.GetValues<I18nAssemblies>().Where(a => a is not (I18nAssemblies.None or I18nAssemblies.All) && assemblies.HasFlag(a)).Select(a => "I18N." + a);
         foreach (var name in assemblies == I18nAssemblies.None ? names : names.Prepend("I18N"))
-            foreach (var type in Context.TryResolve(name)?.MainModule.Types ?? Enumerable.Empty<TypeDefinition>())
+            foreach (var type in Context.TryResolve(name)?.MainModule.Types ?? [])
                 Context.MarkType(type, "i18n");
     }
 }
@@ -81,7 +81,7 @@ public class PreserveDependencyLookupStep : BaseStep
             if (target == null)
                 continue;
             if (!Context.Annotations.PreservedDependencies.TryGetValue(method, out var members))
-                Context.Annotations.PreservedDependencies[method] = members = new List<IMemberDefinition>();
+                Context.Annotations.PreservedDependencies[method] = members = [];
             members.AddRange(target.Methods.Concat<IMemberDefinition>(target.Fields).Where(m => m.Name == args[0].Split('(')[0]).Append(target));
         }
     }

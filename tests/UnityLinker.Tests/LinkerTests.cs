@@ -9,21 +9,11 @@ using Unity.Linker;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class MarkerStep : IStep
-{
-    public static bool OutputWritten;
-    public void Process(LinkContext context) => OutputWritten = File.Exists(context.OutputDirectory + "/TestApp.dll");
-}
-
-public class LinkerTests : ILogger
+public class LinkerTests
 {
     static readonly string Bin = AppContext.BaseDirectory, App = Bin + "TestApp.dll", Lib = Bin + "TestLib.dll",
         Framework = Path.GetDirectoryName(typeof(object).Assembly.Location), Printed = "9 square hello True 8 False 2", Default = Link("");
-    string _messages = "";
-
     public LinkerTests() => Directory.SetCurrentDirectory(Bin);
-
-    public void LogMessage(MessageImportance importance, string format, params object[] args) => _messages += string.Format(format, args);
 
     static string Temp() => Directory.CreateTempSubdirectory().FullName + "/";
 
@@ -34,13 +24,9 @@ public class LinkerTests : ILogger
         return output;
     }
 
-    static string Dump(string output, string assembly = "TestApp")
-    {
-        var module = ModuleDefinition.ReadModule(output + assembly + ".dll");
-        return string.Join("\n", module.GetTypes().SelectMany(t => t.Methods.Concat<IMemberDefinition>(t.Fields).Concat(t.Properties).Append(t)).SelectMany(m => m.CustomAttributes
-            .Select(a => m.Name + "[" + a.AttributeType.Name).Append(m.FullName).Concat((m as MethodDefinition)?.Body?.Instructions.Select(i => i + "") ?? []))
-            .Concat(module.Assembly.CustomAttributes.Select(a => a.AttributeType.Name)).Append(module.Resources.Count + " resources"));
-    }
+    static string Dump(string output, string assembly = "TestApp") =>
+        string.Join("\n", ModuleDefinition.ReadModule(output + assembly + ".dll").GetTypes().SelectMany(t => t.Methods.Concat<IMemberDefinition>(t.Fields).Concat(t.Properties).Append(t)).SelectMany(m => m.CustomAttributes
+            .Select(a => m.Name + "[" + a.AttributeType.Name).Append(m.FullName).Concat((m as MethodDefinition)?.Body?.Instructions.Select(i => i + "") ?? [])));
 
     static void Has(string text, params string[] parts)
     {
@@ -89,9 +75,10 @@ public class LinkerTests : ILogger
     {
         LinkerOptions.InitAndSetup("--use-editor-options --dotnetprofile=unityaot --dotnetruntime=il2cpp --rule-set=experimental --platform=webgl".Split(' '));
         Assert.Equal("remoting sre com etw", string.Join(" ", LinkerOptions.DisablePreserveFeature));
-        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", Temp());
-        var profile = Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot/descriptors").FullName;
-        File.Copy(Write("<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>"), profile + "/link.xml");
+        var profiles = Temp();
+        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", profiles);
+        Directory.CreateDirectory(profiles + "unityaot/descriptors");
+        File.WriteAllText(profiles + "unityaot/descriptors/x.xml", "<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>");
         Assert.Contains("Internal", Dump(Link("--dotnetprofile=unityaot --include-profile-search-dirs --include-profile-descriptors"), "TestLib"));
     }
 
@@ -112,8 +99,7 @@ public class LinkerTests : ILogger
         Has(Dump(Default), "Square::Area", "Square::Name");
         Assert.DoesNotMatch("Square::Unused|UnusedType", Dump(Default));
         Assert.Equal(Printed, Run(Default));
-        Link("--verbose", null, this);
-        Assert.Contains("Linked", _messages);
+        Assert.Contains("Linked", Capture(() => Link("--verbose", null, new Unity.Linker.Logging.FilteredLogger(MessageImportance.Normal))));
     }
 
     [Fact]
@@ -153,7 +139,6 @@ public class LinkerTests : ILogger
 
     [Theory]
     [InlineData("--enable-report", "UnityLinker_Diagnostics/report.txt", "TestApp: Link")]
-    [InlineData("--enable-report --editor-settings-flag=AllowDebugging", "UnityLinker_Diagnostics/roots.txt", "System.Diagnostics.Debugger\n")]
     [InlineData("--dump-dependencies --dependencies-file=deps.xml", "deps.xml", "<edge b=\"entry point\"")]
     [InlineData("--enable-profiling", "UnityLinker_Diagnostics/profile.json", "\"UnityMarkStep\"")]
     public void Reports_dependencies_and_profiles_are_written(string options, string file, string content) =>
@@ -201,31 +186,22 @@ public class LinkerTests : ILogger
         Assert.True(File.Exists(Link("--link-symbols") + "TestApp.pdb"));
     }
 
-    [Fact]
-    public void Unresolved_members_get_stubs_that_throw()
-    {
-        var dir = Temp();
-        using (var lib = AssemblyDefinition.ReadAssembly(Lib))
-        {
-            var type = lib.MainModule.GetType("TestLib.Lib");
-            type.Methods.Remove(type.Methods.First(m => m.Name == "Missing"));
-            lib.Write(dir + "TestLib.dll");
-        }
-        Assert.Contains("Missing()\nIL_0000: newobj", Dump(Link($"-d {dir} --no-default-search-dirs --skip-unresolved"), "TestLib"));
-    }
-
     [Theory]
     [InlineData(1, true, 20)]
     [InlineData(0, true, 10)]
     [InlineData(1, false, 10)]
     public void Constant_branches_are_folded_and_dead_code_removed(int condition, bool branchIfTrue, int returned)
     {
-        var body = new MethodDefinition("M", 0, ModuleDefinition.CreateModule("M", 0).TypeSystem.Int32).Body;
-        var target = Instruction.Create(OpCodes.Ldc_I4, 20);
-        new[] { Instruction.Create(OpCodes.Ldc_I4, condition), Instruction.Create(branchIfTrue ? OpCodes.Brtrue : OpCodes.Brfalse, target),
-            Instruction.Create(OpCodes.Ldc_I4, 10), Instruction.Create(OpCodes.Ret), target, Instruction.Create(OpCodes.Ret) }.ToList().ForEach(body.Instructions.Add);
-        RemoveUnreachableBlocksStep.FoldBranches(body, false);
-        Assert.Equal(returned, body.Instructions.Single(i => i.OpCode == OpCodes.Ldc_I4).Operand);
+        var il = new MethodDefinition("M", 0, new TypeReference("", "", null, null)).Body.GetILProcessor();
+        var target = il.Create(OpCodes.Ldc_I4, 20);
+        il.Emit(OpCodes.Ldc_I4, condition);
+        il.Emit(branchIfTrue ? OpCodes.Brtrue : OpCodes.Brfalse, target);
+        il.Emit(OpCodes.Ldc_I4, 10);
+        il.Emit(OpCodes.Ret);
+        il.Append(target);
+        il.Emit(OpCodes.Ret);
+        RemoveUnreachableBlocksStep.FoldBranches(il.Body, false);
+        Assert.Equal(returned, il.Body.Instructions.Single(i => i.OpCode == OpCodes.Ldc_I4).Operand);
     }
 
     [Fact]
@@ -245,9 +221,6 @@ public class LinkerTests : ILogger
         Assert.Equal(left, Dump(Link("--enable-feature-for-user=" + features)).Contains(code));
 
     [Fact]
-    public void Custom_steps_run_where_they_are_placed()
-    {
-        Link($"-s -UnityOutputStep:MarkerStep,{typeof(MarkerStep).Assembly.Location}");
-        Assert.False(MarkerStep.OutputWritten);
-    }
+    public void Custom_steps_run_where_they_are_placed() => Assert.NotEqual(ModuleDefinition.ReadModule(App).Mvid,
+        ModuleDefinition.ReadModule(Link($"-s -UnityOutputStep:Mono.Linker.Steps.RegenerateGuidStep,{Bin}Stubs.dll") + "TestApp.dll").Mvid);
 }

@@ -9,7 +9,7 @@ public class SetupAndRegisterUnityEngineSteps : UnityStep
         if (!Context.IncludeUnityEngine)
             return;
         static bool Required(ICustomAttributeProvider p) => p.CustomAttributes.Any(a => a.AttributeType.Name is "RequiredByNativeCodeAttribute" or "UsedByNativeCodeAttribute");
-        foreach (var file in Context.Resolver.GetSearchDirectories().Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "UnityEngine.dll").Concat(Directory.GetFiles(d, "UnityEngine.*Module.dll"))))
+        foreach (var file in SearchFiles("UnityEngine.dll").Concat(SearchFiles("UnityEngine.*Module.dll")))
         foreach (var type in Context.Load(file, Context.EnableEngineModuleStripping ? AssemblyAction.Link : Context.CoreAction).MainModule.GetTypes())
         {
             var methods = type.Methods.Where(Required).SelectMany(m => Context.KeepOverloadsOfRequiredByNative ? type.Methods.Where(o => o.Name == m.Name) : new[] { m });
@@ -45,7 +45,7 @@ public class WindowsRuntimeSupportStep : UnityStep
 {
     protected override void Process()
     {
-        foreach (var file in Context.Resolver.GetSearchDirectories().Where(Directory.Exists).SelectMany(d => Directory.GetFiles(d, "*.winmd")))
+        foreach (var file in SearchFiles("*.winmd"))
             Context.Load(file, AssemblyAction.Skip);
     }
 }

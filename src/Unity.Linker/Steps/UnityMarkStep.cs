@@ -56,7 +56,7 @@ public class UnityMarkStep : UnityStep
     {
         while (reference is TypeSpecification specification)
         {
-            foreach (var argument in (specification as GenericInstanceType)?.GenericArguments ?? Enumerable.Empty<TypeReference>())
+            foreach (var argument in (specification as GenericInstanceType)?.GenericArguments ?? [])
                 MarkReference(argument, reason);
             MarkReference((specification as IModifierType)?.ModifierType, reason);
             reference = specification.ElementType;
@@ -99,7 +99,7 @@ public class UnityMarkStep : UnityStep
             MarkReference(argument.Value as TypeReference, type);
         }
         foreach (var named in attribute.Properties.Concat(attribute.Fields))
-            foreach (var member in type.Resolve()?.Properties.Concat<IMemberDefinition>(type.Resolve().Fields).Where(m => m.Name == named.Name) ?? Enumerable.Empty<IMemberDefinition>())
+            foreach (var member in type.Resolve()?.Properties.Concat<IMemberDefinition>(type.Resolve().Fields).Where(m => m.Name == named.Name) ?? [])
                 Mark(member, type);
     }
 
@@ -121,7 +121,7 @@ public class UnityMarkStep : UnityStep
             Mark(member.DeclaringType, member);
             MarkAttributes(member);
             MarkReference((member as FieldDefinition)?.FieldType, member);
-            var accessors = member is PropertyDefinition p ? new[] { p.GetMethod, p.SetMethod } : member is EventDefinition e ? new[] { e.AddMethod, e.RemoveMethod, e.InvokeMethod } : new MethodDefinition[0];
+            var accessors = member is PropertyDefinition p ? new[] { p.GetMethod, p.SetMethod } : member is EventDefinition e ? new[] { e.AddMethod, e.RemoveMethod, e.InvokeMethod } : [];
             foreach (var accessor in accessors)
                 Mark(accessor, member);
         }

@@ -13,12 +13,12 @@ public class UnityOutputStep : UnityStep
             var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(module.FileName));
             var action = Context.Annotations.GetAction(assembly);
             module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
-            if (action == AssemblyAction.Link)
-                assembly.Write(target, new WriterParameters { WriteSymbols = Context.LinkSymbols && module.HasSymbols, DeterministicMvid = Context.DeterministicOutput });
             if (action == AssemblyAction.Copy)
                 File.Copy(module.FileName, target, true);
-            if (action is AssemblyAction.Link or AssemblyAction.Copy)
-                Context.LogMessage(MessageImportance.Normal, "{0} {1}", action == AssemblyAction.Link ? "Linked" : "Copied", target);
+            if (action != AssemblyAction.Link)
+                continue;
+            assembly.Write(target, new WriterParameters { WriteSymbols = Context.LinkSymbols && module.HasSymbols, DeterministicMvid = Context.DeterministicOutput });
+            Context.LogMessage(MessageImportance.Normal, "Linked {0}", target);
         }
         if (Context.PInvokesListFile != null)
             File.WriteAllText(Context.PInvokesListFile, JsonSerializer.Serialize(Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) is AssemblyAction.Link or AssemblyAction.Copy)

@@ -16,7 +16,7 @@ public class UnitySweepStep : UnityStep
                 modules.Push(dependency);
         foreach (var assembly in linked)
         {
-            var removed = Context.Removed[assembly] = new List<string>();
+            var removed = Context.Removed[assembly] = [];
             var facade = assembly.MainModule.Types.Count == 1 && assembly.MainModule.HasExportedTypes;
             if (facade ? Context.KeepTypeForwarderOnlyAssemblies : kept.Contains(assembly.Name.Name) || Context.DoNotDeleteAssemblies)
             {

@@ -7,7 +7,7 @@ public class CaptureInputSnapshot : UnityStep
     internal static NPath Copy(UnityLinkContext context, string folder)
     {
         var target = context.SnapshotRunOutputDirectory.Combine(folder);
-        foreach (var file in context.GetAssemblies().Select(a => a.MainModule.FileName).Concat(LinkerOptions.IncludeLinkXml?.Select(x => (string)x.MakeAbsolute()) ?? new string[0]))
+        foreach (var file in context.GetAssemblies().Select(a => a.MainModule.FileName).Concat(LinkerOptions.IncludeLinkXml?.Select(x => (string)x.MakeAbsolute()) ?? []))
             file.ToNPath().Copy(target.Combine(Path.GetFileName(file)));
         return target;
     }
@@ -18,7 +18,7 @@ public class BuildTestBundle(string[] arguments) : UnityStep
     protected override void Process()
     {
         var bundle = CaptureInputSnapshot.Copy(Context, "TestBundle");
-        File.WriteAllLines(bundle.Combine("arguments.txt").ToString(), (arguments ?? new string[0]).Select(argument =>
+        File.WriteAllLines(bundle.Combine("arguments.txt").ToString(), (arguments ?? []).Select(argument =>
         {
             var value = argument.Split('=', 2)[^1];
             var moved = File.Exists(value) ? bundle.Combine(Path.GetFileName(value)).ToString() : Directory.Exists(value) ? bundle.ToString() : value;
@@ -44,6 +44,6 @@ public class ProcessSnapshots : UnityStep
             File.WriteAllLines(run.Combine("ildump", side, Path.ChangeExtension(file, ".il")).EnsureParentDirectoryExists().ToString(),
                 module.GetTypes().SelectMany(t => t.Methods).Where(m => m.HasBody).SelectMany(m => m.Body.Instructions.Select(i => "    " + i).Prepend(m.FullName)));
         }
-        Console.WriteLine("peverify is not available on this machine: the IL dumps in {0} were not verified", run.Combine("ildump"));
+        Console.WriteLine("peverify is not available here: {0} is not verified", run.Combine("ildump"));
     }
 }

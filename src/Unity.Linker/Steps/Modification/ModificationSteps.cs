@@ -99,7 +99,7 @@ public class EmptyScopeRemovalStep() : BaseModificationStep(Feature.EmptyScopeRe
 {
     foreach (var handler in body.ExceptionHandlers.Where(h => h.HandlerType == ExceptionHandlerType.Finally).ToList())
     {
-        var block = new List<Instruction>();
+        List<Instruction> block = [];
         for (var i = handler.HandlerStart; i != handler.HandlerEnd; i = i.Next)
             block.Add(i);
         if (block.Any(i => i.OpCode.Code is not (Code.Nop or Code.Endfinally)))

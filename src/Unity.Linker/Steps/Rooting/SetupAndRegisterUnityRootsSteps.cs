@@ -1,21 +1,11 @@
 namespace Unity.Linker.Steps.Rooting;
 
-public class SetupAndRegisterUnityRootsSteps : UnityStep
+public class SetupAndRegisterUnityRootsSteps(NPath[] assemblies) : UnityStep
 {
-    readonly NPath[] _assemblies;
-
-    public SetupAndRegisterUnityRootsSteps(NPath[] assemblies) => _assemblies = assemblies;
-
     protected override void Process()
     {
-        foreach (var path in _assemblies ?? Array.Empty<NPath>())
-        {
-            var module = Context.Load(path.ToString()).MainModule;
-            var types = Context.UnityRootStrategy == UnityRootResolutionStrategy.UltraConservative
-                ? module.Types
-                : module.GetTypes().Where(t => t.DerivesFrom("UnityEngine.Object"));
-            foreach (var type in types)
+        foreach (var module in (assemblies ?? []).Select(a => Context.Load(a.ToString()).MainModule))
+            foreach (var type in Context.UnityRootStrategy == UnityRootResolutionStrategy.UltraConservative ? module.Types : module.GetTypes().Where(t => t.DerivesFrom("UnityEngine.Object")))
                 Context.MarkType(type, "unity root");
-        }
     }
 }

@@ -4,7 +4,7 @@ public class EarlyReportGenerationStep(string[] arguments) : UnityStep
 {
     protected override void Process()
     {
-        WriteReport("arguments.txt", arguments ?? new string[0]);
+        WriteReport("arguments.txt", arguments ?? []);
         WriteReport("inputs.txt", Context.GetAssemblies().Select(a => $"{a.Name.Name} {Context.Annotations.GetAction(a)} {a.MainModule.FileName}"));
     }
 }
@@ -17,5 +17,5 @@ public class BeforeMarkReportGenerationStep : UnityStep
 public class ReportGenerationStep : UnityStep
 {
     protected override void Process() => WriteReport("report.txt", Context.GetAssemblies().SelectMany(a =>
-        Context.Removed.GetValueOrDefault(a, new List<string>()).Select(r => "    removed " + r).Prepend($"{a.Name.Name}: {Context.Annotations.GetAction(a)}")));
+        Context.Removed.GetValueOrDefault(a, []).Select(r => "    removed " + r).Prepend($"{a.Name.Name}: {Context.Annotations.GetAction(a)}")));
 }
