@@ -5,7 +5,6 @@ using NiceIO;
 
 namespace Unity.Options;
 
-[AttributeUsage(AttributeTargets.Class)]
 public class ProgramOptionsAttribute : Attribute { }
 
 public class HelpDetailsAttribute(string details) : Attribute { public readonly string Details = details; }

@@ -29,14 +29,11 @@ public class UnityLinkContext(Pipeline pipeline, IEqualityComparer<TypeReference
     public UnityRootResolutionStrategy UnityRootStrategy;
     public HashSet<EngineStrippingFlags> EngineStrippingFlags;
     public Dictionary<string, string[]> EngineModuleDependencies;
-    public readonly HashSet<MemberReference> UnresolvedReferences = new();
-    public readonly Dictionary<AssemblyDefinition, List<string>> Removed = new();
+    public readonly HashSet<MemberReference> UnresolvedReferences = [];
+    public readonly Dictionary<AssemblyDefinition, List<string>> Removed = [];
 
-    public void SetupSnapshotOutput(string snapshotOut)
-    {
-        var root = snapshotOut ?? Path.Combine(Path.GetTempPath(), "UnityLinker", "Snapshots");
-        SnapshotRunOutputDirectory = root.ToNPath().MakeAbsolute().Combine(DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
-    }
+    public void SetupSnapshotOutput(string snapshotOut) => SnapshotRunOutputDirectory =
+        (snapshotOut ?? Path.Combine(Path.GetTempPath(), "UnityLinker", "Snapshots")).ToNPath().MakeAbsolute().Combine(DateTime.Now.ToString("yyyyMMdd-HHmmss-fff"));
 }
 
 public class UnityPipeline : Pipeline

@@ -25,17 +25,17 @@ public class LinkContext : IDisposable
     public readonly Tracer Tracer;
     public readonly OptimizationsSettings Optimizations = new();
     public readonly AnnotationStore Annotations = new();
-    public readonly List<string> SubstitutionFiles = new();
+    public readonly List<string> SubstitutionFiles = [];
 
     public void AddSubstitutionFile(string file) => SubstitutionFiles.Add(file);
 
     public IEnumerable<AssemblyDefinition> GetAssemblies() => Resolver.Cache.Values.ToArray();
 
-    public bool IsLinked(AssemblyDefinition assembly) => Annotations.GetAction(assembly) == AssemblyAction.Link;
+    public bool IsLinked(AssemblyDefinition assembly) => Annotations.Actions[assembly] == AssemblyAction.Link;
 
     public AssemblyDefinition CoreLibrary => GetAssemblies().Select(a => a.MainModule.TypeSystem.Object.Resolve()?.Module.Assembly).FirstOrDefault(a => a != null);
 
-    public static bool IsCore(string name) => name is "mscorlib" or "netstandard" or "System" || name.StartsWith("System.") || name.StartsWith("Mono.") || name.StartsWith("Microsoft.");
+    public static bool IsCore(string name) => name.Split('.')[0] is "mscorlib" or "netstandard" or "System" or "Mono" or "Microsoft";
 
     public AssemblyDefinition Resolve(string name) => Resolve(AssemblyNameReference.Parse(name));
 
@@ -60,7 +60,7 @@ public class LinkContext : IDisposable
         var name = assembly.Name.Name;
         Resolver.Cache[name] = assembly;
         if (action != null || !Annotations.Actions.ContainsKey(assembly))
-            Annotations.SetAction(assembly, action ?? (Actions.TryGetValue(name, out var a) ? a : IsCore(name) ? CoreAction : UserAction));
+            Annotations.Actions[assembly] = action ?? (Actions.TryGetValue(name, out var a) ? a : IsCore(name) ? CoreAction : UserAction);
     }
 
     public bool Mark(IMetadataTokenProvider item, object reason)
@@ -96,13 +96,11 @@ public class LinkContext : IDisposable
 
 public class AnnotationStore
 {
-    public readonly Dictionary<AssemblyDefinition, AssemblyAction> Actions = new();
-    readonly HashSet<IMetadataTokenProvider> _marked = new();
-    public readonly Dictionary<MethodDefinition, List<MethodDefinition>> Overrides = new(), BaseMethods = new();
-    public readonly Dictionary<MethodDefinition, List<IMemberDefinition>> PreservedDependencies = new();
+    public readonly Dictionary<AssemblyDefinition, AssemblyAction> Actions = [];
+    readonly HashSet<IMetadataTokenProvider> _marked = [];
+    public readonly Dictionary<MethodDefinition, List<MethodDefinition>> Overrides = [], BaseMethods = [];
+    public readonly Dictionary<MethodDefinition, List<IMemberDefinition>> PreservedDependencies = [];
 
-    public AssemblyAction GetAction(AssemblyDefinition assembly) => Actions[assembly];
-    public void SetAction(AssemblyDefinition assembly, AssemblyAction action) => Actions[assembly] = action;
     public bool Mark(IMetadataTokenProvider item) => _marked.Add(item);
     public bool IsMarked(IMetadataTokenProvider item) => _marked.Contains(item);
     public IEnumerable<IMetadataTokenProvider> Marked => _marked;

@@ -49,6 +49,7 @@ public interface IStep
 public abstract class BaseStep : IStep
 {
     public LinkContext Context { get; private set; }
+    protected AnnotationStore Annotations => Context.Annotations;
 
     public void Process(LinkContext context)
     {
@@ -70,7 +71,7 @@ public abstract class BaseStep : IStep
 
 public class Pipeline
 {
-    public readonly List<IStep> Steps = new();
+    public readonly List<IStep> Steps = [];
 
     public void AppendStep(IStep step) => Steps.Add(step);
     public void AddStepBefore(Type target, IStep step) => Steps.Insert(Steps.FindIndex(s => s.GetType() == target), step);
@@ -88,7 +89,7 @@ public class Pipeline
 
 public class OptimizationsSettings
 {
-    readonly Dictionary<(CodeOptimizations, string), bool> _settings = new();
+    readonly Dictionary<(CodeOptimizations, string), bool> _settings = [];
 
     public void Enable(CodeOptimizations optimization, string assemblyName) => _settings[(optimization, assemblyName)] = true;
     public void Disable(CodeOptimizations optimization, string assemblyName) => _settings[(optimization, assemblyName)] = false;
@@ -99,22 +100,18 @@ public class OptimizationsSettings
 
 public class Tracer(LinkContext context)
 {
-    readonly List<XmlDependencyRecorder> _recorders = new();
-    readonly HashSet<object> _targets = new();
+    readonly List<XmlDependencyRecorder> _recorders = [];
+    readonly HashSet<object> _targets = [];
 
     public void AddRecorder(XmlDependencyRecorder recorder) => _recorders.Add(recorder);
 
     public void AddDependency(object source, object target)
     {
         if (_recorders.Count > 0 && (!context.EnableReducedTracing || _targets.Add(target)))
-            _recorders.ForEach(r => r.Root.Add(new XElement("edge", new XAttribute("b", source?.ToString() ?? ""), new XAttribute("e", target.ToString()))));
+            _recorders.ForEach(r => r.Root.Add(new XElement("edge", new XAttribute("b", source ?? ""), new XAttribute("e", target))));
     }
 
-    public void Finish()
-    {
-        _recorders.ForEach(r => r.Finish());
-        _recorders.Clear();
-    }
+    public void Finish() => _recorders.ForEach(r => r.Finish());
 }
 
 public class XmlDependencyRecorder(LinkContext context, string path)

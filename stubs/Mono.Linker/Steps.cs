@@ -80,8 +80,8 @@ public class PreserveDependencyLookupStep : BaseStep
             var target = args.Length == 1 ? type : (args.Length > 2 ? Context.TryResolve(args[2])?.MainModule : type.Module)?.GetType(args[1]);
             if (target == null)
                 continue;
-            if (!Context.Annotations.PreservedDependencies.TryGetValue(method, out var members))
-                Context.Annotations.PreservedDependencies[method] = members = [];
+            if (!Annotations.PreservedDependencies.TryGetValue(method, out var members))
+                Annotations.PreservedDependencies[method] = members = [];
             members.AddRange(target.Methods.Concat<IMemberDefinition>(target.Fields).Where(m => m.Name == args[0].Split('(')[0]).Append(target));
         }
     }

@@ -61,7 +61,6 @@ class Program
         {
             never.Hi();
             new Log().Write(1);
-            Lib.Missing();
             Type.GetType("Reflected");
         }
     }

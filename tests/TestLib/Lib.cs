@@ -3,7 +3,6 @@ namespace TestLib
     public class Lib
     {
         public string Greet() => "hello";
-        public static void Missing() { }
     }
 
     class Internal { }

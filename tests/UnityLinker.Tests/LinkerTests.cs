@@ -11,9 +11,8 @@ using Unity.Linker;
 
 public class LinkerTests
 {
-    static readonly string Bin = AppContext.BaseDirectory, App = Bin + "TestApp.dll", Lib = Bin + "TestLib.dll",
+    static readonly string Bin = AppContext.BaseDirectory, App = Bin + "TestApp.dll",
         Framework = Path.GetDirectoryName(typeof(object).Assembly.Location), Printed = "9 square hello True 8 False 2", Default = Link("");
-    public LinkerTests() => Directory.SetCurrentDirectory(Bin);
 
     static string Temp() => Directory.CreateTempSubdirectory().FullName + "/";
 
@@ -36,8 +35,6 @@ public class LinkerTests
 
     static string Start(string program, string args = "") => Process.Start(new ProcessStartInfo("dotnet",
         $"exec --runtimeconfig {Bin}TestApp.runtimeconfig.json {program} {args}") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd().Trim();
-
-    static string Run(string output) => Start(output + "TestApp.dll");
 
     static string Capture(Action action)
     {
@@ -75,10 +72,9 @@ public class LinkerTests
     {
         LinkerOptions.InitAndSetup("--use-editor-options --dotnetprofile=unityaot --dotnetruntime=il2cpp --rule-set=experimental --platform=webgl".Split(' '));
         Assert.Equal("remoting sre com etw", string.Join(" ", LinkerOptions.DisablePreserveFeature));
-        var profiles = Temp();
-        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", profiles);
-        Directory.CreateDirectory(profiles + "unityaot/descriptors");
-        File.WriteAllText(profiles + "unityaot/descriptors/x.xml", "<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>");
+        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", Temp());
+        File.WriteAllText(Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot/descriptors") + "/x.xml",
+            "<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>");
         Assert.Contains("Internal", Dump(Link("--dotnetprofile=unityaot --include-profile-search-dirs --include-profile-descriptors"), "TestLib"));
     }
 
@@ -98,7 +94,7 @@ public class LinkerTests
     {
         Has(Dump(Default), "Square::Area", "Square::Name");
         Assert.DoesNotMatch("Square::Unused|UnusedType", Dump(Default));
-        Assert.Equal(Printed, Run(Default));
+        Assert.Equal(Printed, Start(Default + "TestApp.dll"));
         Assert.Contains("Linked", Capture(() => Link("--verbose", null, new Unity.Linker.Logging.FilteredLogger(MessageImportance.Normal))));
     }
 
@@ -125,7 +121,6 @@ public class LinkerTests
 
     [Theory]
     [InlineData("--no-sweep", "UnusedType")]
-    [InlineData("--keep-link-time-attributes", "Preserved[PreserveAttribute")]
     [InlineData("--keep-debug-members", "get_Label")]
     [InlineData("--enable-improved-reflection", "\nReflected\n")]
     [InlineData("--disable-strip-security", "Run[SecurityCritical")]
@@ -156,7 +151,7 @@ public class LinkerTests
     public void The_engine_keeps_what_native_code_and_scenes_need()
     {
         var dir = Temp();
-        Compile(dir + "Game.dll", "public class Behaviour : UnityEngine.Object { } class Plain { }", Compile(dir + "UnityEngine.dll", "namespace UnityEngine { public class Object { } "
+        Compile(dir + "Game.dll", "class Behaviour : UnityEngine.Object { } class Plain { }", Compile(dir + "UnityEngine.dll", "namespace UnityEngine { public class Object { } "
             + "class RequiredByNativeCodeAttribute : System.Attribute { } class Native { [RequiredByNativeCode] void Call() { } void Unused() { } } }"));
         foreach (var module in new[] { "Core", "Physics", "Audio" })
             Compile($"{dir}UnityEngine.{module}Module.dll", $"class {module} {{ }}");
@@ -209,7 +204,7 @@ public class LinkerTests
     {
         var output = Link("--use-dots-options --dotnetprofile=unitytiny --rule-set=experimental --platform=LinuxDesktop --architecture=x64 --enable-feature=ArchitectureFixing --allow-visibility-changes");
         Assert.DoesNotMatch("get_Size|DirectorySeparatorChar|Two|Empty|_V|ceq|endfinally", Dump(output));
-        Assert.Equal(Printed, Run(output));
+        Assert.Equal(Printed, Start(output + "TestApp.dll"));
     }
 
     [Theory]

@@ -11,7 +11,6 @@ public abstract class BaseModificationStep(Feature feature, Action<UnityLinkCont
     protected static MethodDefinition Callee(Instruction instruction) =>
         instruction.OpCode.Code is Code.Call or Code.Callvirt ? ((MethodReference)instruction.Operand).Resolve() : null;
 
-    // A call to an accessor whose body is only the field access becomes that access, when the caller may reach the field.
     protected static void InlineAccessors(MethodBody body, OpCode access, params Code[] accessor)
     {
         foreach (var call in body.Instructions)
@@ -38,7 +37,7 @@ public abstract class BaseModificationStep(Feature feature, Action<UnityLinkCont
 
 public class ModificationPipeline
 {
-    readonly List<BaseModificationStep> _steps = new();
+    readonly List<BaseModificationStep> _steps = [];
 
     public void AppendStep(BaseModificationStep step) => _steps.Add(step);
 

@@ -34,9 +34,8 @@ public class LinkerToEditorDataGenerationStep : UnityStep
     {
         if (!Context.EnableEngineModuleStripping)
             return;
-        var modules = Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) != AssemblyAction.Delete).Select(a => a.Name.Name)
+        var modules = Context.GetAssemblies().Where(a => Annotations.Actions[a] != AssemblyAction.Delete).Select(a => a.Name.Name)
             .Where(n => n.StartsWith("UnityEngine.") && n.EndsWith("Module")).Order();
-        Directory.CreateDirectory(Context.OutputDirectory);
         File.WriteAllText(Path.Combine(Context.OutputDirectory, "UnityLinkerToEditorData.json"), JsonSerializer.Serialize(new { modules }));
     }
 }

@@ -4,15 +4,14 @@ namespace Unity.Linker.Steps;
 
 public class UnityMarkStep : UnityStep
 {
-    readonly Queue<IMetadataTokenProvider> _queue = new();
-    readonly List<CustomAttribute> _pendingAttributes = new();
-    readonly HashSet<AssemblyDefinition> _assembliesWithAttributes = new(), _reflected = new();
+    Queue<IMetadataTokenProvider> _queue;
+    readonly List<CustomAttribute> _pendingAttributes = [];
+    readonly HashSet<AssemblyDefinition> _assembliesWithAttributes = [], _reflected = [];
 
     protected override void Process()
     {
-        foreach (var item in Context.Annotations.Marked.ToList())
-            _queue.Enqueue(item);
-        foreach (var assembly in Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) is AssemblyAction.Copy or AssemblyAction.Skip))
+        _queue = new(Annotations.Marked);
+        foreach (var assembly in Context.GetAssemblies().Where(a => Annotations.Actions[a] is AssemblyAction.Copy or AssemblyAction.Skip))
         {
             var follow = assembly.MainModule.AssemblyReferences.Any(r => Context.Resolve(r) is { } a && Context.IsLinked(a));
             foreach (var type in assembly.MainModule.GetTypes())
@@ -38,7 +37,7 @@ public class UnityMarkStep : UnityStep
         {
             while (_queue.TryDequeue(out var item))
                 Process(item);
-            foreach (var attribute in _pendingAttributes.Where(a => a.AttributeType.Resolve() is { } t && Context.Annotations.IsMarked(t)).ToList())
+            foreach (var attribute in _pendingAttributes.Where(a => a.AttributeType.Resolve() is { } t && Annotations.IsMarked(t)).ToList())
             {
                 _pendingAttributes.Remove(attribute);
                 MarkAttribute(attribute);
@@ -143,7 +142,7 @@ public class UnityMarkStep : UnityStep
         MarkAttributes(type);
         MarkGenericParameters(type);
         Mark(type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic), type);
-        foreach (var method in type.Methods.Where(m => Context.Annotations.BaseMethods.GetValueOrDefault(m)?.Any(Context.Annotations.IsMarked) == true))
+        foreach (var method in type.Methods.Where(m => Annotations.BaseMethods.GetValueOrDefault(m)?.Any(Annotations.IsMarked) == true))
             Mark(method, type);
         foreach (var field in type.Fields.Where(f => type.IsValueType && !f.IsStatic))
             Mark(field, type);
@@ -173,9 +172,9 @@ public class UnityMarkStep : UnityStep
         }
         foreach (var overridden in method.Overrides)
             MarkReference(overridden, method);
-        foreach (var over in Context.Annotations.Overrides.GetValueOrDefault(method, new()).Where(o => Context.Annotations.IsMarked(o.DeclaringType)))
+        foreach (var over in Annotations.Overrides.GetValueOrDefault(method, new()).Where(o => Annotations.IsMarked(o.DeclaringType)))
             Mark(over, method);
-        foreach (var dependency in Context.Annotations.PreservedDependencies.GetValueOrDefault(method, new()))
+        foreach (var dependency in Annotations.PreservedDependencies.GetValueOrDefault(method, new()))
             Mark(dependency, method);
         if (!method.HasBody)
             return;

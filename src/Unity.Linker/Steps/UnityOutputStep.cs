@@ -11,7 +11,7 @@ public class UnityOutputStep : UnityStep
         {
             var module = assembly.MainModule;
             var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(module.FileName));
-            var action = Context.Annotations.GetAction(assembly);
+            var action = Annotations.Actions[assembly];
             module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
             if (action == AssemblyAction.Copy)
                 File.Copy(module.FileName, target, true);
@@ -21,8 +21,8 @@ public class UnityOutputStep : UnityStep
             Context.LogMessage(MessageImportance.Normal, "Linked {0}", target);
         }
         if (Context.PInvokesListFile != null)
-            File.WriteAllText(Context.PInvokesListFile, JsonSerializer.Serialize(Context.GetAssemblies().Where(a => Context.Annotations.GetAction(a) is AssemblyAction.Link or AssemblyAction.Copy)
-                .SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods).Where(m => m.IsPInvokeImpl && Context.Annotations.IsMarked(m))
+            File.WriteAllText(Context.PInvokesListFile, JsonSerializer.Serialize(Context.GetAssemblies().Where(a => Annotations.Actions[a] is AssemblyAction.Link or AssemblyAction.Copy)
+                .SelectMany(a => a.MainModule.GetTypes()).SelectMany(t => t.Methods).Where(m => m.IsPInvokeImpl && Annotations.IsMarked(m))
                 .Select(m => new { moduleName = m.PInvokeInfo.Module.Name, entryPoint = m.PInvokeInfo.EntryPoint }).Distinct()));
     }
 }

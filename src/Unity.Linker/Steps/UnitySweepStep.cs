@@ -9,7 +9,7 @@ public class UnitySweepStep : UnityStep
         if (Context.NoSweepMode)
             return;
         var linked = Context.GetAssemblies().Where(Context.IsLinked).ToList();
-        var kept = linked.Where(a => a.MainModule.Types.Skip(1).Any(Context.Annotations.IsMarked)).Select(a => a.Name.Name).ToHashSet();
+        var kept = linked.Where(a => a.MainModule.Types.Skip(1).Any(Annotations.IsMarked)).Select(a => a.Name.Name).ToHashSet();
         var modules = new Stack<string>(kept);
         while (Context.EngineModuleDependencies != null && modules.TryPop(out var module))
             foreach (var dependency in Context.EngineModuleDependencies.GetValueOrDefault(module, []).Where(kept.Add))
@@ -25,7 +25,7 @@ public class UnitySweepStep : UnityStep
                 SweepAttributes(assembly.MainModule);
                 continue;
             }
-            Context.Annotations.SetAction(assembly, AssemblyAction.Delete);
+            Annotations.Actions[assembly] = AssemblyAction.Delete;
             removed.Add(assembly.FullName);
             foreach (var module in linked.Select(a => a.MainModule).Where(m => facade && m.AssemblyReferences.Any(r => r.Name == assembly.Name.Name)))
             {
@@ -43,7 +43,7 @@ public class UnitySweepStep : UnityStep
 
     void Sweep<T>(Collection<T> members, List<string> removed) where T : IMemberDefinition
     {
-        foreach (var member in members.Where(m => m.Name != "<Module>" && !Context.Annotations.IsMarked(m)).ToList())
+        foreach (var member in members.Where(m => m.Name != "<Module>" && !Annotations.IsMarked(m)).ToList())
         {
             removed.Add(member.FullName);
             members.Remove(member);
@@ -52,7 +52,7 @@ public class UnitySweepStep : UnityStep
         {
             Sweep(type.Methods, removed);
             Sweep(type.Fields, removed);
-            foreach (var implementation in type.Interfaces.Where(i => i.InterfaceType.Resolve() is { } d && !Context.Annotations.IsMarked(d)).ToList())
+            foreach (var implementation in type.Interfaces.Where(i => i.InterfaceType.Resolve() is { } d && !Annotations.IsMarked(d)).ToList())
                 type.Interfaces.Remove(implementation);
             var generics = type.GenericParameters.Concat(type.Methods.SelectMany(m => m.GenericParameters)).ToList();
             var providers = type.Methods.SelectMany(m => m.Parameters.Cast<ICustomAttributeProvider>().Append(m.MethodReturnType).Append(m))
@@ -68,7 +68,7 @@ public class UnitySweepStep : UnityStep
         foreach (var attribute in provider.CustomAttributes.ToList())
         {
             var type = attribute.AttributeType;
-            if (type.Resolve() is { } resolved && !Context.Annotations.IsMarked(resolved) || type.Name == "PreserveAttribute" && !Context.KeepLinkTimeAttributes
+            if (type.Resolve() is { } resolved && !Annotations.IsMarked(resolved) || type.Name == "PreserveAttribute" && !Context.KeepLinkTimeAttributes
                 || type.Name == "PreserveDependencyAttribute" && !Context.KeepDependencyAttributes)
                 provider.CustomAttributes.Remove(attribute);
         }

@@ -26,8 +26,7 @@ public class UnityResolveFromXmlStep(string path) : UnityStep
                 {
                     context.MarkType(type, "link.xml", Enum.Parse<TypePreserve>((string)typeNode.Attribute("preserve") ?? (members.Count == 0 ? "all" : "nothing"), true));
                     foreach (var node in members)
-                        foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Where(m => m.GetType().Name.StartsWith(node.Name.LocalName,
-                            StringComparison.OrdinalIgnoreCase) && (m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature"))))
+                        foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Where(m => m.GetType().Name.ToLower().StartsWith(node.Name.LocalName) && (m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature"))))
                             context.Mark(member, type);
                 }
             }
