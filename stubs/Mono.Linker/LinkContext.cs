@@ -50,7 +50,10 @@ public class LinkContext : IDisposable
     {
         var assembly = AssemblyDefinition.ReadAssembly(path, Resolver.Parameters);
         if (Resolver.Cache.TryGetValue(assembly.Name.Name, out var loaded))
+        {
+            assembly.Dispose();
             assembly = loaded;
+        }
         Register(assembly, action);
         return assembly;
     }

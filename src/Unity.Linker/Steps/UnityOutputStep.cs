@@ -12,11 +12,11 @@ public class UnityOutputStep : UnityStep
             var module = assembly.MainModule;
             var target = Path.Combine(Context.OutputDirectory, Path.GetFileName(module.FileName));
             var action = Annotations.Actions[assembly];
-            module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
             if (action == AssemblyAction.Copy)
                 File.Copy(module.FileName, target, true);
             if (action != AssemblyAction.Link)
                 continue;
+            module.Attributes = (module.Attributes | ModuleAttributes.ILOnly) & ~ModuleAttributes.ILLibrary;
             assembly.Write(target, new WriterParameters { WriteSymbols = Context.LinkSymbols && module.HasSymbols, DeterministicMvid = Context.DeterministicOutput });
             Context.LogMessage(MessageImportance.Normal, "Linked {0}", target);
         }
