@@ -1,6 +1,7 @@
 // Stand-in for the Mono linker (mono/linker) that Unity's linker extends: the steps of its own that Unity's pipeline runs.
 using System.Xml.Linq;
 using System.Xml.XPath;
+using Mono.Cecil.Rocks;
 
 namespace Mono.Linker.Steps;
 
@@ -161,7 +162,7 @@ public class BodySubstituterStep : BaseStep
 
     static void Initialize(TypeDefinition type, FieldDefinition field, string value)
     {
-        var cctor = type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic);
+        var cctor = type.GetStaticConstructor();
         if (cctor == null)
         {
             type.Methods.Add(cctor = new MethodDefinition(".cctor", MethodAttributes.Private | MethodAttributes.Static | MethodAttributes.HideBySig

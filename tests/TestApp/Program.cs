@@ -23,6 +23,8 @@ class Square : Shape
 
 class UnusedType { }
 class Reflected { }
+class InArray { }
+class Cell { }
 class Never { public string Hi() => "never"; }
 [Preserve] class Preserved { }
 class PreserveAttribute : Attribute { }
@@ -60,6 +62,7 @@ class Program
         if (args.Length > 0)
         {
             never.Hi();
+            new Cell[1, 1].ToString();
             new Log().Write(1);
             Type.GetType("Reflected");
         }
@@ -67,10 +70,10 @@ class Program
 
     static void Dead() { }
     static void Depended() { }
-    [NUnit.Framework.Test] static void Test() { }
+    [NUnit.Framework.Test(typeof(InArray))] static void Test() { }
 }
 
 namespace NUnit.Framework
 {
-    class TestAttribute : Attribute { }
+    class TestAttribute(params object[] types) : Attribute { }
 }

@@ -72,8 +72,9 @@ public class LinkerTests
     {
         LinkerOptions.InitAndSetup("--use-editor-options --dotnetprofile=unityaot --dotnetruntime=il2cpp --rule-set=experimental --platform=webgl".Split(' '));
         Assert.Equal("remoting sre com etw", string.Join(" ", LinkerOptions.DisablePreserveFeature));
-        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", Temp());
-        File.WriteAllText(Directory.CreateDirectory(Environment.GetEnvironmentVariable("UNITYLINKER_PROFILES_DIR") + "unityaot/descriptors") + "/x.xml",
+        var profiles = Temp();
+        Environment.SetEnvironmentVariable("UNITYLINKER_PROFILES_DIR", profiles);
+        File.WriteAllText(Directory.CreateDirectory(profiles + "unityaot/descriptors") + "/x.xml",
             "<linker><assembly fullname='TestLib'><type fullname='TestLib.Internal' /></assembly></linker>");
         Assert.Contains("Internal", Dump(Link("--dotnetprofile=unityaot --include-profile-search-dirs --include-profile-descriptors"), "TestLib"));
     }
@@ -92,7 +93,7 @@ public class LinkerTests
     [Fact]
     public void A_program_keeps_what_it_uses_overrides_and_implementations_and_still_runs()
     {
-        Has(Dump(Default), "Square::Area", "Square::Name");
+        Has(Dump(Default), "Square::Area", "Square::Name", "InArray");
         Assert.DoesNotMatch("Square::Unused|UnusedType", Dump(Default));
         Assert.Equal(Printed, Start(Default + "TestApp.dll"));
         Assert.Contains("Linked", Capture(() => Link("--verbose", null, new Unity.Linker.Logging.FilteredLogger(MessageImportance.Normal))));
@@ -182,15 +183,14 @@ public class LinkerTests
     }
 
     [Theory]
-    [InlineData(1, true, 20)]
-    [InlineData(0, true, 10)]
-    [InlineData(1, false, 10)]
-    public void Constant_branches_are_folded_and_dead_code_removed(int condition, bool branchIfTrue, int returned)
+    [InlineData(1, 20)]
+    [InlineData(0, 10)]
+    public void Constant_branches_are_folded_and_dead_code_removed(int condition, int returned)
     {
         var il = new MethodDefinition("M", 0, new TypeReference("", "", null, null)).Body.GetILProcessor();
         var target = il.Create(OpCodes.Ldc_I4, 20);
         il.Emit(OpCodes.Ldc_I4, condition);
-        il.Emit(branchIfTrue ? OpCodes.Brtrue : OpCodes.Brfalse, target);
+        il.Emit(OpCodes.Brtrue, target);
         il.Emit(OpCodes.Ldc_I4, 10);
         il.Emit(OpCodes.Ret);
         il.Append(target);

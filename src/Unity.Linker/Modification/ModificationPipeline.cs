@@ -1,5 +1,3 @@
-using Mono.Cecil.Rocks;
-
 namespace Unity.Linker.Modification;
 
 public abstract class BaseModificationStep(Feature feature, Action<UnityLinkContext, MethodBody> process)

@@ -4,8 +4,8 @@ public class UnityCodeRewriterStep : UnityStep
 {
     protected override void ProcessType(TypeDefinition type)
     {
-        var cctor = type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic && m.HasBody);
-        if (cctor == null || cctor.Body.Instructions.Any(i => i.OpCode.Code is not (Code.Ret or Code.Nop))
+        var cctor = type.GetStaticConstructor();
+        if (cctor?.HasBody != true || cctor.Body.Instructions.Any(i => i.OpCode.Code is not (Code.Ret or Code.Nop))
             || !Context.Optimizations.IsEnabled(CodeOptimizations.BeforeFieldInit, type.Module.Assembly))
             return;
         type.Methods.Remove(cctor);

@@ -15,7 +15,7 @@ public class UnityMarkStep : UnityStep
         {
             var follow = assembly.MainModule.AssemblyReferences.Any(r => Context.Resolve(r) is { } a && Context.IsLinked(a));
             foreach (var type in assembly.MainModule.GetTypes())
-                foreach (var member in type.Methods.Concat<IMetadataTokenProvider>(type.Fields).Concat(type.Properties).Concat(type.Events).Prepend(type))
+                foreach (var member in Members(type).Prepend(type))
                     if (Context.Mark(member, assembly.Name.Name) && follow)
                         _queue.Enqueue(member);
         }
@@ -66,10 +66,12 @@ public class UnityMarkStep : UnityStep
                 MarkReference(argument, reason);
             reference = generic.ElementMethod;
         }
-        if (reference is null or GenericParameter || reference.DeclaringType is ArrayType)
+        if (reference is null or GenericParameter)
             return;
         if (reference is not TypeReference)
             MarkReference(reference.DeclaringType, reason);
+        if (reference.DeclaringType is ArrayType)
+            return;
         if (reference.Resolve() is { } resolved)
             Mark(resolved, reason);
         else if (!Context.Resolver.IgnoreUnresolved)
@@ -92,11 +94,9 @@ public class UnityMarkStep : UnityStep
     {
         var type = attribute.AttributeType;
         MarkReference(attribute.Constructor, type);
-        foreach (var argument in attribute.ConstructorArguments.Concat(attribute.Fields.Concat(attribute.Properties).Select(n => n.Argument)))
-        {
-            MarkReference(argument.Type, type);
-            MarkReference(argument.Value as TypeReference, type);
-        }
+        static IEnumerable<object> Values(object value) => value switch { CustomAttributeArgument a => Values(a.Value).Append(a.Type), CustomAttributeArgument[] all => all.SelectMany(a => Values(a)), _ => [value] };
+        foreach (var reference in Values(attribute.ConstructorArguments.Concat(attribute.Fields.Concat(attribute.Properties).Select(n => n.Argument)).ToArray()).OfType<TypeReference>())
+            MarkReference(reference, type);
         foreach (var named in attribute.Properties.Concat(attribute.Fields))
             foreach (var member in type.Resolve()?.Properties.Concat<IMemberDefinition>(type.Resolve().Fields).Where(m => m.Name == named.Name) ?? [])
                 Mark(member, type);
@@ -141,7 +141,7 @@ public class UnityMarkStep : UnityStep
                 MarkReference(implementation.InterfaceType, type);
         MarkAttributes(type);
         MarkGenericParameters(type);
-        Mark(type.Methods.FirstOrDefault(m => m.IsConstructor && m.IsStatic), type);
+        Mark(type.GetStaticConstructor(), type);
         foreach (var method in type.Methods.Where(m => Annotations.BaseMethods.GetValueOrDefault(m)?.Any(Annotations.IsMarked) == true))
             Mark(method, type);
         foreach (var field in type.Fields.Where(f => type.IsValueType && !f.IsStatic))

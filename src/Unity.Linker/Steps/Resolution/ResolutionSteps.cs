@@ -26,7 +26,7 @@ public class UnityResolveFromXmlStep(string path) : UnityStep
                 {
                     context.MarkType(type, "link.xml", Enum.Parse<TypePreserve>((string)typeNode.Attribute("preserve") ?? (members.Count == 0 ? "all" : "nothing"), true));
                     foreach (var node in members)
-                        foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Where(m => m.GetType().Name.ToLower().StartsWith(node.Name.LocalName) && (m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature"))))
+                        foreach (var member in Members(type).Where(m => m.GetType().Name.ToLower().StartsWith(node.Name.LocalName) && (m.Name == (string)node.Attribute("name") || m is MethodDefinition method && method.Signature() == (string)node.Attribute("signature"))))
                             context.Mark(member, type);
                 }
             }
@@ -71,7 +71,7 @@ public class ResolveFromPreserveAttribute : UnityStep
     protected override void ProcessType(TypeDefinition type)
     {
         static bool Preserved(ICustomAttributeProvider p) => p.CustomAttributes.Any(a => a.AttributeType.Name == "PreserveAttribute");
-        var members = type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Prepend(type);
+        var members = Members(type).Prepend(type);
         foreach (var member in members.Where(m => Preserved(m) || m == type && Preserved(type.Module.Assembly)))
             Context.Mark(member, "[Preserve]");
     }
