@@ -37,6 +37,7 @@ static class Mods
 {
     static void Empty() { }
     static int Two() => 2;
+    [System.Runtime.CompilerServices.ModuleInitializer] internal static void Init() { }
 
     [System.Security.SecurityCritical]
     public static string Run()

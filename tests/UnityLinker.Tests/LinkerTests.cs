@@ -93,7 +93,7 @@ public class LinkerTests
     [Fact]
     public void A_program_keeps_what_it_uses_overrides_and_implementations_and_still_runs()
     {
-        Has(Dump(Default), "Square::Area", "Square::Name", "InArray");
+        Has(Dump(Default), "Square::Area", "Square::Name", "InArray", "Mods::Init");
         Assert.DoesNotMatch("Square::Unused|UnusedType", Dump(Default));
         Assert.Equal(Printed, Start(Default + "TestApp.dll"));
         Assert.Contains("Linked", Capture(() => Link("--verbose", null, new Unity.Linker.Logging.FilteredLogger(MessageImportance.Normal))));

@@ -133,6 +133,7 @@ public class UnityMarkStep : UnityStep
         {
             MarkAttributes(assembly);
             MarkAttributes(assembly.MainModule);
+            Mark(type.Module.Types[0], assembly);
         }
         Mark(type.DeclaringType, type);
         MarkReference(type.BaseType, type);
