@@ -40,7 +40,7 @@ namespace Unity.Linker
         }
 
         public UnityDriver(string[] args, IEqualityComparer<TypeReference> typeComparer, IEqualityComparer<MethodReference> methodComparer)
-            : base((Queue<string>)null)
+            : base(null)
         {
             if (!LinkerOptions.InitAndSetup(args))
                 Environment.Exit(1);
@@ -57,7 +57,7 @@ namespace Unity.Linker
             }
             catch (Exception e)
             {
-                Console.WriteLine("Fatal error in Unity CIL Linker");
+                Console.WriteLine("Fatal error in " + LinkerName);
                 Console.WriteLine(e);
                 return 1;
             }
