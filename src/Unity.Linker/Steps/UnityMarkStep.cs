@@ -6,7 +6,7 @@ public class UnityMarkStep : UnityStep
 {
     Queue<IMetadataTokenProvider> _queue;
     readonly List<CustomAttribute> _pendingAttributes = [];
-    readonly HashSet<AssemblyDefinition> _assembliesWithAttributes = [], _reflected = [];
+    readonly HashSet<AssemblyDefinition> _processedAssemblies = [], _reflected = [];
 
     protected override void Process()
     {
@@ -129,7 +129,7 @@ public class UnityMarkStep : UnityStep
     void ProcessMarkedType(TypeDefinition type)
     {
         var assembly = type.Module.Assembly;
-        if (_assembliesWithAttributes.Add(assembly))
+        if (_processedAssemblies.Add(assembly))
         {
             MarkAttributes(assembly);
             MarkAttributes(assembly.MainModule);
