@@ -25,8 +25,8 @@ public class LoadReferencesStep : BaseStep
 {
     protected override void Process()
     {
-        for (var count = 0; count < Context.GetAssemblies().Count(); count++)
-            foreach (var reference in Context.GetAssemblies().ElementAt(count).MainModule.AssemblyReferences)
+        for (var i = 0; i < Context.GetAssemblies().Count(); i++)
+            foreach (var reference in Context.GetAssemblies().ElementAt(i).MainModule.AssemblyReferences)
                 Context.Resolve(reference);
     }
 }
