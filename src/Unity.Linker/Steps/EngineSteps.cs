@@ -1,4 +1,6 @@
 using System.Text.Json;
+using System.Xml.Linq;
+using Unity.Linker.Steps.Resolution;
 
 namespace Unity.Linker.Steps;
 
@@ -56,7 +58,7 @@ public class UnityBlacklistStep : UnityStep
         foreach (var resource in assembly.MainModule.Resources.OfType<EmbeddedResource>().Where(r => r.Name.EndsWith("link.xml")).ToList())
         {
             using (var stream = resource.GetResourceStream())
-                Resolution.UnityResolveFromXmlStep.ProcessXml(Context, System.Xml.Linq.XDocument.Load(stream));
+                UnityResolveFromXmlStep.ProcessXml(Context, XDocument.Load(stream));
             if (Context.StripResources)
                 assembly.MainModule.Resources.Remove(resource);
         }
